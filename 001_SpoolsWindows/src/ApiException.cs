@@ -1,0 +1,13 @@
+using System.Net;
+using System.IO;
+
+namespace Spools.Windows;
+
+/// <summary>
+/// Derives from IOException, so handlers filtering on IOException also catch it.
+/// </summary>
+public sealed class ApiException(HttpStatusCode status, string code, string message) : IOException(message)
+{
+    public int Status { get; } = (int)status;
+    public string Code { get; } = code;
+}

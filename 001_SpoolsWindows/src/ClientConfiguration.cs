@@ -1,0 +1,61 @@
+using System.Text.Json;
+
+namespace Spools.Windows;
+
+public sealed record ClientConfiguration(
+    string ApiOrigin,
+    string OAuthClientId,
+    long CacheBytes,
+    string? AccountOrigin = null)
+{
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    public static ClientConfiguration Load(string path)
+    {
+        var value = JsonSerializer.Deserialize<ClientConfiguration>(File.ReadAllText(path), Json)
+            ?? throw new InvalidDataException("Missing Spools configuration.");
+        if (!IsOrigin(value.ApiOrigin))
+            throw new InvalidDataException("apiOrigin must be an HTTPS origin, or loopback HTTP for development.");
+        if (value.AccountOrigin is not null && !IsOrigin(value.AccountOrigin))
+            throw new InvalidDataException("accountOrigin must be an HTTPS origin, or loopback HTTP for development.");
+        if (string.IsNullOrWhiteSpace(value.OAuthClientId)) throw new InvalidDataException("oauthClientId is required.");
+        // The range is 1 MiB to 200 GB in decimal units.
+        if (value.CacheBytes is < 1024 * 1024 or > 200_000_000_000)
+            throw new InvalidDataException("cacheBytes must be between 1 MiB and 200 GB.");
+        return value with
+        {
+            ApiOrigin = value.ApiOrigin.TrimEnd('/'),
+            AccountOrigin = value.AccountOrigin?.TrimEnd('/')
+        };
+    }
+
+    /// <summary>
+    /// Plain HTTP is accepted only for loopback hosts. User info, query, fragment and any path
+    /// beyond "/" are rejected.
+    /// </summary>
+    private static bool IsOrigin(string text) => Uri.TryCreate(text, UriKind.Absolute, out var value) &&
+        (value.Scheme == Uri.UriSchemeHttps ||
+            value.Scheme == Uri.UriSchemeHttp && value.IsLoopback) &&
+        value.AbsolutePath == "/" && value.Query.Length == 0 && value.Fragment.Length == 0 &&
+        value.UserInfo.Length == 0;
+
+    /// <summary>
+    /// The first 24 hex characters of a SHA-256 over the Windows user SID, the API origin and the
+    /// client ID. Each user, server and client combination therefore gets its own pipe and data
+    /// folder.
+    /// </summary>
+    public string Identity
+    {
+        get
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(
+                $"{System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value}|{ApiOrigin}|{OAuthClientId}");
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))[..24];
+        }
+    }
+
+    public string PipeName => "Spools-" + Identity;
+
+    public string DataDirectory => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.LocalApplicationData), "Spools", Identity);
+}

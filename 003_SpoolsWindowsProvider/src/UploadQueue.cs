@@ -1,0 +1,341 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+namespace Spools.Windows.Provider;
+
+sealed record UploadDestination(string Id, string? ParentId, string Name);
+
+sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi api, BlockCache cache)
+    : IAsyncDisposable {
+    readonly Dictionary<BatchKey, BatchQueue> batches = new();
+    /// <summary>
+    /// This starts completed because no batch is pending yet.
+    /// </summary>
+    TaskCompletionSource batchIdle = CompletedBatchSignal();
+    const int ChunksPerPage = 4096;
+    const int SignedChunkBatch = 100;
+    const int MissingChunkRounds = 3;
+    const int BatchedChunks = 16;
+    const long ChunkedEditSourceReadLimit = 64L * 1024 * 1024;
+    readonly Dictionary<string, (bool Chunked, Exception Reason, DateTimeOffset Until)> chunkedDrives = new();
+    readonly SemaphoreSlim optionsTurn = new(1, 1);
+    readonly object gate = new();
+    readonly List<Job> jobs = new();
+    readonly SemaphoreSlim fileSlots = new(64, 64);
+    readonly Dictionary<string, int> driveParts = new();
+    int activeParts;
+    long smallFileBytes;
+    TaskCompletionSource capacityChanged = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    readonly HttpClient storage = new(new SocketsHttpHandler { AllowAutoRedirect = false }) {
+        Timeout = TimeSpan.FromMinutes(10)
+    };
+    readonly Dictionary<string, SelectedRun> selectedTasks = new();
+    bool suspending;
+    readonly Dictionary<string, MountedRun> mountedTasks = new();
+    CancellationTokenSource mountedCancellation = new();
+    UploadStatus[] status = Array.Empty<UploadStatus>();
+
+    static TaskCompletionSource CompletedBatchSignal() {
+        var signal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        signal.SetResult();
+        return signal;
+    }
+
+    string Root => Path.Combine(configuration.DataDirectory, "uploads");
+
+    public UploadStatus[] Status => Volatile.Read(ref status);
+
+    /// <summary>
+    /// Must be called under the gate. It allows at most 4 requests in flight per key, each carrying
+    /// up to 64 calls. A key is dropped once nothing is waiting or sending, and batchIdle completes
+    /// when no key remains.
+    /// </summary>
+    void StartBatches(BatchKey key, BatchQueue queue) {
+        queue.Waiting.RemoveAll(call => call.Result.Task.IsCompleted);
+        while (queue.Sending < 4 && queue.Waiting.Count > 0) {
+            BatchCall[] calls = queue.Waiting.Take(64).ToArray();
+            queue.Waiting.RemoveRange(0, calls.Length);
+            queue.Sending++;
+            _ = SendBatchAsync(key, queue, calls);
+        }
+        if (queue.Sending == 0 && queue.Waiting.Count == 0) {
+            batches.Remove(key);
+            if (batches.Count == 0) batchIdle.TrySetResult();
+        }
+    }
+
+    async Task SendBatchAsync(BatchKey key, BatchQueue queue, BatchCall[] calls) {
+        var stopwatch = Stopwatch.StartNew();
+        int failed = calls.Length;
+        string? errorType = null;
+        try {
+            string logicalPath = "/api/organizations/" + Uri.EscapeDataString(key.OrganizationId) +
+                "/storage/uploads/" + (key.Chunked ? "chunked/" : "") + (key.Complete
+                    ? "complete?driveId=" + Uri.EscapeDataString(key.DriveId) : "batch");
+            var response = await api.PostAsync<BatchResponse>(
+                logicalPath,
+                new { uploads = calls.Select(call => call.Body).ToArray() },
+                CancellationToken.None);
+            // Results are matched to calls by index, so a count mismatch fails every call in the
+            // batch.
+            if (response.Results == null || response.Results.Length != calls.Length)
+                throw new IOException("Invalid upload batch result count.");
+            // Until the response is validated, failed equals calls.Length, so a whole-batch
+            // failure is logged with every item failed. From here it counts only per-item
+            // failures.
+            failed = 0;
+            for (int i = 0; i < calls.Length; i++) {
+                try {
+                    var element = response.Results[i];
+                    if (!element.TryGetProperty("ok", out var okValue) ||
+                        (okValue.ValueKind != JsonValueKind.True &&
+                         okValue.ValueKind != JsonValueKind.False))
+                        throw new IOException("Invalid upload batch outcome.");
+                    if (!okValue.GetBoolean()) {
+                        if (!element.TryGetProperty("error", out var errorValue) ||
+                            !errorValue.TryGetProperty("status", out var statusValue) ||
+                            !statusValue.TryGetInt32(out int status) || status is < 400 or > 599)
+                            throw new IOException("Invalid upload batch error.");
+                        throw new ApiException(status,
+                            errorValue.TryGetProperty("code", out var codeValue) &&
+                            codeValue.ValueKind == JsonValueKind.String ? codeValue.GetString() : null);
+                    }
+                    calls[i].Result.TrySetResult(element);
+                } catch (Exception error) {
+                    failed++;
+                    calls[i].Result.TrySetException(error);
+                }
+            }
+        } catch (Exception ex) {
+            errorType = ex.GetType().Name;
+            foreach (var call in calls) call.Result.TrySetException(ex);
+        } finally {
+            // A logging failure is swallowed so that Sending is always decremented and the queue
+            // restarted. Otherwise the key would never drain and batchIdle would never complete.
+            try {
+                ClientLog.Write(configuration, "upload_batch_finished", new {
+                    driveId = key.DriveId,
+                    kind = (key.Complete ? "complete" : "create") + (key.Chunked ? "_chunked" : ""),
+                    items = calls.Length,
+                    failed,
+                    errorType,
+                    elapsedMs = stopwatch.ElapsedMilliseconds
+                });
+            } catch (Exception) { }
+            lock (gate) {
+                queue.Sending--;
+                StartBatches(key, queue);
+            }
+        }
+    }
+
+    public async Task<UploadDestination[]> GetDestinationsAsync(Drive drive, CancellationToken ct = default) {
+        DriveSnapshot snapshot = await api.GetSnapshotAsync(drive, ct);
+        var nodes = snapshot.Items.ToDictionary(node => node.Id);
+        var destinations = new List<UploadDestination>();
+        foreach (var folder in snapshot.Items.Where(node => !node.Deleted && node.Kind == "folder")) {
+            StorageNode current = folder;
+            var seen = new HashSet<string> { folder.Id };
+            // This walks up to the top folder. A deleted ancestor excludes the folder. A cycle, a
+            // depth past 256, or a missing or non-folder parent fails the whole call.
+            do {
+                string? parent = current.ParentId;
+                if (parent == null) break;
+                if (!seen.Add(parent) || seen.Count > 256 ||
+                    !nodes.TryGetValue(parent, out current!) || current.Kind != "folder")
+                    throw new IOException("Invalid upload destination folder tree.");
+            } while (!current.Deleted);
+            if (!current.Deleted)
+                destinations.Add(new UploadDestination(folder.Id, folder.ParentId, folder.Name));
+        }
+        return destinations.ToArray();
+    }
+
+    public async Task EnqueueAsync(Drive drive, string source, string? parentId) {
+        if (drive.Permission is not ("edit" or "manage"))
+            throw new IOException("This Drive does not allow uploads.");
+        string destination = "/";
+        if (parentId != null) {
+            // Destinations are fetched again so a folder deleted since it was offered is rejected
+            // here.
+            var folders = (await GetDestinationsAsync(drive)).ToDictionary(folder => folder.Id);
+            if (!folders.ContainsKey(parentId))
+                throw new IOException("The upload destination is no longer available. Choose another folder.");
+            // This prepends names from the chosen folder up to the top. For C under B under A, the
+            // result is "/A/B/C/".
+            for (string? id = parentId; id != null; id = folders[id].ParentId)
+                destination = "/" + folders[id].Name + destination;
+        }
+        var job = await Task.Run(() => {
+            string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(source));
+            var job = new Job {
+                Drive = drive, Name = Path.GetFileName(root),
+                ParentId = parentId,
+                DestinationPath = destination
+            };
+            // Each folder's entry is added before its children are popped, so a parent always
+            // precedes its children in Entries.
+            var pending = new Stack<(string Source, string? Parent)>();
+            pending.Push((root, null));
+            while (pending.TryPop(out var item)) {
+                // The limit is checked before adding, so at most 10,000 entries are kept.
+                if (job.Entries.Count >= 10000)
+                    throw new IOException("Select at most 10,000 files and folders per upload.");
+                var attributes = File.GetAttributes(item.Source);
+                // The root is checked too. Reparse points are never followed.
+                if ((attributes & FileAttributes.ReparsePoint) != 0)
+                    throw new IOException("Uploads cannot include symbolic links or junctions: " + item.Source);
+                bool folder = (attributes & FileAttributes.Directory) != 0;
+                string name = Path.GetFileName(item.Source);
+                if (name.Length is > 255 or 0)
+                    throw new IOException("Choose a named file or folder, rather than a drive root.");
+                var entry = new Entry {
+                    Source = item.Source, Name = name,
+                    Parent = item.Parent,
+                    Folder = folder,
+                    Size = folder ? 0 : new FileInfo(item.Source).Length,
+                    Modified = File.GetLastWriteTimeUtc(item.Source).Ticks
+                };
+                if (folder) entry.Node = LocalReplica.NewNodeId();
+                // 5 TiB is 5,497,558,138,880 bytes.
+                if (entry.Size > 5L * 1024 * 1024 * 1024 * 1024)
+                    throw new IOException("A file cannot exceed 5 TiB.");
+                job.Entries.Add(entry);
+                if (folder)
+                    foreach (var child in Directory.EnumerateFileSystemEntries(item.Source))
+                        pending.Push((child, entry.Id));
+            }
+            return job;
+        });
+        lock (gate) {
+            // Finished jobs count toward the 100 until they are dismissed.
+            if (jobs.Count >= 100)
+                throw new IOException("Dismiss finished uploads before adding more.");
+            Save(job);
+            jobs.Add(job);
+            Publish();
+        }
+        Log("upload_queued", job);
+        Wake();
+    }
+
+    public void Control(string id, string action) {
+        lock (gate) {
+            Job job = jobs.SingleOrDefault(job => job.Id == id) ??
+                throw new IOException("Upload not found.");
+            if (job.Mounted) throw new IOException(
+                "Use pending Drive changes to control this mounted file upload.");
+            switch (action) {
+            case "dismissUpload":
+                if (job.State is not "completed" and not "cancelled")
+                    throw new IOException("Cancel the upload before dismissing it.");
+                CleanupFinished(job);
+                File.Delete(Path.Combine(Root, job.Id + ".json"));
+                jobs.Remove(job);
+                break;
+            // A running worker finishes the cancellation itself. With no server session, it
+            // completes here. Otherwise the job is requeued with Cancel set, so a worker ends the
+            // server upload.
+            case "cancelUpload": {
+                if (job.State is "completed" or "cancelled") return;
+                job.Cancel = true;
+                if (job.State == "retrying") job.State = "queued";
+                job.RetryAt = null; job.Failures = 0; Save(job);
+                if (selectedTasks.TryGetValue(job.Id, out var run)) run.Cancellation.Cancel();
+                else if (job.Entries.All(entry =>
+                    (entry.Session == null && !entry.CreatingSession) || entry.Done)) {
+                    // No server session is active, so cancellation is complete.
+                    foreach (var entry in job.Entries) DeleteStaging(entry);
+                    job.State = "cancelled"; job.Error = null; job.CurrentFile = null;
+                }
+                else {
+                    job.State = api.SignedIn ? "queued" : "paused";
+                    if (!api.SignedIn) job.Error = "Sign in and retry to finish cancelling the server upload.";
+                }
+                Save(job); break;
+            }
+            // Any other action retries. It is ignored while the job runs or once it has finished.
+            default:
+                if (selectedTasks.ContainsKey(job.Id) ||
+                    job.State is "completed" or "cancelled") return;
+                job.State = "queued"; job.Error = null; job.RetryAt = null; job.Failures = 0;
+                Save(job); break;
+            }
+            Publish();
+        }
+        Wake();
+    }
+
+    public void Wake() {
+        lock (gate) {
+            if (!api.SignedIn || suspending) return;
+            foreach (var job in jobs.Where(candidate => !candidate.Mounted &&
+                         (candidate.State == "queued" ||
+                          (candidate.State == "retrying" && candidate.RetryAt <= DateTimeOffset.UtcNow)) &&
+                         !selectedTasks.ContainsKey(candidate.Id))
+                     .Take(64 - selectedTasks.Count)) {
+                var cancellation = new CancellationTokenSource();
+                job.State = "uploading"; job.Error = null; job.RetryAt = null;
+                var task = Task.Run(async () => {
+                    try {
+                        await RunAsync(job, cancellation.Token);
+                    } catch (Exception ex) {
+                        lock (gate) {
+                            job.State = "failed";
+                            job.Error = "Upload worker stopped: " + ex.Message;
+                            // A save failure is appended rather than thrown, so the finally block
+                            // still frees the slot.
+                            try { Save(job); } catch (Exception error) {
+                                job.Error += " Queue save failed: " + error.Message;
+                            }
+                            Publish();
+                        }
+                        Log("upload_worker_failed", job, null, ex);
+                    } finally {
+                        lock (gate) {
+                            selectedTasks.Remove(job.Id);
+                            cancellation.Dispose();
+                            // Freeing a slot lets the next queued job start.
+                            Wake();
+                        }
+                    }
+                });
+                selectedTasks.Add(job.Id, new SelectedRun(task, cancellation));
+                Log("upload_job_started", job);
+            }
+            Publish();
+        }
+    }
+
+    public async Task SuspendAsync(bool pause) {
+        Task[] tasks, mounted; Task idle;
+        lock (gate) {
+            // While set, Wake starts nothing, so cancelled workers are not replaced during the
+            // wait.
+            suspending = true;
+            foreach (var run in selectedTasks.Values) run.Cancellation.Cancel();
+            mountedCancellation.Cancel();
+            tasks = selectedTasks.Values.Select(run => run.Task).ToArray();
+            mounted = mountedTasks.Values.Select(run => run.Task).ToArray();
+        }
+        await Task.WhenAll(tasks);
+        // Failures of mounted tasks do not stop the suspend.
+        try { await Task.WhenAll(mounted); } catch (Exception) { }
+        // This is read only after the workers have stopped, so batches they queued drain before
+        // jobs are paused.
+        lock (gate) idle = batchIdle.Task;
+        await idle;
+        lock (gate) {
+            try {
+                // Only jobs waiting to run are paused. Running jobs have already been cancelled
+                // above.
+                if (pause)
+                    foreach (var job in jobs.Where(job =>
+                            job.State is "queued" or "retrying")) {
+                        job.State = "paused"; job.RetryAt = null; Save(job);
+                    }
+            }
+            finally { suspending = false; Publish(); }
+        }
+    }
+}
