@@ -10,4 +10,7 @@ public sealed class ApiException(HttpStatusCode status, string code, string mess
 {
     public int Status { get; } = (int)status;
     public string Code { get; } = code;
+
+    public ApiException(int status, string? code = null)
+        : this((HttpStatusCode)status, code ?? "", $"The Spools service answered HTTP {status}{(code is null ? "" : " (" + code + ")")}.") { }
 }

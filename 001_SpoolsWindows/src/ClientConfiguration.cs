@@ -6,7 +6,8 @@ public sealed record ClientConfiguration(
     string ApiOrigin,
     string OAuthClientId,
     long CacheBytes,
-    string? AccountOrigin = null)
+    string? AccountOrigin = null,
+    int PipeReadTimeoutSeconds = 120)
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -40,7 +41,7 @@ public sealed record ClientConfiguration(
         value.UserInfo.Length == 0;
 
     /// <summary>
-    /// The first 24 hex characters of a SHA-256 over the Windows user SID, the API origin and the
+    /// The first 24 hex characters of a SHA-256 over the Windows user SID (the user name off Windows), the API origin and the
     /// client ID. Each user, server and client combination therefore gets its own pipe and data
     /// folder.
     /// </summary>
@@ -49,7 +50,7 @@ public sealed record ClientConfiguration(
         get
         {
             var bytes = System.Text.Encoding.UTF8.GetBytes(
-                $"{System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value}|{ApiOrigin}|{OAuthClientId}");
+                $"{(OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value : Environment.UserName)}|{ApiOrigin}|{OAuthClientId}");
             return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))[..24];
         }
     }

@@ -172,7 +172,7 @@ public sealed class CrashReporting : IDisposable
                     try { if (File.Exists(managedPath)) managed = ReadEnvelope(managedPath); }
                     catch (InvalidDataException) when (nativePath is not null) { }
                     var native = nativePath is null ? [] : ReadEnvelope(nativePath);
-                    using var importing = new CrashReportQueue(configuration, process, run.Release, allowRetransmit: true);
+                    using var importing = new CrashReportQueue(configuration, process, run.Release, enabled: true);
                     importing.Enqueue(managed, native, new(File.GetLastWriteTimeUtc(File.Exists(managedPath) ? managedPath : nativePath!)));
                     // The run is deleted only after its report is queued. On a caught failure it
                     // stays for the next start.
@@ -186,7 +186,7 @@ public sealed class CrashReporting : IDisposable
             ct.ThrowIfCancellationRequested();
             // The queue opens after import so pending sends include the reports just imported. The
             // endpoint is non-null because Start runs only when configured.
-            queue = new(configuration, process, release, allowRetransmit: true);
+            queue = new(configuration, process, release, enabled: true);
             await queue.SendPendingAsync(endpoint!, ct);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }

@@ -34,4 +34,17 @@ public sealed record ProviderCommand([property: JsonPropertyName("action")] stri
     [property: JsonPropertyName("nodeId")] string NodeId = null);
 
 public sealed record ProviderReply(ProviderStatus Status, string AuthorizationUrl = null, string Error = null,
-    UploadDestination[] UploadDestinations = null, bool UpdateBlocked = false, long? Request = null);
+    UploadDestination[] UploadDestinations = null, bool UpdateBlocked = false, long? Request = null)
+{
+    public static ProviderReply Ok() => new(Status: null);
+
+    public static ProviderReply Fail(string error) => new(Status: null, Error: error);
+}
+
+/// <summary>
+/// The pipe's wire format, used by both ends. The request type is ProviderCommand.
+/// </summary>
+[JsonSourceGenerationOptions(JsonSerializerDefaults.Web)]
+[JsonSerializable(typeof(ProviderCommand), TypeInfoPropertyName = "ProviderRequest")]
+[JsonSerializable(typeof(ProviderReply))]
+public sealed partial class ProviderJson : JsonSerializerContext;

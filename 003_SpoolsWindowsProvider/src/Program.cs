@@ -142,7 +142,8 @@ internal class Program
                     true);
                 var builder = new StringBuilder();
                 var buffer = new char[4096];
-                // The request ends only when a read returns zero characters.
+                // The request is one JSON line: it ends at its newline, since a pipe client cannot
+                // half-close, or when a read returns zero characters.
                 while (true)
                 {
                     int count;
@@ -167,6 +168,8 @@ internal class Program
                     if (count == 0)
                         break;
                     builder.Append(buffer, 0, count);
+                    if (Array.IndexOf(buffer, '\n', 0, count) >= 0)
+                        break;
                 }
 
                 var json = builder.ToString();
@@ -177,7 +180,7 @@ internal class Program
                         json,
                         ProviderJson.Default.ProviderRequest) ??
                         throw new IOException("Bad Drive request.");
-                    if (request.Command == "shutdown")
+                    if (request.Action == "shutdown")
                     {
                         // This ends the accept loop and cancels other in-flight requests through
                         // stopped.Token.
@@ -253,6 +256,10 @@ internal class Program
                 {
                     flush.GetAwaiter().GetResult();
                 }
+                // A successful stop or stopForUpdate ends the accept loop once its reply is sent,
+                // and with it the process.
+                if (host.Stopping)
+                    await stopped.CancelAsync();
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {

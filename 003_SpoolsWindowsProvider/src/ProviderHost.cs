@@ -238,7 +238,7 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 	private void SaveSettings(string name, object value)
 	{
 		var path = Path.Combine(configuration.DataDirectory, name);
-		using (var stream = new FileStream(path + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None))
+		using (var stream = new FileStream(path + ".tmp", FileMode.Create, System.IO.FileAccess.Write, FileShare.None))
 		{
 			JsonSerializer.Serialize(stream, value);
 			stream.Flush(true);
@@ -345,7 +345,7 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 		}
 	}
 
-	public async Task<ProviderReply> ExecuteAsync(ProviderCommand command)
+	public async Task<ProviderReply> ExecuteAsync(ProviderCommand command, CancellationToken cancellationToken = default)
 	{
 		// Status is served without the lock and without clearing commandError.
 		if (command.Action == "status") return new(Status, null, null, null, false);
@@ -358,7 +358,7 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 			await Locked(() =>
 			{
 				// Every command except status is refused once stopping begins.
-				if (closing || Stopping) throw new InvalidOperationException("Spools is stopping.");
+				if (closing || Stopping || cancellationToken.IsCancellationRequested) throw new InvalidOperationException("Spools is stopping.");
 				commandError = null;
 			});
 			switch (command.Action)
@@ -376,6 +376,9 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 						Record("Waiting for browser sign-in.");
 						return browserUrl;
 					});
+					break;
+				case "cancelSignIn":
+					await LockedAsync(CancelSignInAsync);
 					break;
 				case "refresh":
 					await RefreshDrivesAsync();
@@ -722,6 +725,34 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 				catch (Exception) { }
 			}
 		}));
+	}
+
+	/// <summary>
+	/// Lists the Drives and storage usage of each organization. A transient failure keeps the last
+	/// list and marks discovery offline; 401, 403 and 404 reach the caller.
+	/// </summary>
+	private async Task RefreshDrivesAsync()
+	{
+		List<Drive> next = [];
+		try
+		{
+			foreach (var organization in (await api.GetAsync<OrganizationsResponse>("/api/organizations")).Organizations ?? [])
+			{
+				var storage = "/api/organizations/" + Uri.EscapeDataString(organization.Id) + "/storage";
+				next.AddRange((await api.GetAsync<DrivesResponse>(storage + "/desktop/drives")).Drives);
+				if ((await api.GetAsync<UsageResponse>(storage + "/usage")).Usage is { } usage) replica.SaveUsage(organization.Id, usage);
+			}
+		}
+		catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or ApiException { Status: 408 or 429 or >= 500 })
+		{
+			await Locked(() =>
+			{
+				discoveryOffline = true;
+				discoveryError = "Spools is offline. Drives reconnect when the connection returns: " + exception.Message;
+			});
+			return;
+		}
+		await Locked(() => ApplyDrives([.. next]));
 	}
 
 	private void ApplyDrives(Drive[] next)

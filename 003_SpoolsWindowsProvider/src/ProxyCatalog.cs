@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using System.Net.Http;
-using Spools.Windows.Core;
 
 namespace Spools.Windows.Provider;
 
