@@ -37,10 +37,6 @@ public sealed partial class MainWindow
             c.UnsentFiles,
             c.RecoveryError,
             c.RecoveryRequired,
-            c.RecoveryDone,
-            c.RecoveryFailed,
-            c.RecoveryTotal,
-            c.RecoveryMessage,
             c.Recovering
         })) + JsonSerializer.Serialize(recovered);
         if (signature != renderedChanges)
@@ -53,7 +49,7 @@ public sealed partial class MainWindow
             {
                 var show = new Microsoft.UI.Xaml.Controls.Button { Content = "Show in Explorer" };
                 var dismiss = new Microsoft.UI.Xaml.Controls.Button { Content = "Dismiss recovery" };
-                show.Click += (_, _) => { _ = Bridge.OpenRecoveredFileFolderAsync(file.Id); };
+                show.Click += (_, _) => OpenRecoveredFileFolder(file.Path);
                 dismiss.Click += (_, _) => { _ = DismissRecoveredFileAsync(file.Id); };
                 AttentionChangeRows.Children.Add(StatusCard("\uE7BA", "SystemFillColorCautionBrush", file.Name, file.DriveName + " · Saved in Unsent Changes",
                     file.Incomplete ? "The file was permanently deleted. Local edits are saved, but original bytes are missing; see the recovery details." : "The file was permanently deleted. Your local bytes are saved and will not be uploaded again.", show, dismiss));
@@ -129,31 +125,24 @@ public sealed partial class MainWindow
                 Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip(dismiss, "Dismiss");
                 retry.Click += async (_, _) =>
                 {
-                    // On success the reply's own snapshots are rendered directly; on failure the
+                    // On success ExecuteAsync has rendered the reply's own status; on failure the
                     // error is shown and then everything is refreshed.
-                    var result = await Bridge.RetryUploadAsync(upload.Id);
-                    if (result.Ok)
-                    {
-                        if (result.Connection is not null) RenderConnection(result.Connection);
-                        if (result.Updates.Count > 0) RenderUpdates(result.Updates);
-                        if (result.Uploads is not null) RenderUploads(result.Uploads);
-                        if (result.Logs is not null) RenderLogs(result.Logs);
-                        return;
-                    }
-                    await ShowErrorAsync("Couldn't retry upload", result.Error ?? "Spools couldn't retry that upload.");
+                    var result = await RetryUploadAsync(upload);
+                    if (result is { Error: null }) return;
+                    await ShowErrorAsync("Couldn't retry upload", result?.Error ?? "Spools couldn't retry that upload.");
                     await RefreshAllAsync();
                 };
                 cancel.Click += async (_, _) =>
                 {
-                    var result = await Bridge.CancelUploadAsync(upload.Id);
-                    if (!result.Ok)
+                    var result = await CancelUploadAsync(upload.Id);
+                    if (result is not { Error: null })
                     {
-                        await ShowErrorAsync("Couldn't cancel upload", result.Error ?? "Spools couldn't reach the remote upload.");
+                        await ShowErrorAsync("Couldn't cancel upload", result?.Error ?? "Spools couldn't reach the remote upload.");
                         await RefreshAllAsync();
                     }
                 };
                 // The dismiss result is not checked; a full refresh always follows.
-                dismiss.Click += async (_, _) => { await Bridge.DismissUploadAsync(upload.Id); await RefreshAllAsync(); };
+                dismiss.Click += async (_, _) => { await DismissUploadAsync(upload.Id); await RefreshAllAsync(); };
                 var card = StatusCard("\uE898", null, upload.Name, "", "", retry, cancel, dismiss);
                 var grid = (Microsoft.UI.Xaml.Controls.Grid)card.Child;
                 var middle = (Microsoft.UI.Xaml.Controls.StackPanel)grid.Children[1];

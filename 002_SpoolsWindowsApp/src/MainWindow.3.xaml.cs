@@ -6,6 +6,7 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Win32;
@@ -156,7 +157,7 @@ public sealed partial class MainWindow
                 }
                 // The provider refused the update but the update files became ready, so ask it to
                 // stop again.
-                if (installer is not null && reply?.UpdateBlocked == true && await WaitForUpdateFilesAsync(installer)) continue;
+                if (installer is not null && reply?.UpdateBlocked == true && await PromptOpenHandles(installer)) continue;
                 // The update is still blocked, so cancel the exit, resume the timers and keep
                 // running.
                 if (installer is not null && reply?.UpdateBlocked == true) { exiting = false; timer.Start(); if (updateFeed is not null) updateTimer.Start(); return; }
@@ -322,6 +323,9 @@ public sealed partial class MainWindow
         _ => $"{bytes:N0} bytes",
     };
 
+    /// <summary>
+    /// Wraps this window's handle so Windows Forms dialogs can take it as their owner.
+    /// </summary>
     private sealed class DialogOwner(nint handle) : Forms.IWin32Window
     {
         public nint Handle { get; } = handle;

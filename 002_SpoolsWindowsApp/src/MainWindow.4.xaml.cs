@@ -147,7 +147,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     internal static string Quote(string value) => "'" + value.Replace("'", "''") + "'";
 
-    private sealed partial record UploadRow(
+    private sealed record UploadRow(
         Border Card,
         FontIcon Icon,
         TextBlock Title,

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Sentry;
-using Spools.Windows.Core;
 using System.Text.Json;
 using System.Threading.Channels;
 using Windows.Foundation;
@@ -18,16 +17,6 @@ namespace Spools.Windows.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed record UploadRow(Border Card, FontIcon Icon, TextBlock Title, TextBlock Detail, TextBlock Note, ProgressBar Progress, Button Retry, Button Cancel, Button Dismiss);
-
-    /// <summary>
-    /// Wraps this window's handle so Windows Forms dialogs can take it as their owner.
-    /// </summary>
-    private sealed class DialogOwner(nint handle) : WinForms.IWin32Window
-    {
-        public nint Handle { get; } = handle;
-    }
-
     /// <summary>
     /// One card per drive. Requests from its controls are sent for driveId.
     /// </summary>

@@ -2,6 +2,7 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json.Serialization;
 
@@ -9,23 +10,28 @@ namespace Spools.Windows.App;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class z
+    private async Task RecoverChangeAsync(string driveId) => await ExecuteAsync(new ProviderCommand("exportUnsent", driveId, null, null, null, null, null));
+
+    private async Task DismissRecoveryAsync(string driveId)
     {
-        internal async void ExportUnsent_Click(object p, RoutedEventArgs @as) => await gh.gb.ExecuteAsync(new ProviderCommand("exportUnsent", change.DriveId, null, null, null, null, null));
+        ContentDialog @in = new() { Title = "Discard recovered changes?", Content = "All pending changes for this Drive will be removed after verifying the saved recovery copy. Incomplete files still need their missing original bytes. " + "Recovery copies and changes already saved on the server remain. Unfinished server uploads will be cancelled when access is available.", PrimaryButtonText = "Discard now", CloseButtonText = "Keep changes", XamlRoot = Content.XamlRoot };
+        if (await @in.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) _ = await ExecuteAsync(new ProviderCommand("discardRecovered", driveId, null, null, null, null, null));
+    }
 
-        internal async void DiscardRecovered_Click(object p, RoutedEventArgs @as)
-        {
-            ContentDialog @in = new() { Title = "Discard recovered changes?", Content = "All pending changes for this Drive will be removed after verifying the saved recovery copy. Incomplete files still need their missing original bytes. " + "Recovery copies and changes already saved on the server remain. Unfinished server uploads will be cancelled when access is available.", PrimaryButtonText = "Discard now", CloseButtonText = "Keep changes", XamlRoot = gh.gb.Content.XamlRoot };
-            if (await @in.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) _ = await gh.gb.ExecuteAsync(new ProviderCommand("discardRecovered", change.DriveId, null, null, null, null, null));
-        }
+    private async Task RetryChangesAsync(string driveId) => await ExecuteAsync(new ProviderCommand("retryChanges", driveId, null, null, null, null, null));
 
-        internal async void RetryChanges_Click(object p, RoutedEventArgs @as) => await gh.gb.ExecuteAsync(new ProviderCommand("retryChanges", change.DriveId, null, null, null, null, null));
+    private async Task ResolveChangesAsync(string driveId)
+    {
+        ContentDialog @in = new() { Title = "Discard pending Drive changes?", Content = "Pending folder creations, renames, moves and deletions for this Drive will be discarded. Changes already saved on the server remain. This action is unavailable while unsent file contents remain.", PrimaryButtonText = "Use server version", CloseButtonText = "Keep changes", XamlRoot = Content.XamlRoot };
+        if (await @in.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) await ExecuteAsync(new ProviderCommand("useServerVersion", driveId, null, null, null, null, null));
+    }
 
-        internal async void UseServerVersion_Click(object p, RoutedEventArgs @as)
-        {
-            ContentDialog @in = new() { Title = "Discard pending Drive changes?", Content = "Pending folder creations, renames, moves and deletions for this Drive will be discarded. Changes already saved on the server remain. This action is unavailable while unsent file contents remain.", PrimaryButtonText = "Use server version", CloseButtonText = "Keep changes", XamlRoot = gh.gb.Content.XamlRoot };
-            if (await @in.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) await gh.gb.ExecuteAsync(new ProviderCommand("useServerVersion", change.DriveId, null, null, null, null, null));
-        }
+    private async Task DismissRecoveredFileAsync(string id) => await ExecuteAsync(new ProviderCommand("dismissRecovered", UploadId: id));
+
+    private void OpenRecoveredFileFolder(string path)
+    {
+        try { Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true }); }
+        catch (Exception e) { ShowError("Could not open the recovered file's folder: " + e.Message); }
     }
     private async void CheckUpdatesButton_Click(object sender, RoutedEventArgs e)
     {
@@ -48,18 +54,12 @@ public sealed partial class MainWindow
         finally { downloadingUpdate = false; if (!exiting) { InstallUpdateButton.IsEnabled = true; CheckUpdatesButton.IsEnabled = pendingInstaller is null; } }
     }
 
-    private sealed class UploadRowActions
-    {
-        public UploadStatus upload;
-        public w scope;
-
-        /// <summary>
-        /// Mounted uploads are retried through a separate command.
-        /// </summary>
-        internal async void RetryUpload_Click(object p, RoutedEventArgs @as) => await scope.gb.ExecuteAsync(new ProviderCommand(upload.Mounted ? "retryMountedUpload" : "retryUpload", null, null, null, upload.Id, null, null));
-        internal async void CancelUpload_Click(object p, RoutedEventArgs @as) => await scope.gb.ExecuteAsync(new ProviderCommand("cancelUpload", null, null, null, upload.Id, null, null));
-        internal async void DismissUpload_Click(object p, RoutedEventArgs @as) => await scope.gb.ExecuteAsync(new ProviderCommand("dismissUpload", null, null, null, upload.Id, null, null));
-    }
+    /// <summary>
+    /// Mounted uploads are retried through a separate command.
+    /// </summary>
+    private Task<ProviderReply?> RetryUploadAsync(UploadStatus upload) => ExecuteAsync(new ProviderCommand(upload.Mounted ? "retryMountedUpload" : "retryUpload", null, null, null, upload.Id, null, null));
+    private Task<ProviderReply?> CancelUploadAsync(string id) => ExecuteAsync(new ProviderCommand("cancelUpload", null, null, null, id, null, null));
+    private Task<ProviderReply?> DismissUploadAsync(string id) => ExecuteAsync(new ProviderCommand("dismissUpload", null, null, null, id, null, null));
 
     private sealed class DialogClosedFlag
     {

@@ -255,4 +255,224 @@ public sealed partial class MainWindow : Window {
             await CheckUpdatesAsync();
         }
     }
+
+    /// <summary>
+    /// Sends one command while holding busy and the busy ring, renders the status the reply
+    /// carries and shows its error. Null when another action is running or no provider answered.
+    /// </summary>
+    private async Task<ProviderReply?> ExecuteAsync(ProviderCommand command) {
+        if (busy || exiting) return null;
+        busy = true;
+        BusyRing.IsActive = true;
+        try {
+            var reply = await client.SendAsync(command, CancellationToken.None);
+            if (reply.Status is not null) AcceptProvider(reply);
+            if (reply.Error is not null) ShowError(reply.Error);
+            return reply;
+        } catch (Exception error) when (error is TimeoutException or IOException or OperationCanceledException) {
+            ShowError("Spools could not reach its background service: " + error.Message);
+            return null;
+        } finally {
+            busy = false;
+            BusyRing.IsActive = false;
+        }
+    }
+
+    private void ShowError(string message) {
+        ErrorBar.Message = message;
+        SetBarOpen(ErrorBar, true);
+    }
+
+    private async Task ShowErrorAsync(string title, string message) =>
+        await new ContentDialog {XamlRoot = Content.XamlRoot, Title = title, Content = message, CloseButtonText = "OK"}.ShowAsync();
+
+    // A status error opens the bar only when its message changes, so a bar the user closed stays
+    // closed while the same problem lasts.
+    private void ShowStatusError(ProviderStatus status) {
+        if (ErrorBar.Message != status.Error) ShowError(status.Error);
+    }
+
+    private void ShowStartupProblem(string message) => ShowError(message);
+
+    private void SetUpdateText(string text) {
+        UpdateDescription.Text = text;
+        UpdateDescription.Visibility = Visibility.Visible;
+    }
+
+    // Logging failures are ignored: the log only records what the window already shows.
+    private void LogRecovery(string eventName, object fields) {
+        try { ClientLog.Write(configuration, eventName, fields); } catch (Exception) { }
+    }
+
+    /// <summary>
+    /// Reads the status again and rebuilds the change and activity rows from it.
+    /// </summary>
+    private async Task RefreshAllAsync() {
+        renderedChanges = renderedActivity = null;
+        await ExecuteAsync(new ProviderCommand("status"));
+    }
+
+    // The storage bar names the first organization whose usage reached its limit; planUrl keeps
+    // the bar shown for that organization, so a bar the user closed stays closed.
+    private void RenderPlan(ProviderStatus status) {
+        var full = status.Storage?.FirstOrDefault(storage => storage.LimitBytes > 0 && storage.UsedBytes >= storage.LimitBytes);
+        var url = full is null ? null
+            : $"{configuration.AccountOrigin ?? configuration.ApiOrigin}/organizations/{Uri.EscapeDataString(full.OrganizationId)}/plan";
+        if (url == planUrl) return;
+        planUrl = url;
+        StorageFullBar.Message = "Your organization's storage is full. Free up space or upgrade the plan, then retry uploads.";
+        StorageFullBar.ActionButton = url is null ? null : new HyperlinkButton {Content = "Manage plan", NavigateUri = new Uri(url)};
+        SetBarOpen(StorageFullBar, url is not null);
+    }
+
+    /// <summary>
+    /// Sends a connect or disconnect and keeps the busy ring on until the polled status shows the
+    /// provider settled that request. A refused request puts the switch back.
+    /// </summary>
+    private async Task RequestDriveAsync(string driveId, string action) {
+        var reply = await ExecuteAsync(new ProviderCommand(action, driveId));
+        if (reply is not {Error: null, Request: { } request}) {
+            if (lastStatus is not null) RenderDrives(lastStatus);
+            return;
+        }
+        BusyRing.IsActive = true;
+        try {
+            while (!exiting && !providerUnavailable &&
+                   lastStatus?.Drives.FirstOrDefault(drive => drive.Drive.Id == driveId) is {} drive && drive.Settled < request)
+                await Task.Delay(250);
+        } finally { BusyRing.IsActive = busy; }
+    }
+
+    private async void CancelSignInClicked(object sender, RoutedEventArgs args) => await ExecuteAsync(new ProviderCommand("cancelSignIn"));
+
+    private void StartupToggled(object sender, RoutedEventArgs args) {
+        if (!initialized || updatingStartup) return;
+        updatingStartup = true;
+        try {
+            using var startup = Registry.CurrentUser.CreateSubKey(StartupRegistryPath);
+            if (StartupToggle.IsOn)
+                startup.SetValue(configuration.PipeName, $"\"{Environment.ProcessPath}\" --config \"{configurationPath}\" --background");
+            else startup.DeleteValue(configuration.PipeName, false);
+        } catch (Exception error) {
+            StartupToggle.IsOn = !StartupToggle.IsOn;
+            ShowStartupProblem("Could not change Windows startup settings: " + error.Message);
+        } finally { updatingStartup = false; }
+    }
+
+    private void ProxiesToggled(object sender, RoutedEventArgs args) {
+        if (!initialized || updatingProxies) return;
+        updatingProxies = true;
+        try {
+            Directory.CreateDirectory(configuration.DataDirectory);
+            File.WriteAllText(proxiesPreference, JsonSerializer.Serialize(ProxiesToggle.IsOn));
+            proxiesEnabled = ProxiesToggle.IsOn;
+            if (lastStatus is not null) RenderDrives(lastStatus);
+        } catch (Exception error) {
+            ProxiesToggle.IsOn = proxiesEnabled;
+            ShowError("Could not save the Proxies setting: " + error.Message);
+        } finally { updatingProxies = false; }
+    }
+
+    private async Task<ProviderReply> ReadProviderAsync() {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        return await client.SendAsync(new ProviderCommand("status"), timeout.Token);
+    }
+
+    /// <summary>
+    /// Starts the provider beside the app with this configuration and waits up to 30 seconds for it
+    /// to answer; a provider that exits first is reported with its exit code.
+    /// </summary>
+    private async Task<ProviderReply> LaunchProviderAsync() {
+        providerProcess?.Dispose();
+        providerProcess = null;
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Spools.Windows.Provider.exe")) {
+            UseShellExecute = false, CreateNoWindow = true, ArgumentList = {"--config", configurationPath}
+        };
+        providerProcess = Process.Start(start) ?? throw new IOException("The Spools provider did not start.");
+        LogRecovery("provider_launched", new {providerProcess.Id});
+        var started = Stopwatch.GetTimestamp();
+        while (true) {
+            try { return await ReadProviderAsync(); }
+            catch (Exception error) when (error is TimeoutException or IOException or OperationCanceledException) {
+                if (providerProcess.HasExited) throw new IOException($"The Spools provider exited with code {providerProcess.ExitCode}.");
+                if (Stopwatch.GetElapsedTime(started) > TimeSpan.FromSeconds(30)) throw;
+                await Task.Delay(250);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Takes an answering provider: keeps its process (also one this window did not start, so exit
+    /// can wait for it) and renders its status.
+    /// </summary>
+    private void AcceptProvider(ProviderReply reply) {
+        var status = reply.Status;
+        if (providerProcess is null or {HasExited: true} || providerProcess.Id != status.ProcessId) {
+            try {
+                var process = Process.GetProcessById(status.ProcessId);
+                providerProcess?.Dispose();
+                providerProcess = process;
+            } catch (ArgumentException) { }
+        }
+        unansweredSince = null;
+        healthySince ??= Stopwatch.GetTimestamp();
+        if (providerUnavailable) {
+            providerUnavailable = false;
+            SetBarOpen(RecoveryBar, false);
+            LogRecovery("provider_connected", new {status.ProcessId});
+        }
+        Render(status);
+    }
+
+    /// <summary>
+    /// Polls the status. When the provider stops answering and its process is gone, it is started
+    /// again, waiting 5 s, 10 s, 20 s between failed attempts; after three failures restarts pause
+    /// until Try again. A minute of answers starts the count over.
+    /// </summary>
+    private async Task PollAsync() {
+        if (polling || busy || exiting) return;
+        polling = true;
+        try {
+            try {
+                AcceptProvider(await ReadProviderAsync());
+                if (Stopwatch.GetElapsedTime(healthySince!.Value) > TimeSpan.FromMinutes(1)) recoveryAttempts = 0;
+                return;
+            } catch (Exception error) when (error is TimeoutException or IOException or OperationCanceledException) {
+                healthySince = null;
+                unansweredSince ??= Stopwatch.GetTimestamp();
+                if (!providerUnavailable) {
+                    providerUnavailable = true;
+                    LogRecovery("provider_unanswered", new {errorType = error.GetType().Name});
+                    if (lastStatus is not null) RenderDrives(lastStatus);
+                }
+            }
+            // A provider that still runs is busy or stuck; a second one could not take its lock.
+            if (providerProcess is {HasExited: false}) return;
+            if (retryRequested) {
+                retryRequested = recoveryPaused = false;
+                recoveryAttempts = 0;
+            } else if (recoveryPaused || failedSince != 0 &&
+                       Stopwatch.GetElapsedTime(failedSince) < TimeSpan.FromSeconds(5 << recoveryAttempts)) return;
+            try {
+                LogRecovery("provider_restart", new {recoveryAttempts, unansweredSeconds = Stopwatch.GetElapsedTime(unansweredSince.Value).TotalSeconds});
+                AcceptProvider(await LaunchProviderAsync());
+            } catch (Exception error) {
+                RecoveryFailed("Spools could not restart its background service: " + error.Message);
+            }
+        } finally { polling = false; }
+    }
+
+    private void RecoveryFailed(string message) {
+        failedSince = Stopwatch.GetTimestamp();
+        recoveryPaused = ++recoveryAttempts >= 3;
+        RecoveryBar.Message = message + (recoveryPaused ? " Choose Try again to restart it." : " Spools will try again shortly.");
+        SetBarOpen(RecoveryBar, true);
+        LogRecovery("provider_recovery_failed", new {recoveryAttempts, recoveryPaused});
+    }
+
+    private async void RetryProviderClicked(object sender, RoutedEventArgs args) {
+        retryRequested = true;
+        SetBarOpen(RecoveryBar, false);
+        await PollAsync();
+    }
 }

@@ -3,7 +3,6 @@ namespace Spools.Windows.Provider;
 using System.IO;
 using System.Security.AccessControl;
 using DokanNet;
-using Spools.Windows.Core;
 using FileAccess = DokanNet.FileAccess;
 
 /// <summary>
@@ -319,7 +318,7 @@ internal sealed class DriveFileSystem(DriveVolume volume, ClientConfiguration co
 		{
 			ClientLog.Write(configuration, "file_read_failed", new { type = ex.GetType().Name });
 			bytesRead = 0;
-			return NtStatus.UnexpectedIoError;
+			return NtStatus.InternalError;
 		}
 	}
 
@@ -535,7 +534,7 @@ internal sealed class DriveFileSystem(DriveVolume volume, ClientConfiguration co
 		}
 		catch (Exception) { }
 		// Only the two HResults listed map to DiskFull, and only the one listed maps to
-		// DirectoryNotEmpty. Anything unlisted becomes UnexpectedIoError.
+		// DirectoryNotEmpty. Anything unlisted becomes InternalError.
 		return error switch
 		{
 			UnauthorizedAccessException => NtStatus.AccessDenied,
@@ -543,7 +542,7 @@ internal sealed class DriveFileSystem(DriveVolume volume, ClientConfiguration co
 			FileNotFoundException => NtStatus.ObjectNameNotFound,
 			IOException when error.HResult == unchecked((int)0x80070027) || error.HResult == unchecked((int)0x80070070) => NtStatus.DiskFull,
 			IOException when error.HResult == unchecked((int)0x80070091) => NtStatus.DirectoryNotEmpty,
-			_ => NtStatus.UnexpectedIoError
+			_ => NtStatus.InternalError
 		};
 	}
 

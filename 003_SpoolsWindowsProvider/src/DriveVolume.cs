@@ -164,10 +164,10 @@ internal sealed class DriveVolume(
 
     public void SetMetadata(
         StorageNode node,
-        FileAttributes? attributes,
-        DateTime? created,
-        DateTime? accessed,
-        DateTime? modified)
+        FileAttributes? attributes = null,
+        DateTime? creationTime = null,
+        DateTime? accessTime = null,
+        DateTime? writeTime = null)
     {
         lock (namespaceGate)
         {
@@ -176,7 +176,7 @@ internal sealed class DriveVolume(
             // rather than tagging a stale node.
             if (publishedIds.TryGetValue(node.Id, out var current))
                 node = nodes.GetValueOrDefault(current) ?? throw new FileNotFoundException();
-            metadata.Set(node, drafts.Find(node.Id) != null, attributes, created, accessed, modified);
+            metadata.Set(node, drafts.Find(node.Id) != null, attributes, creationTime, accessTime, writeTime);
         }
     }
 
@@ -1235,6 +1235,55 @@ internal sealed class DriveVolume(
                 if (drafts.Find(command.Node.Id) != null) publishedIds[command.Node.Id] = resultNode.Id;
                 else metadata.ForgetDraft(command.Node.Id);
             }
+        }
+    }
+
+    /// <summary>
+    /// Sends the journal's next ready command until none is left. Contents commands publish
+    /// through their draft uploads and complete once those finish; the others go to the commands
+    /// route. A 409 keeps an edit as a conflicted copy, a refused trash is dropped, storage full
+    /// parks the upload, and other failures back off. Lost access propagates to the caller.
+    /// </summary>
+    public async Task FlushChangesAsync()
+    {
+        if (!NamespacePermission) return;
+        while (true)
+        {
+            NamespaceCommand? command;
+            Task<StorageNode>? upload = null;
+            lock (namespaceGate)
+            {
+                command = changes.Next(Drive.Id);
+                if (command == null) return;
+                StartIndependentUploads();
+                if (command.HasContents && (!fileUploads.TryGetValue(command.Id, out upload) || !upload.IsCompleted)) return;
+                // A cancelled upload is started again on a later pass.
+                if (upload is { IsCanceled: true }) { fileUploads.TryRemove(command.Id, out _); return; }
+                activeCommand = command.Id;
+            }
+            try
+            {
+                StorageNode result;
+                try
+                {
+                    result = DraftCanPublish(command) ? upload!.Result : upload != null ? await upload
+                        : (await api.PostAsync<CommandResponse>($"{BasePath}/commands?driveId={Uri.EscapeDataString(Drive.Id)}",
+                            new { command.Id, command.Kind, command.BaseVersion, command.Node, command.TargetNodeId })).Node;
+                }
+                catch (Exception error)
+                {
+                    if (upload != null) fileUploads.TryRemove(command.Id, out _);
+                    if (error is ApiException { Status: 401 or 403 }) throw;
+                    if (error is ApiException refused && command.Kind == "trash" &&
+                        (refused.Status == 409 || refused.Code == "file_edit_lease_held")) RefuseDelete(command, refused);
+                    else if (command.HasContents && error is ApiException { Status: 409 }) await PreserveConflictAsync(command);
+                    else if (command.HasContents && error is ApiException { Status: 402 }) changes.PauseStorageFull(Drive.Id, command.Id);
+                    else { changes.Failed(Drive.Id, error); return; }
+                    continue;
+                }
+                CompleteChange(command, result);
+            }
+            finally { activeCommand = null; }
         }
     }
 

@@ -144,36 +144,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
    if (mountedCancellation.IsCancellationRequested) { mountedCancellation.Dispose(); mountedCancellation = new(); }
    var cancellation = CancellationTokenSource.CreateLinkedTokenSource(mountedCancellation.Token);
    var token = cancellation.Token;
-   var task = Task.Run(async () => {
-    var job = new Job {
-     Kind = "upload", Id = command.Id, OrganizationId = drive.OrganizationId, DriveId = drive.Id, DriveName = drive.Name, Organization = drive.Organization,
-     ParentId = null, ParentName = NamespaceCommand.Normalize(Path.GetDirectoryName(path.Replace('\\', '/').TrimEnd('/')) ?? "").Replace('/', '\\'), LocalWindowsPath = path,
-     Drive = drive, State = "active", ClientJobId = command.Id, DraftJournalPath = Path.Combine(Root, command.Id + ".journal"),
-     Sequence = command.Sequence, Created = command.Created, CreatedUtc = command.Created, Mounted = true,
-     MutationKey = command.MutationKey, ContentFinalized = true, ContentLastWriteUtcTicks = command.ContentLastWriteUtcTicks,
-     Expected = new NamespaceCoordinate(drive.Organization, drive.Name, drive.Id, command.ExpectedParentId, command.Kind, command.ExpectedNodeId, command.ExpectedState, command.ExpectedContentVersionId),
-     Causal = command.Causal ?? CommandLifecycle.CreateCausal(command.Id, command.Sequence, [], "FileUpload", command.MutationKey),
-     Source = command.Source is null ? null : new NamespaceOrigin(drive.Organization, drive.Name, drive.Id, command.Type, command.Source.NodeId, command.Source.ParentId, command.Source.Kind, command.Source.State),
-     Entries = [new Entry {
-      Id = "", Path = path, Destination = "", Name = draft.Name, Folder = false, Size = draft.Size, Checksum = "mounted", ClientWriteId = $"desktop-upload-{command.Id}-{draft.Snapshot}",
-      MutationKey = command.MutationKey, DraftBeginJournalOffset = command.JournalOffset, ContentLastWriteUtcTicks = command.ContentLastWriteUtcTicks
-     }]
-    };
-    var entry = job.Entries.Single();
-    entry.Operation = "mounted_upload";
-    entry.ParentId = null; entry.ParentName = job.ParentName;
-    try {
-     var published = await UploadAsync(job, entry, new Dictionary<string, Entry>(), token, draft, readSource);
-     var node = (await rt.GetSnapshotAsync(job.Drive, token)).Items.SingleOrDefault(item => item.Id == published.NodeId);
-     // A published node missing from the snapshot or at another version is reported as a 409
-     // conflict.
-     if (node == null || node.ContentVersionId != published.FileVersionId) throw new ApiException(409, null);
-     return node;
-    } catch (Exception error) {
-     Log("mounted_upload_failed", job, null, error, null, null, entry);
-     throw;
-    }
-   });
+   var task = Task.Run(() => PublishMountedAsync(command, drive, path, draft, readSource, token));
    // Observes the fault so an unawaited draft failure does not surface as an unobserved task
    // exception.
    task.ContinueWith(completed => { _ = completed.Exception; }, TaskContinuationOptions.OnlyOnFaulted);

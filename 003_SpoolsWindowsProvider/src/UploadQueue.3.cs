@@ -1,4 +1,3 @@
-using Spools.Windows.Core;
 using System.Buffers;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -158,7 +157,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         ChunkedResponse response;
         if (entry.Session is null)
         {
-            if (await CreateChunkedSessionAsync(job, entry, parent, digests, hashes, ct) is not { } opened) return null!;
+            if (await CreateChunkedSessionAsync(job, entry, parent, digests, hashes, ct) is not { } opened) return await ReplayCompletionAsync(job, entry, ct);
             response = opened;
         }
         else
@@ -236,33 +235,22 @@ internal sealed partial class UploadQueue : IAsyncDisposable
             bytesByHash[hashes[ordinal]] = bytesByHash.GetValueOrDefault(hashes[ordinal]) + ChunkHasher.Length(entry.Size, ordinal);
         var sent = bytesByHash.Where(item => !missing.Contains(item.Key)).Sum(item => item.Value);
         lock (gate) { entry.Sent = sent; Publish(); }
-        var inFlight = new Dictionary<int, long>();
-        var alreadyStored = new HashSet<int>();
         // FileStream allows one write at a time, so appends to the stored list are serialized.
         var turn = new SemaphoreSlim(1, 1);
         try
         {
+        // One ChunkUpload holds the state its workers share; each appends its hash once after its
+        // PUT succeeds.
+        var upload = new ChunkUpload
+        {
+            missing = missing, pending = pending, queue = this, job = job, smallReservation = smallReservation,
+            turn = turn, ct = ct, urls = urls, alreadyStored = [], sessionPath = sessionPath, query = query,
+            snapshot = snapshot, entry = entry, inFlight = [], sent = sent, storedList = storedList,
+            hashes = hashes, bytesByHash = bytesByHash
+        };
         await Parallel.ForEachAsync(Enumerable.Range(0, pending.Count),
             new ParallelOptions { MaxDegreeOfParallelism = BatchedChunks, CancellationToken = ct },
-            async (index, worker) =>
-        {
-            var ordinal = pending[index];
-            var hash = hashes[ordinal];
-            if (!await PutChunkAsync(job, entry, sessionPath, query, snapshot, hashes, urls,
-                ordinal, inFlight, alreadyStored, turn, smallReservation, worker)) return;
-            // A hash is recorded only after PutChunkAsync reports success. The 32 raw digest bytes
-            // match what ReadStoredAsync decodes.
-            await turn.WaitAsync(worker);
-            try { await storedList.WriteAsync(Convert.FromHexString(hash), worker); }
-            finally { turn.Release(); }
-            lock (gate)
-            {
-                missing.Remove(hash);
-                sent = bytesByHash.Where(item => !missing.Contains(item.Key)).Sum(item => item.Value);
-                entry.Sent = sent;
-                ReplaceEntry(job, entry);
-            }
-        });
+            upload.UploadChunkAsync);
         }
         finally { turn.Dispose(); }
     }
@@ -270,11 +258,16 @@ internal sealed partial class UploadQueue : IAsyncDisposable
     private async Task<ChunkedResponse?> CreateChunkedSessionAsync(Job job, Entry entry, string? parent, byte[] digests, string[] hashes, CancellationToken ct)
     {
         entry.Operation = "create_session";
+        // Saved before the request, so a create cut off by a crash is repeated (RepeatCreateAsync).
+        lock (gate) { entry.CreatingSession = true; Save(job); }
         var snapshot = await rt.PostAsync<ChunkedResponse>(
             $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads",
             new
             {
                 protocolVersion = 2,
+                driveId = job.Drive.Id,
+                sizeBytes = entry.Size,
+                clientWriteId = entry.Key,
                 targetNodeId = entry.TargetNodeId,
                 name = entry.TargetNodeId is null ? entry.Name : null,
                 parentNodeId = entry.TargetNodeId is null ? parent : null,
@@ -283,6 +276,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                 chunkSha256 = hashes.Take(ChunksPerPage).ToArray()
             }, ct);
         var published = snapshot.Upload.State == "completed";
+        lock (gate) { entry.Session = snapshot.Upload.Id; entry.CreatingSession = false; Save(job); }
         {
             // A session that is already completed on create needs no chunked state or chunk list.
             if (!published)
@@ -434,17 +428,22 @@ internal sealed partial class UploadQueue : IAsyncDisposable
     private async Task<SessionResponse> CreateSessionAsync(Job job, Entry entry, string? parent, CancellationToken ct)
     {
         entry.Operation = "create_session";
+        lock (gate) { entry.CreatingSession = true; Save(job); }
         var response = await rt.PostAsync<SessionResponse>(
             $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads",
             new
             {
+                driveId = job.Drive.Id,
+                sizeBytes = entry.Size,
+                partSize = entry.PartSize,
+                clientWriteId = entry.Key,
                 targetNodeId = entry.TargetNodeId,
                 name = entry.TargetNodeId is null ? entry.Name : null,
                 parentNodeId = entry.TargetNodeId is null ? parent : null,
                 baseMetadataVersion = entry.BaseMetadataVersion,
                 baseContentVersionId = entry.BaseContentVersionId,
             }, ct);
-        lock (gate) Save(job);
+        lock (gate) { entry.Session = response.Upload.Id; entry.CreatingSession = false; Save(job); }
         return response;
     }
 

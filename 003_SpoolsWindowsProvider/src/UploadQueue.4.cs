@@ -89,6 +89,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
     {
         // Suspension finishes before the cancellation sources and storage it may use are disposed.
         await SuspendAsync(false);
+        disposed = true;
         mountedCancellation.Dispose();
         foreach (var run in mountedTasks.Values) run.Cancellation.Dispose();
         storage.Dispose(); fileSlots.Dispose();
@@ -151,7 +152,6 @@ internal sealed partial class UploadQueue : IAsyncDisposable
     private sealed record DrivesResponse(Drive[] Drives);
     private sealed record CompletionResponse(PublishedFile File, StorageNode Node);
     private sealed record SourceChecksum(string Crc64nvme);
-    private sealed partial record CopiedParts(Receipt[] Parts, int[] RefusedParts);
 
     private bool ChunkedTarget(Job job, out (bool Batched, Exception? Rejection) cached)
     {
@@ -159,8 +159,8 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         {
             // Expired entries are treated as absent, and the out value is then default.
             var found = chunkedDrives.TryGetValue(job.Drive.Id, out var known)
-                && DateTimeOffset.UtcNow < known.Expires;
-            cached = found ? (known.Batched, known.Rejection) : default;
+                && DateTimeOffset.UtcNow < known.Until;
+            cached = found ? (known.Chunked, known.Reason) : default;
             return found;
         }
     }

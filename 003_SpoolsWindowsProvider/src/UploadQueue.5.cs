@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using global::DokanNet;
 
-using Spools.Windows.Core;
-
 namespace Spools.Windows.Provider;
 
 internal sealed partial class UploadQueue : IAsyncDisposable {

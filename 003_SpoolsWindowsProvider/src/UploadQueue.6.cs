@@ -1,12 +1,9 @@
 using System.Net;
-using Spools.Windows.Core;
 
 namespace Spools.Windows.Provider;
 
 internal sealed partial class UploadQueue : IAsyncDisposable
 {
-    private sealed partial record ChunkStatus;
-
     private sealed record ChunkedResponse(Session Upload, ChunkStatus Chunks);
 
     private sealed record ChunkUrlsResponse(SignedChunk[] ChunkUrls);

@@ -6,8 +6,8 @@ namespace Spools.Windows.Provider;
 
 internal sealed partial class UploadQueue : IAsyncDisposable
 {
-    async Task<StorageNode> PublishMountedAsync(MountCommand command, DriveStatus drive, string path, MountDraft draft,
-        SourceReader readSource, CancellationToken token)
+    async Task<StorageNode> PublishMountedAsync(NamespaceCommand command, Drive drive, string path, ContentDraft draft,
+        DraftSourceReader readSource, CancellationToken token)
     {
         Job job;
         lock (gate)

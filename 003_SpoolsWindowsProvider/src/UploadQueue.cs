@@ -1,12 +1,17 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO.Hashing;
+using System.Net;
 using System.Text.Json;
 
 namespace Spools.Windows.Provider;
 
-sealed record UploadDestination(string Id, string? ParentId, string Name);
-
 sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi api, BlockCache cache)
     : IAsyncDisposable {
+    readonly DesktopApi rt = api;
+    readonly ClientConfiguration rs = configuration;
+    readonly BlockCache ru = cache;
+    bool disposed;
     readonly Dictionary<BatchKey, BatchQueue> batches = new();
     /// <summary>
     /// This starts completed because no batch is pending yet.
@@ -127,6 +132,192 @@ sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi a
                 StartBatches(key, queue);
             }
         }
+    }
+
+    /// <summary>
+    /// Reads the jobs saved in uploads/ (creating the folder). A job that was running when the
+    /// provider stopped waits as queued again.
+    /// </summary>
+    public void Load() {
+        Directory.CreateDirectory(Root);
+        lock (gate) {
+            foreach (var path in Directory.EnumerateFiles(Root, "*.json").OrderBy(File.GetCreationTimeUtc)) {
+                var job = JsonSerializer.Deserialize<Job>(File.ReadAllText(path), ClientConfiguration.Json)!;
+                if (job.State == "uploading") job.State = "queued";
+                jobs.Add(job);
+            }
+            Publish();
+        }
+    }
+
+    /// <summary>
+    /// Queues one create or completion call for its Drive's next batch request and returns its
+    /// result, read as T.
+    /// </summary>
+    async Task<T> PostBatchAsync<T>(Drive drive, bool complete, object body, CancellationToken ct, bool chunked) {
+        var call = new BatchCall(body, new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously));
+        var key = new BatchKey(drive.OrganizationId, drive.Id, complete, chunked);
+        lock (gate) {
+            if (!batches.TryGetValue(key, out var queue)) {
+                batches[key] = queue = new BatchQueue();
+                if (batchIdle.Task.IsCompleted) batchIdle = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            }
+            queue.Waiting.Add(call);
+            StartBatches(key, queue);
+        }
+        using (ct.Register(() => call.Result.TrySetCanceled(ct)))
+            return (await call.Result.Task).Deserialize<T>(ClientConfiguration.Json)!;
+    }
+
+    /// <summary>
+    /// True when the file no longer has the size and last write time recorded when it was selected.
+    /// </summary>
+    static bool ExpectedSource(Entry entry, FileInfo actual) =>
+        actual.Length != entry.Size || actual.LastWriteTimeUtc.Ticks != entry.Modified;
+
+    /// <summary>
+    /// Publishes one entry. A folder is created under its client-made node id. A selected file is
+    /// first copied to uploads/{id}.bin (hashing its chunks when the Drive takes chunked uploads),
+    /// a mounted draft is read in place; then it goes up as v2 chunks or as whole-file parts, and
+    /// the completed session is checked against the published node.
+    /// </summary>
+    async Task<PublishedFile> UploadAsync(Job job, Entry entry, Dictionary<string, Entry> folders, CancellationToken ct,
+        ContentDraft? draft, DraftSourceReader? readSource) {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        string? parent = entry.Parent is null ? job.ParentId : folders[entry.Parent].Node;
+        string orgPath = "/api/organizations/" + Uri.EscapeDataString(job.Drive.OrganizationId) + "/storage";
+        string query = "?driveId=" + Uri.EscapeDataString(job.Drive.Id);
+        if (entry.Folder) {
+            entry.Operation = "create_folder";
+            var now = DateTime.UtcNow;
+            var created = await rt.PostAsync<NodeResponse>(orgPath + "/desktop/commands" + query, new {
+                id = entry.Key, kind = "createFolder", baseVersion = (long?)null, targetNodeId = (string?)null,
+                node = new StorageNode(entry.Node!, job.Drive.Id, parent, "folder", entry.Name, 1, null, null, now, now, false)
+            }, ct);
+            lock (gate) { entry.Node = created.Node.Id; Save(job); }
+            return new PublishedFile(created.Node.Id, "");
+        }
+        string staged = Path.Combine(Root, entry.Id + ".bin");
+        if (draft is not null) await PrepareDraftChunksAsync(job, entry, draft, readSource, ct);
+        else {
+            if (entry.Chunked is null) {
+                bool chunked = entry.Size > 0 && await AcceptsChunkedAsync(job, true, ct);
+                lock (gate) { entry.Chunked = chunked; Save(job); }
+            }
+            if (!File.Exists(staged)) await CopyToStagingAsync(job, entry, staged, ct);
+            await StageAsync(job, entry, staged, ct);
+        }
+        using var snapshot = draft is null ? new UploadSnapshot(staged) : new UploadSnapshot(draft, readSource!);
+        // A file of at most one chunk takes its size from the small-file budget; larger ones take
+        // part slots.
+        long smallReservation = entry.Size is > 0 and <= ChunkHasher.ChunkSize ? entry.Size : 0;
+        if (entry.Chunked == true) return await UploadChunkedAsync(job, entry, parent!, snapshot, smallReservation, ct);
+        if (entry.Checksum is null) {
+            entry.Operation = "checksum";
+            var crc = new Crc64(Crc64ParameterSet.Nvme);
+            var buffer = new byte[1024 * 1024];
+            for (long offset = 0; offset < entry.Size;) {
+                int read = await snapshot.ReadAsync(buffer, offset, ct);
+                if (read == 0) throw new IOException("Local upload data is truncated.");
+                crc.Append(buffer.AsSpan(0, read));
+                offset += read;
+            }
+            byte[] value = new byte[8];
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(value, crc.GetCurrentHashAsUInt64());
+            lock (gate) { entry.Checksum = Convert.ToBase64String(value); Save(job); }
+        }
+        if (entry.PartSize == 0) {
+            // At most 10,000 parts of whole MiB, and at least 8 MiB each.
+            long size = Math.Max(8L, (entry.Size / 10000 + 1024 * 1024 - 1) / (1024 * 1024)) * 1024 * 1024;
+            lock (gate) { entry.PartSize = size; entry.SinglePart = entry.Size <= size; Save(job); }
+        }
+        SessionResponse session;
+        if (entry.Session is null) session = await CreateSessionAsync(job, entry, parent, ct);
+        else {
+            job.Operation = "read_session";
+            try { session = await rt.GetAsync<SessionResponse>(SessionPath(job, entry) + query, ct); }
+            catch (ApiException error) when (error.Status == 404) {
+                lock (gate) { entry.Session = null; Save(job); }
+                throw new DiscardedUploadException(error);
+            }
+        }
+        if (session.Upload.State == "completed") return await ReplayCompletionAsync(job, entry, ct);
+        if (session.Upload.State != "pending") throw new IOException("Upload session is not pending.");
+        var receipts = new ConcurrentDictionary<int, Receipt>((session.UploadedParts ?? []).Select(part =>
+            KeyValuePair.Create(part.PartNumber, part)));
+        var urls = (session.PartUrls ?? []).ToDictionary(part => part.PartNumber);
+        int parts = (int)((entry.Size + entry.PartSize - 1) / entry.PartSize);
+        long PartLength(int number) => Math.Min(entry.PartSize, entry.Size - (number - 1) * entry.PartSize);
+        long done = receipts.Keys.Sum(PartLength);
+        var inFlight = new Dictionary<int, long>();
+        lock (gate) { entry.Sent = done; Publish(); }
+        await Parallel.ForEachAsync(Enumerable.Range(1, parts).Where(number => !receipts.ContainsKey(number)),
+            new ParallelOptions { MaxDegreeOfParallelism = BatchedChunks, CancellationToken = ct },
+            async (number, admission) => {
+                bool viewerLimited = await AcquirePartAsync(job.Drive.Id, smallReservation, admission);
+                try {
+                    var elapsed = Stopwatch.StartNew();
+                    for (bool refreshed = false; ; refreshed = true) {
+                        SignedPart signed;
+                        lock (gate) signed = urls.GetValueOrDefault(number) ?? throw new IOException("Upload part URL is missing.");
+                        job.Operation = "put_part";
+                        using var response = await PutAsync(signed.Url, signed.Headers!, new PartContent(snapshot,
+                            (number - 1) * entry.PartSize, PartLength(number), bytes => {
+                                lock (gate) { inFlight[number] = bytes; entry.Sent = done + inFlight.Values.Sum(); Publish(); }
+                            }), ct);
+                        // An expired signature is signed again once, from the session's fresh part URLs.
+                        if (response.StatusCode == HttpStatusCode.Forbidden && !refreshed) {
+                            var fresh = await rt.GetAsync<SessionResponse>(SessionPath(job, entry) + query, ct);
+                            lock (gate) foreach (var url in fresh.PartUrls ?? []) urls[url.PartNumber] = url;
+                            continue;
+                        }
+                        if (!response.IsSuccessStatusCode) throw new HttpRequestException(
+                            $"Storage upload returned HTTP {(int)response.StatusCode}. Retry to resume.", null, response.StatusCode);
+                        receipts[number] = new Receipt(number, response.Headers.ETag?.Tag ??
+                            throw new IOException("Storage upload returned no part receipt."));
+                        break;
+                    }
+                    lock (gate) { inFlight.Remove(number); done += PartLength(number); entry.Sent = done + inFlight.Values.Sum(); Publish(); }
+                    Log("upload_part_sent", job, elapsed.ElapsedMilliseconds, null, number, viewerLimited, entry, smallReservation != 0);
+                } catch {
+                    lock (gate) { inFlight.Remove(number); entry.Sent = done + inFlight.Values.Sum(); Publish(); }
+                    throw;
+                } finally { ReleasePart(job.Drive.Id, smallReservation); }
+            });
+        job.Operation = "complete_session";
+        var completed = await PostBatchAsync<CompletionResponse>(job.Drive, true, new {
+            uploadSessionId = entry.Session, parts = receipts.Values.OrderBy(part => part.PartNumber).ToArray(),
+            contentCrc64nvme = entry.Checksum
+        }, ct, false);
+        return await ConfirmCompletionAsync(job, entry, completed, ct);
+    }
+
+    /// <summary>
+    /// Copies the selected file to uploads/{id}.bin with the source's last write time, through a
+    /// temporary file, and writes its chunk list when the entry is chunked. A source that is not
+    /// the one selected fails with source_changed.
+    /// </summary>
+    async Task CopyToStagingAsync(Job job, Entry entry, string staged, CancellationToken ct) {
+        entry.Operation = "stage";
+        var source = new FileInfo(entry.Source);
+        if (!source.Exists || ExpectedSource(entry, source)) throw new PublishedFileException(null, "source_changed");
+        using var hasher = new ChunkHasher();
+        await using (var input = new FileStream(entry.Source, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.Asynchronous))
+        await using (var output = new FileStream(staged + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None, 1, FileOptions.Asynchronous)) {
+            var buffer = new byte[1024 * 1024];
+            for (int read; (read = await input.ReadAsync(buffer, ct)) > 0;) {
+                if (entry.Chunked == true) hasher.Append(buffer.AsSpan(0, read));
+                await output.WriteAsync(buffer.AsMemory(0, read), ct);
+            }
+            output.Flush(flushToDisk: true);
+        }
+        File.SetLastWriteTimeUtc(staged + ".tmp", new DateTime(entry.Modified, DateTimeKind.Utc));
+        if (ExpectedSource(entry, new FileInfo(entry.Source)) || ExpectedSource(entry, new FileInfo(staged + ".tmp"))) {
+            File.Delete(staged + ".tmp");
+            throw new PublishedFileException(null, "source_changed");
+        }
+        if (entry.Chunked == true) await WriteChunkListAsync(entry, hasher.Finish(), ct);
+        File.Move(staged + ".tmp", staged, true);
     }
 
     public async Task<UploadDestination[]> GetDestinationsAsync(Drive drive, CancellationToken ct = default) {
@@ -339,3 +530,11 @@ sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi a
         }
     }
 }
+
+/// <summary>
+/// An upload that cannot publish the selected file; the code tells why (source_changed: the file
+/// changed after it was selected).
+/// </summary>
+sealed class PublishedFileException(Exception? inner, string code) : IOException(code == "source_changed"
+    ? "The file changed after it was selected for upload. Cancel and select it again."
+    : "The upload could not be published (" + code + ").", inner);
