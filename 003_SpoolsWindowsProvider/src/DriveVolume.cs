@@ -1276,7 +1276,8 @@ internal sealed class DriveVolume(
                     if (error is ApiException { Status: 401 or 403 }) throw;
                     if (error is ApiException refused && command.Kind == "trash" &&
                         (refused.Status == 409 || refused.Code == "file_edit_lease_held")) RefuseDelete(command, refused);
-                    else if (command.HasContents && error is ApiException { Status: 409 }) await PreserveConflictAsync(command);
+                    // A target gone for good (404, 410) is kept as unsent changes there.
+                    else if (command.HasContents && error is ApiException { Status: 404 or 409 or 410 }) await PreserveConflictAsync(command);
                     else if (command.HasContents && error is ApiException { Status: 402 }) changes.PauseStorageFull(Drive.Id, command.Id);
                     else { changes.Failed(Drive.Id, error); return; }
                     continue;

@@ -27,11 +27,11 @@ internal class Program
                 FileAccess.ReadWrite,
                 FileShare.None);
         }
-        catch (IOException exception) when ((exception.HResult & 0xFFFF) is 32 or 33)
+        catch (IOException exception) when ((exception.HResult & 0xFFFF) is 32 or 33 || OperatingSystem.IsLinux() && exception.HResult == 11)
         {
             // FileShare.None makes the open fail while another copy holds the lock file. Win32
-            // codes 32 and 33 (sharing and lock violation) mean that copy is running, so this one
-            // exits with success.
+            // codes 32 and 33 (sharing and lock violation), or on Linux errno 11 (EWOULDBLOCK from
+            // the lock), mean that copy is running, so this one exits with success.
             return 0;
         }
 

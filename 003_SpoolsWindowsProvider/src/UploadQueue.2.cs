@@ -159,7 +159,8 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
   lock (gate) return jobs.SingleOrDefault(job => job.Id == id && job.Mounted)?.Publication?.NodeId;
  }
  public void CancelDrafts(string driveId) {
-  lock (gate) foreach (var run in mountedTasks.Values.Where(run => run.DriveId == driveId)) run.Cancellation.Cancel();
+  // After DisposeAsync the sources are disposed and nothing runs: the host unmounts after it.
+  lock (gate) if (!disposed) foreach (var run in mountedTasks.Values.Where(run => run.DriveId == driveId)) run.Cancellation.Cancel();
  }
  public async Task PrepareRecoveredDiscardAsync(string driveId, IReadOnlySet<string> ids) {
   Task[] tasks;

@@ -94,6 +94,12 @@ public sealed class ServerState
 
     public void RemoveDrive(string id) { lock (Gate) Drives.Remove(id); }
 
+    /// <summary>Deletes a node for good, as emptying the Trash would: gone from nodes, snapshots and changes.</summary>
+    public void Purge(string nodeId)
+    {
+        lock (Gate) if (Nodes.Remove(nodeId, out var node)) Drives[node.DriveId].Changes.RemoveAll(change => change.NodeId == nodeId);
+    }
+
     /// <summary>
     /// Changes a node as another client would (for conflicts): metadataVersion + 1, updatedAt now,
     /// and a change at the Drive's next cursor. Example: ChangeNode(id, node => node with { Name = "x" }).

@@ -16,7 +16,7 @@
 // ServerState members for tests (every one takes the state's lock):
 //   Organization(id).LimitBytes (settable), UsedBytes(org); Drive(id) with settable Permission and
 //   Chunked (what upload-options answers) and Cursor; RemoveDrive(id); Node(id), NodesOf(driveId),
-//   NodeAt(driveId, "Projects/a.txt") (live nodes, names ignoring case); FileBytes(driveId, path),
+//   Purge(id) (deleted for good); NodeAt(driveId, "Projects/a.txt") (live nodes, names ignoring case); FileBytes(driveId, path),
 //   ReadVersion(versionId); ChangeNode(id, node => node with {...}) and WriteFile(driveId, path,
 //   bytes) change the server as another client would (metadataVersion + 1, a new change cursor);
 //   ExpireAccessTokens() (the client refreshes), EndSessions() (the refresh is refused too);
@@ -50,21 +50,22 @@ public sealed class StubServer : IAsyncDisposable
     public string Origin { get; }
     public ServerState State { get; }
 
-    public static async Task<StubServer> StartAsync(string url = "http://127.0.0.1:0", string? seedPath = null)
+    /// <summary>Given a state (another server's State), serves it instead of a new one from the seed: a restart.</summary>
+    public static async Task<StubServer> StartAsync(string url = "http://127.0.0.1:0", string? seedPath = null, ServerState? state = null)
     {
-        var app = Build([], seedPath, quiet: true);
+        var app = Build([], seedPath, quiet: true, state);
         app.Urls.Add(url);
         await app.StartAsync();
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new(app, app.Services.GetRequiredService<ServerState>(), address.TrimEnd('/'));
     }
 
-    internal static WebApplication Build(string[] args, string? seedPath, bool quiet)
+    internal static WebApplication Build(string[] args, string? seedPath, bool quiet, ServerState? state = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         if (quiet) builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
-        var state = ServerState.Load(seedPath ?? builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
+        state ??= ServerState.Load(seedPath ?? builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
         builder.Services.AddSingleton(state);
         var app = builder.Build();
         Routes.Map(app, state);

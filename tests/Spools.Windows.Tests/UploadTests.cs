@@ -63,7 +63,7 @@ public sealed class UploadTests
     public async Task UploadsAFolderIntoAChosenFolderByChunksAndByParts()
     {
         await using var server = await StubServer.StartAsync();
-        var configuration = new ClientConfiguration(server.Origin, "spools-desktop", 64 << 20);
+        var configuration = SignInTests.Configuration(server);
         var folder = Folder(("small.txt", 5), ("large.bin", (9 << 20) + 123));
         try
         {
@@ -91,7 +91,7 @@ public sealed class UploadTests
     public async Task CancelAbortsTheServerSessionAndDismissRemovesTheRow()
     {
         await using var server = await StubServer.StartAsync();
-        var configuration = new ClientConfiguration(server.Origin, "spools-desktop", 64 << 20);
+        var configuration = SignInTests.Configuration(server);
         var folder = Folder(("huge.bin", 256 << 20));
         try
         {
@@ -117,7 +117,7 @@ public sealed class UploadTests
     public async Task StorageFullFailsWithTheQuotaMessageAndRetryCompletesAfterTheLimitIsRaised()
     {
         await using var server = await StubServer.StartAsync();
-        var configuration = new ClientConfiguration(server.Origin, "spools-desktop", 64 << 20);
+        var configuration = SignInTests.Configuration(server);
         var folder = Folder(("large.bin", 9 << 20));
         try
         {
@@ -141,7 +141,7 @@ public sealed class UploadTests
     public async Task AQueuedUploadSurvivesARestartAndCompletes()
     {
         await using var server = await StubServer.StartAsync();
-        var configuration = new ClientConfiguration(server.Origin, "spools-desktop", 64 << 20);
+        var configuration = SignInTests.Configuration(server);
         var folder = Folder(("clip.bin", 3 << 20));
         try
         {
@@ -167,7 +167,7 @@ public sealed class UploadTests
     public async Task ASourceChangedAfterItWasSelectedFailsWithTheSourceChangedError()
     {
         await using var server = await StubServer.StartAsync();
-        var configuration = new ClientConfiguration(server.Origin, "spools-desktop", 64 << 20);
+        var configuration = SignInTests.Configuration(server);
         var folder = Folder(("clip.bin", 1000));
         try
         {
