@@ -14,9 +14,13 @@ public sealed class EditTests
 {
     const string Studio = "drv_studio";
 
-    /// <summary>A server and a provider with the Studio Drive connected at K.</summary>
+    /// <summary>
+    /// A server and a provider with the Studio Drive connected at a letter of its own, so that
+    /// runs side by side on one machine do not share the Dokan pipe.
+    /// </summary>
     sealed class Rig : IAsyncDisposable
     {
+        public readonly char Letter = "DEFGHIJKLMNOPQRSTUVWXY"[Random.Shared.Next(22)];
         public StubServer Server = null!;
         public ClientConfiguration Configuration = null!;
         public ProviderHost Host = null!;
@@ -28,7 +32,7 @@ public sealed class EditTests
             prepare?.Invoke(rig.Server.State);
             rig.Configuration = new ClientConfiguration(rig.Server.Origin, "spools-desktop", 64 << 20);
             Directory.CreateDirectory(rig.Configuration.DataDirectory);
-            File.WriteAllText(Path.Combine(rig.Configuration.DataDirectory, "drive-letters.json"), $$"""{"{{Studio}}":"K"}""");
+            File.WriteAllText(Path.Combine(rig.Configuration.DataDirectory, "drive-letters.json"), $$"""{"{{Studio}}":"{{rig.Letter}}"}""");
             await rig.StartHostAsync(signIn: true);
             return rig;
         }
@@ -58,11 +62,36 @@ public sealed class EditTests
 
         public NamespaceChangeStatus[] Changes => Host.Status.Changes;
 
+        /// <summary>Sends one command line to the mounted Drive and returns the reply, ending "ok" or "error STATUS".</summary>
+        public string Dokan(string line)
+        {
+            using var pipe = new NamedPipeClientStream(".", "dokan-" + Letter, PipeDirection.InOut);
+            pipe.Connect(10_000);
+            using var reader = new StreamReader(pipe);
+            using var writer = new StreamWriter(pipe) { AutoFlush = true };
+            writer.WriteLine(line);
+            var reply = new StringBuilder();
+            while (reader.ReadLine() is { } text && reply.AppendLine(text) != null && text != "ok" && !text.StartsWith("error ")) { }
+            return reply.ToString();
+        }
+
+        /// <summary>Writes bytes to a local file and puts it at path on the Drive.</summary>
+        public void Put(byte[] bytes, string path)
+        {
+            var local = Path.GetTempFileName();
+            File.WriteAllBytes(local, bytes);
+            try { Assert.EndsWith("ok\n", Dokan($"put {local} \"{path}\"")); }
+            finally { File.Delete(local); }
+        }
+
         public async ValueTask DisposeAsync()
         {
-            await StopHostAsync();
-            await Server.DisposeAsync();
-            Directory.Delete(Configuration.DataDirectory, true);
+            try
+            {
+                await StopHostAsync();
+                await Server.DisposeAsync();
+            }
+            finally { Directory.Delete(Configuration.DataDirectory, true); }
         }
     }
 
@@ -73,28 +102,6 @@ public sealed class EditTests
             if (waited > 60_000) throw new TimeoutException();
             await Task.Delay(50);
         }
-    }
-
-    /// <summary>Sends one command line to the mounted Drive and returns the reply, ending "ok" or "error STATUS".</summary>
-    static string Dokan(string line)
-    {
-        using var pipe = new NamedPipeClientStream(".", "dokan-K", PipeDirection.InOut);
-        pipe.Connect(10_000);
-        using var reader = new StreamReader(pipe);
-        using var writer = new StreamWriter(pipe) { AutoFlush = true };
-        writer.WriteLine(line);
-        var reply = new StringBuilder();
-        while (reader.ReadLine() is { } text && reply.AppendLine(text) != null && text != "ok" && !text.StartsWith("error ")) { }
-        return reply.ToString();
-    }
-
-    /// <summary>Writes bytes to a local file and puts it at path on the Drive.</summary>
-    static void Put(byte[] bytes, string path)
-    {
-        var local = Path.GetTempFileName();
-        File.WriteAllBytes(local, bytes);
-        try { Assert.EndsWith("ok\n", Dokan($"put {local} \"{path}\"")); }
-        finally { File.Delete(local); }
     }
 
     static byte[] Bytes(int length, int seed)
@@ -111,10 +118,10 @@ public sealed class EditTests
     {
         await using var rig = await Rig.StartAsync();
         var bytes = Bytes(300_000, 1);
-        Put(bytes, @"\Projects\new.bin");
-        Assert.Contains("new.bin\t300000\tf", Dokan(@"ls \Projects"));
+        rig.Put(bytes, @"\Projects\new.bin");
+        Assert.Contains("new.bin\t300000\tf", rig.Dokan(@"ls \Projects"));
         await Until(() => Holds(rig.Server.State, "Projects/new.bin", bytes) && rig.Changes.Length == 0);
-        Assert.Contains("new.bin\t300000\tf", Dokan(@"ls \Projects"));
+        Assert.Contains("new.bin\t300000\tf", rig.Dokan(@"ls \Projects"));
     }
 
     [Fact]
@@ -124,11 +131,11 @@ public sealed class EditTests
         await using var rig = await Rig.StartAsync(state => state.WriteFile(Studio, "large.bin", large));
         var state = rig.Server.State;
         var footage = Bytes(3 << 20, 3);
-        Put(footage, @"\footage.bin");
+        rig.Put(footage, @"\footage.bin");
         await Until(() => Holds(state, "footage.bin", footage));
         var (bytes, chunks) = (state.ChunkBytesReceived, state.ChunksReceived);
         "edit!"u8.CopyTo(large.AsSpan(17_000_000));
-        Put(large, @"\large.bin");
+        rig.Put(large, @"\large.bin");
         await Until(() => Holds(state, "large.bin", large));
         // Only the third chunk (16 MiB to 20 MiB) changed; the others are the version's own.
         Assert.Equal((4L << 20, 1L), (state.ChunkBytesReceived - bytes, state.ChunksReceived - chunks));
@@ -141,13 +148,60 @@ public sealed class EditTests
         var state = rig.Server.State;
         var clip = state.NodeAt(Studio, "clip.mov")!;
         foreach (var line in new[] { @"mkdir \Edits", @"mv \readme.txt \Edits\readme.txt", @"mv \Edits\readme.txt \Edits\notes.txt", @"mkdir \Empty", @"rm \Empty", @"rm \clip.mov" })
-            Assert.EndsWith("ok\n", Dokan(line));
-        Assert.EndsWith("error DirectoryNotEmpty\n", Dokan(@"rm \Edits"));
+            Assert.EndsWith("ok\n", rig.Dokan(line));
+        Assert.EndsWith("error DirectoryNotEmpty\n", rig.Dokan(@"rm \Edits"));
         await Until(() => rig.Changes.Length == 0 && state.NodeAt(Studio, "Edits/notes.txt") != null);
         Assert.Null(state.NodeAt(Studio, "readme.txt"));
         Assert.Null(state.NodeAt(Studio, "Empty"));
         Assert.True(state.Node(clip.Id)!.Deleted);
-        Assert.Equal(["Edits", "footage.bin", "Projects"], Dokan(@"ls \").Split('\n').SkipLast(2).Select(line => line.Split('\t')[0]));
+        Assert.Equal(["Edits", "footage.bin", "Projects"], rig.Dokan(@"ls \").Split('\n').SkipLast(2).Select(line => line.Split('\t')[0]));
+    }
+
+    [Fact]
+    public async Task ADeleteOfAFileChangedOnTheServerIsRefusedAndDropped()
+    {
+        await using var rig = await Rig.StartAsync();
+        var clip = rig.Server.State.NodeAt(Studio, "clip.mov")!;
+        rig.Server.State.ChangeNode(clip.Id, node => node with { Name = "clip.mov" });
+        Assert.EndsWith("ok\n", rig.Dokan(@"rm \clip.mov"));
+        await Until(() => rig.Host.Status.Activity.Any(item => item.Message == "Could not delete Studio: clip.mov — it changed on the server."));
+        Assert.Empty(rig.Changes);
+        Assert.False(rig.Server.State.Node(clip.Id)!.Deleted);
+        Assert.Contains("clip.mov\t1500000\tf", rig.Dokan(@"ls \"));
+    }
+
+    [Fact]
+    public void ADraftReadsItsWritesOverTheSourceItKeepsAndReopensSealed()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var source = Bytes(100, 6);
+            DraftSourceReader fill = (offset, target) => { source.AsSpan((int)offset, target.Length).CopyTo(target); return target.Length; };
+            var now = DateTime.UtcNow;
+            var path = Path.Combine(folder, "a.draft");
+            using (var draft = ContentDraft.Create(path, new StorageNode("nod_a", Studio, null, "file", "a.txt", 1, "ver_a", 100, now, now, false)))
+            {
+                draft.Write(10, [1, 2, 3]);
+                draft.Truncate(50);
+                draft.Truncate(60);
+                draft.Write(55, [9]);
+                Assert.True(draft.CanCopySource(0, 10) && !draft.CanCopySource(0, 11) && !draft.CanCopySource(40, 20));
+                Assert.Equal(47, draft.KeptSourceBytes());
+                draft.Seal();
+            }
+            using var reopened = ContentDraft.Open(path);
+            var read = new byte[80];
+            Assert.Equal(60, reopened.Read(0, read, fill));
+            Assert.True(reopened.Sealed);
+            byte[] expected = [.. source[..10], 1, 2, 3, .. source[13..50], 0, 0, 0, 0, 0, 9, 0, 0, 0, 0];
+            Assert.Equal(expected, read[..60]);
+            // The exported file has zeros where source bytes were kept, so it counts as incomplete.
+            Assert.True(reopened.ExportRecovery(Path.Combine(folder, "copy"), "a.txt"));
+            Assert.True(reopened.MatchesRecovery(Path.Combine(folder, "copy", "original.draft")));
+            Assert.Equal(expected.Select((value, index) => index is >= 10 and < 13 or 55 ? value : (byte)0), File.ReadAllBytes(Path.Combine(folder, "copy", "a.txt")));
+        }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]
@@ -155,12 +209,12 @@ public sealed class EditTests
     {
         await using var rig = await Rig.StartAsync();
         var readme = rig.Server.State.NodeAt(Studio, "readme.txt")!;
-        Assert.EndsWith("ok\n", Dokan(@"rm \readme.txt"));
+        Assert.EndsWith("ok\n", rig.Dokan(@"rm \readme.txt"));
         await Until(() => rig.Host.Status.Activity.Any(item => item.Restorable?.Id == readme.Id));
         Assert.True(rig.Server.State.Node(readme.Id)!.Deleted);
         Assert.Null((await rig.Host.ExecuteAsync(new("restore", Studio, NodeId: readme.Id))).Error);
         await Until(() => !rig.Server.State.Node(readme.Id)!.Deleted && rig.Changes.Length == 0);
-        Assert.Contains("readme.txt\t29\tf", Dokan(@"ls \"));
+        Assert.Contains("readme.txt\t29\tf", rig.Dokan(@"ls \"));
     }
 
     [Fact]
@@ -170,7 +224,7 @@ public sealed class EditTests
         var state = rig.Server.State;
         var local = "local edit"u8.ToArray();
         state.WriteFile(Studio, "readme.txt", "server edit"u8.ToArray());
-        Put(local, @"\readme.txt");
+        rig.Put(local, @"\readme.txt");
         await Until(() => rig.Changes.Length == 0 && state.NodesOf(Studio).Any(node => node.Name.StartsWith("readme (conflicted copy ")));
         var copy = state.NodesOf(Studio).Single(node => node.Name.StartsWith("readme (conflicted copy "));
         Assert.Equal(local, state.ReadVersion(copy.ContentVersionId!));
@@ -182,8 +236,8 @@ public sealed class EditTests
     {
         await using var rig = await Rig.StartAsync();
         await rig.Server.DisposeAsync();
-        Assert.EndsWith("ok\n", Dokan(@"mkdir \Later"));
-        Put("later"u8.ToArray(), @"\Later\note.txt");
+        Assert.EndsWith("ok\n", rig.Dokan(@"mkdir \Later"));
+        rig.Put("later"u8.ToArray(), @"\Later\note.txt");
         await Task.Delay(6_000);
         Assert.Equal(2, rig.Changes.Single().Count);
         await rig.RestartServerAsync();
@@ -193,12 +247,12 @@ public sealed class EditTests
         // A rename of a file renamed meanwhile on the server conflicts and pauses the changes.
         var readme = rig.Server.State.NodeAt(Studio, "readme.txt")!;
         rig.Server.State.ChangeNode(readme.Id, node => node with { Name = "server.txt" });
-        Assert.EndsWith("ok\n", Dokan(@"mv \readme.txt \local.txt"));
+        Assert.EndsWith("ok\n", rig.Dokan(@"mv \readme.txt \local.txt"));
         await Until(() => rig.Changes.SingleOrDefault()?.Paused == true);
         Assert.Null((await rig.Host.ExecuteAsync(new("useServerVersion", Studio))).Error);
         Assert.Empty(rig.Changes);
-        Assert.Contains("server.txt\t29\tf", Dokan(@"ls \"));
-        Assert.DoesNotContain("local.txt", Dokan(@"ls \"));
+        Assert.Contains("server.txt\t29\tf", rig.Dokan(@"ls \"));
+        Assert.DoesNotContain("local.txt", rig.Dokan(@"ls \"));
     }
 
     [Fact]
@@ -207,7 +261,7 @@ public sealed class EditTests
         await using var rig = await Rig.StartAsync();
         var readme = rig.Server.State.NodeAt(Studio, "readme.txt")!;
         rig.Server.State.Purge(readme.Id);
-        Put("kept"u8.ToArray(), @"\readme.txt");
+        rig.Put("kept"u8.ToArray(), @"\readme.txt");
         await Until(() => rig.Host.Status.RecoveredFiles.Length == 1);
         var recovered = rig.Host.Status.RecoveredFiles.Single();
         Assert.Equal("kept"u8.ToArray(), File.ReadAllBytes(recovered.Path));
@@ -215,7 +269,7 @@ public sealed class EditTests
         Assert.Empty(rig.Host.Status.RecoveredFiles);
 
         await rig.Server.DisposeAsync();
-        Put("unsent"u8.ToArray(), @"\unsent.txt");
+        rig.Put("unsent"u8.ToArray(), @"\unsent.txt");
         Assert.Null((await rig.Host.ExecuteAsync(new("unmount", Studio))).Error);
         await Until(() => rig.Host.Status.Drives.Single(drive => drive.Drive.Id == Studio).MountPoint == null);
         Assert.Null((await rig.Host.ExecuteAsync(new("exportUnsent", Studio))).Error);
@@ -235,7 +289,7 @@ public sealed class EditTests
         var state = rig.Server.State;
         state.Organization("org_1")!.LimitBytes = state.UsedBytes("org_1") + 10;
         var bytes = Bytes(1000, 4);
-        Put(bytes, @"\full.bin");
+        rig.Put(bytes, @"\full.bin");
         await Until(() => rig.Host.Status.Uploads.Any(upload => upload.State == "quotaPaused"));
         state.Organization("org_1")!.LimitBytes = long.MaxValue;
         var paused = rig.Host.Status.Uploads.Single(upload => upload.State == "quotaPaused");
@@ -249,7 +303,7 @@ public sealed class EditTests
         await using var rig = await Rig.StartAsync();
         await rig.Server.DisposeAsync();
         var bytes = Bytes(5000, 5);
-        Put(bytes, @"\Projects\restart.bin");
+        rig.Put(bytes, @"\Projects\restart.bin");
         await rig.StopHostAsync();
         await rig.RestartServerAsync();
         await rig.StartHostAsync();

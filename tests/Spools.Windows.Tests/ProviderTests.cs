@@ -85,7 +85,8 @@ public sealed class ProviderTests
         await using var writer = new StreamWriter(pipe) { AutoFlush = true };
         await writer.WriteLineAsync(command);
         var reply = new StringBuilder();
-        while (await reader.ReadLineAsync() is { } line && reply.Append(line).Append('\n') is var _ && line != "ok" && !line.StartsWith("error ")) { }
+        while (await reader.ReadLineAsync() is { } line)
+            if (reply.Append(line).Append('\n') is var _ && (line == "ok" || line.StartsWith("error "))) break;
         return reply.ToString();
     }
 
