@@ -1,5 +1,5 @@
+using System.Diagnostics;
 using Spools.Stubs.Server;
-using Spools.Windows.Provider;
 
 namespace Spools.Windows.Tests;
 
@@ -31,18 +31,23 @@ public sealed class AppCommandTests
             // The provider runs as the app starts it; each of the two stops ends one run.
             foreach (var stop in new[] { "stop", "stopForUpdate" })
             {
-                var provider = Task.Run(() => (int)typeof(ProviderHost).Assembly.EntryPoint!.Invoke(null, [new[] { "--config", path }])!);
-                for (var started = DateTime.UtcNow; ; await Task.Delay(100))
+                using var provider = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Spools.Windows.Provider.dll"), "--config", path]))!;
+                try
                 {
-                    try { await client.SendAsync(new("status"), CancellationToken.None); break; }
-                    catch (Exception error) when (error is TimeoutException or IOException && DateTime.UtcNow - started < TimeSpan.FromSeconds(30)) { }
+                    for (var started = DateTime.UtcNow; ; await Task.Delay(100))
+                    {
+                        try { await client.SendAsync(new("status"), CancellationToken.None); break; }
+                        catch (Exception error) when (error is TimeoutException or IOException && DateTime.UtcNow - started < TimeSpan.FromSeconds(30)) { }
+                    }
+                    Assert.Equal("Unknown provider command.", (await client.SendAsync(new("noSuchAction"), CancellationToken.None)).Error);
+                    if (stop == "stop")
+                        foreach (var command in AppCommands)
+                            Assert.NotEqual("Unknown provider command.", (await client.SendAsync(command, CancellationToken.None)).Error);
+                    Assert.Null((await client.SendAsync(new(stop), CancellationToken.None, untimed: true)).Error);
+                    await provider.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+                    Assert.Equal(0, provider.ExitCode);
                 }
-                Assert.Equal("Unknown provider command.", (await client.SendAsync(new("noSuchAction"), CancellationToken.None)).Error);
-                if (stop == "stop")
-                    foreach (var command in AppCommands)
-                        Assert.NotEqual("Unknown provider command.", (await client.SendAsync(command, CancellationToken.None)).Error);
-                Assert.Null((await client.SendAsync(new(stop), CancellationToken.None, untimed: true)).Error);
-                Assert.Equal(0, await provider.WaitAsync(TimeSpan.FromSeconds(30)));
+                finally { if (!provider.HasExited) provider.Kill(); }
             }
         }
         finally
