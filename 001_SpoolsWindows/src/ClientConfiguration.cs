@@ -41,9 +41,9 @@ public sealed record ClientConfiguration(
         value.UserInfo.Length == 0;
 
     /// <summary>
-    /// The first 24 hex characters of a SHA-256 over the Windows user SID (the user name off Windows), the API origin and the
-    /// client ID. Each user, server and client combination therefore gets its own pipe and data
-    /// folder.
+    /// The first 24 hex characters of a SHA-256 over the Windows user SID (the user name off
+    /// Windows), the API origin and the client ID. Each user, server and client combination
+    /// therefore gets its own pipe and data folder.
     /// </summary>
     public string Identity
     {

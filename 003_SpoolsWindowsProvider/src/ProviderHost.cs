@@ -164,14 +164,7 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 		}
 		// Proxies are restored only for drives that are themselves restored.
 		connectedProxies.IntersectWith(connectedDrives);
-		foreach (var id in connectedDrives)
-		{
-			var link = Link(id);
-			// Restored links keep retrying after failures instead of dropping the request (see
-			// FailConnect).
-			link.Want = link.Restored = true;
-			link.WantProxies = link.ProxyRestored = connectedProxies.Contains(id);
-		}
+		ArmSavedConnections();
 		api = new(configuration);
 		changes = new NamespaceJournal(configuration).Load();
 		drafts = new ContentDraftStore(configuration);
@@ -621,6 +614,21 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 		return created;
 	}
 
+	// Saved connections are armed at startup and again after a fresh sign-in, since ending a session
+	// keeps them but disconnects every link.
+	private void ArmSavedConnections()
+	{
+		foreach (var id in connectedDrives)
+		{
+			var link = Link(id);
+			// Restored links keep retrying after failures instead of dropping the request (see
+			// FailConnect).
+			link.Want = link.Restored = true;
+			link.WantProxies = link.ProxyRestored = connectedProxies.Contains(id);
+			Wake(link);
+		}
+	}
+
 	private static void Wake(DriveLink link)
 	{
 		// Releases only when the count is zero, so the signal never exceeds 1 and repeated wakes
@@ -649,6 +657,7 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 			if (failure is null)
 			{
 				Record("Signed in.");
+				ArmSavedConnections();
 				return true;
 			}
 			commandError = failure is OperationCanceledException ? "Sign-in was cancelled or timed out." : failure.Message;
@@ -1297,7 +1306,8 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 			});
 			Notify(mount, previous, mount.Volume.Entries);
 		}
-		catch (ApiException exception) when (exception.Status is 401 or 403 or 404)
+		// A refused session (signed out) is left to EndSessionAsync, which keeps the saved connection.
+		catch (ApiException exception) when (exception.Status is 401 or 403 or 404 && api.SignedIn)
 		{
 			await Locked(() =>
 			{

@@ -260,7 +260,8 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         entry.Operation = "create_session";
         // Saved before the request, so a create cut off by a crash is repeated (RepeatCreateAsync).
         lock (gate) { entry.CreatingSession = true; Save(job); }
-        var snapshot = await rt.PostAsync<ChunkedResponse>(
+        ChunkedResponse snapshot;
+        try { snapshot = await rt.PostAsync<ChunkedResponse>(
             $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads",
             new
             {
@@ -274,7 +275,9 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                 baseMetadataVersion = entry.BaseMetadataVersion,
                 baseContentVersionId = entry.BaseContentVersionId,
                 chunkSha256 = hashes.Take(ChunksPerPage).ToArray()
-            }, ct);
+            }, ct); }
+        // The server answered: the create is not in doubt, so it is not repeated.
+        catch (ApiException) { lock (gate) { entry.CreatingSession = false; Save(job); } throw; }
         var published = snapshot.Upload.State == "completed";
         lock (gate) { entry.Session = snapshot.Upload.Id; entry.CreatingSession = false; Save(job); }
         {
@@ -429,7 +432,8 @@ internal sealed partial class UploadQueue : IAsyncDisposable
     {
         entry.Operation = "create_session";
         lock (gate) { entry.CreatingSession = true; Save(job); }
-        var response = await rt.PostAsync<SessionResponse>(
+        SessionResponse response;
+        try { response = await rt.PostAsync<SessionResponse>(
             $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads",
             new
             {
@@ -442,7 +446,9 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                 parentNodeId = entry.TargetNodeId is null ? parent : null,
                 baseMetadataVersion = entry.BaseMetadataVersion,
                 baseContentVersionId = entry.BaseContentVersionId,
-            }, ct);
+            }, ct); }
+        // The server answered: the create is not in doubt, so it is not repeated.
+        catch (ApiException) { lock (gate) { entry.CreatingSession = false; Save(job); } throw; }
         lock (gate) { entry.Session = response.Upload.Id; entry.CreatingSession = false; Save(job); }
         return response;
     }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Spools.Stubs.Server;
 using Spools.Windows.Provider;
@@ -92,23 +93,34 @@ public sealed class ProviderTests
 
     static string Temporary() => Path.Combine(Path.GetTempPath(), "spools-read-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>Starts the provider as its own process, as the README does, with a configuration file for this server.</summary>
+    static Process StartProcess(StubServer server, string file, string? build = null)
+    {
+        File.WriteAllText(file, $$"""{"apiOrigin":"{{server.Origin}}","oauthClientId":"spools-desktop","cacheBytes":67108864}""");
+        return Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(build ?? AppContext.BaseDirectory, "Spools.Windows.Provider.dll"), "--config", file]))!;
+    }
+
+    static string ProjectRoot([CallerFilePath] string path = "") => Path.GetFullPath(Path.Combine(path, "../../.."));
+
+    /// <summary>The provider process's status, once its pipe answers.</summary>
+    static async Task<ProviderReply> FirstStatusAsync(ProviderClient client)
+    {
+        for (var tries = 0; ; tries++)
+            try { return await client.SendAsync(new("status"), default); }
+            catch (Exception) when (tries < 100) { await Task.Delay(100); }
+    }
+
     [Fact]
     public Task StatusIsSignedOutAndASecondStartRunsNoSecondProviderThenStopExitsZero() => Run(async (server, configuration) =>
     {
         var file = Path.GetTempFileName();
-        File.WriteAllText(file, $$"""{"apiOrigin":"{{server.Origin}}","oauthClientId":"spools-desktop","cacheBytes":67108864}""");
-        var exe = Path.Combine(AppContext.BaseDirectory, "Spools.Windows.Provider.dll");
-        Process Start() => Process.Start(new ProcessStartInfo("dotnet", [exe, "--config", file])!)!;
-        using var first = Start();
+        using var first = StartProcess(server, file);
         try
         {
             var client = new ProviderClient(configuration);
-            ProviderReply status;
-            for (var tries = 0; ; tries++)
-                try { status = await client.SendAsync(new("status"), default); break; }
-                catch (Exception) when (tries < 100) { await Task.Delay(100); }
+            var status = await FirstStatusAsync(client);
             Assert.Equal((first.Id, false), (status.Status.ProcessId, status.Status.SignedIn));
-            using var second = Start();
+            using var second = StartProcess(server, file);
             await second.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
             Assert.Equal(0, second.ExitCode);
             Assert.Null((await client.SendAsync(new("stop"), default)).Error);
@@ -116,6 +128,55 @@ public sealed class ProviderTests
             Assert.Equal(0, first.ExitCode);
         }
         finally { if (!first.HasExited) first.Kill(); File.Delete(file); }
+    });
+
+    [Fact]
+    public Task AProviderBuiltWithACrashDsnStartsWithCrashReportingOn() => Run(async (server, configuration) =>
+    {
+        var artifacts = Directory.CreateTempSubdirectory().FullName;
+        var file = Path.GetTempFileName();
+        try
+        {
+            using (var build = Process.Start(new ProcessStartInfo("dotnet", ["build", Path.Combine(ProjectRoot(), "003_SpoolsWindowsProvider"), "-v", "q",
+                "--artifacts-path", artifacts, "-p:SpoolsCrashDsn=" + server.Origin.Replace("://", "://key@") + "/1"]))!)
+            {
+                await build.WaitForExitAsync();
+                Assert.Equal(0, build.ExitCode);
+            }
+            using var provider = StartProcess(server, file, Path.Combine(artifacts, "bin", "Spools.Windows.Provider", "debug"));
+            await FirstStatusAsync(new ProviderClient(configuration));
+            provider.Kill();
+            Assert.Contains("crash_reporting_started", File.ReadAllText(Path.Combine(configuration.DataDirectory, "provider.jsonl")));
+        }
+        finally { Directory.Delete(artifacts, true); File.Delete(file); }
+    });
+
+    [Fact]
+    public Task AProviderProcessKeepsReadingATwoBlockFileAsTheCacheIsClearedAndStillAnswers() => Run(async (server, configuration) =>
+    {
+        (await SignInTests.SignInAsync(configuration)).Dispose();
+        var bytes = new byte[(1 << 20) + 4096];
+        new Random(2).NextBytes(bytes);
+        server.State.WriteFile("drv_studio", "two.bin", bytes);
+        var file = Path.GetTempFileName();
+        var local = Temporary();
+        using var provider = StartProcess(server, file);
+        try
+        {
+            var client = new ProviderClient(configuration);
+            await FirstStatusAsync(client);
+            await Until(() => client.SendAsync(new("mount", "drv_studio"), default).Result.Error is null);
+            await Until(() => client.SendAsync(new("status"), default).Result.Status.Drives.Any(drive => drive.State == "connected"));
+            for (var read = 0; read < 300; read++)
+            {
+                Assert.Null((await client.SendAsync(new("clearCache"), default).WaitAsync(TimeSpan.FromSeconds(30))).Error);
+                Assert.EndsWith("ok\n", await Dokan("Z:\\", $"get \\two.bin {local}").WaitAsync(TimeSpan.FromSeconds(30)));
+                Assert.Equal(bytes, File.ReadAllBytes(local));
+            }
+            Assert.Null((await client.SendAsync(new("stop"), default).WaitAsync(TimeSpan.FromSeconds(30))).Error);
+            await provider.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally { if (!provider.HasExited) provider.Kill(); File.Delete(file); File.Delete(local); }
     });
 
     [Fact]
@@ -135,6 +196,20 @@ public sealed class ProviderTests
         var reply = await provider.RunAsync("signOut");
         Assert.Equal((null, false, 0), (reply.Error, reply.Status.SignedIn, reply.Status.Drives.Length));
         Assert.False(Directory.Exists("Z:\\"));
+    });
+
+    [Fact]
+    public Task AFreshSignInAfterTheServerForgotTheSessionReconnectsTheSavedDrive() => Run(async (server, configuration) =>
+    {
+        await using var provider = await SignedInAsync(configuration);
+        Assert.Equal("Z:\\", (await provider.SettleAsync("mount", "drv_studio")).MountPoint);
+        await server.DisposeAsync();
+        await Task.Delay(TimeSpan.FromSeconds(2));
+        await using var restarted = await StubServer.StartAsync(server.Origin);
+        await Until(() => !provider.Host.Status.SignedIn && !Directory.Exists("Z:\\"));
+        using (var browser = new HttpClient())
+            (await browser.GetAsync((await provider.RunAsync("signIn")).AuthorizationUrl)).EnsureSuccessStatusCode();
+        await Until(() => provider.Host.Status.Drives.Any(drive => drive is { State: "connected", MountPoint: "Z:\\" }));
     });
 
     [Fact]

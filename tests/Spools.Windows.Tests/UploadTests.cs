@@ -114,6 +114,29 @@ public sealed class UploadTests
     }
 
     [Fact]
+    public async Task AnUploadOntoATakenNameFailsWithTheConflictAndCancelAndDismissRemoveTheRow()
+    {
+        await using var server = await StubServer.StartAsync();
+        var configuration = SignInTests.Configuration(server);
+        var folder = Folder(("small.txt", 5));
+        try
+        {
+            await using var host = await SignedInHostAsync(configuration);
+            foreach (var driveId in new[] { "drv_studio", "drv_transfers" })
+            {
+                server.State.WriteFile(driveId, "small.txt", "taken"u8.ToArray());
+                var id = (await host.ExecuteAsync(new("upload", driveId, SourcePath: Path.Combine(folder, "small.txt")))).Status.Uploads.Single().Id;
+                await Until(() => host.Status.Uploads.Single().State is "failed" or "completed");
+                Assert.Contains("HTTP 409", host.Status.Uploads.Single().Error);
+                Assert.Null((await host.ExecuteAsync(new("cancelUpload", UploadId: id))).Error);
+                await Until(() => host.Status.Uploads.Single().State is "cancelled" or "failed");
+                Assert.Empty((await host.ExecuteAsync(new("dismissUpload", UploadId: id))).Status.Uploads);
+            }
+        }
+        finally { Clean(configuration, folder); }
+    }
+
+    [Fact]
     public async Task StorageFullFailsWithTheQuotaMessageAndRetryCompletesAfterTheLimitIsRaised()
     {
         await using var server = await StubServer.StartAsync();
