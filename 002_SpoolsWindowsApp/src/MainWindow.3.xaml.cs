@@ -89,6 +89,53 @@ public sealed partial class MainWindow
         finally { button.IsEnabled = true; }
     }
 
+    private async void UploadFilesClicked(object sender, RoutedEventArgs args)
+    {
+        // Return to the dispatcher once before the modal dialog blocks this thread.
+        await Task.Yield();
+        using var picker = new Forms.OpenFileDialog { Multiselect = true, Title = "Upload files" };
+        if (picker.ShowDialog(new DialogOwner(WindowNative.GetWindowHandle(this))) == Forms.DialogResult.OK) await UploadAsync(picker.FileNames);
+    }
+
+    private async void UploadFolderClicked(object sender, RoutedEventArgs args)
+    {
+        await Task.Yield();
+        using var picker = new Forms.FolderBrowserDialog { Description = "Upload folder" };
+        if (picker.ShowDialog(new DialogOwner(WindowNative.GetWindowHandle(this))) == Forms.DialogResult.OK) await UploadAsync([picker.SelectedPath]);
+    }
+
+    // Asks for a Drive that allows uploads and for its top level or one of the folders the provider
+    // lists for it, then sends one upload per path, stopping at the first that fails.
+    private async Task UploadAsync(string[] paths)
+    {
+        var drives = lastStatus?.Drives.Select(drive => drive.Drive).Where(drive => drive.Permission is "edit" or "manage").ToArray() ?? [];
+        if (drives.Length == 0) { ShowError("No Drive allows uploads."); return; }
+        var driveBox = new ComboBox { Header = "Drive", ItemsSource = drives.Select(drive => drive.Name).ToArray(), SelectedIndex = 0, MinWidth = 280 };
+        var folderBox = new ComboBox { Header = "Folder", MinWidth = 280 };
+        var panel = new StackPanel { Spacing = 12 };
+        panel.Children.Add(driveBox);
+        panel.Children.Add(folderBox);
+        ContentDialog dialog = new() { XamlRoot = Content.XamlRoot, Title = "Upload to a Drive", Content = panel, PrimaryButtonText = "Upload", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary };
+        UploadDestination?[] folders = [];
+        // The folders are read again for each Drive chosen; Upload waits until they are listed.
+        async Task ListFoldersAsync()
+        {
+            dialog.IsPrimaryButtonEnabled = driveBox.IsEnabled = false;
+            var reply = await ExecuteAsync(new ProviderCommand("uploadDestinations", drives[driveBox.SelectedIndex].Id));
+            folders = [null, .. reply?.UploadDestinations ?? []];
+            folderBox.ItemsSource = folders.Select(folder => folder?.Name ?? "Top level").ToArray();
+            folderBox.SelectedIndex = 0;
+            dialog.IsPrimaryButtonEnabled = driveBox.IsEnabled = true;
+        }
+        driveBox.SelectionChanged += async (_, _) => await ListFoldersAsync();
+        _ = ListFoldersAsync();
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+        var driveId = drives[driveBox.SelectedIndex].Id;
+        var parentId = folders[folderBox.SelectedIndex]?.Id;
+        foreach (var path in paths)
+            if ((await ExecuteAsync(new ProviderCommand("upload", driveId, SourcePath: path, ParentId: parentId))) is not { Error: null }) return;
+    }
+
     private void LogsClicked(object sender, RoutedEventArgs args)
     {
         try

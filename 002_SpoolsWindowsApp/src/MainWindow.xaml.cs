@@ -256,10 +256,8 @@ public sealed partial class MainWindow : Window {
         }
     }
 
-    /// <summary>
-    /// Sends one command while holding busy and the busy ring, renders the status the reply
-    /// carries and shows its error. Null when another action is running or no provider answered.
-    /// </summary>
+    // Sends one command while holding busy and the busy ring, renders the status the reply
+    // carries and shows its error. Null when another action is running or no provider answered.
     private async Task<ProviderReply?> ExecuteAsync(ProviderCommand command) {
         if (busy || exiting) return null;
         busy = true;
@@ -304,9 +302,7 @@ public sealed partial class MainWindow : Window {
         try { ClientLog.Write(configuration, eventName, fields); } catch (Exception) { }
     }
 
-    /// <summary>
-    /// Reads the status again and rebuilds the change and activity rows from it.
-    /// </summary>
+    // Reads the status again and rebuilds the change and activity rows from it.
     private async Task RefreshAllAsync() {
         renderedChanges = renderedActivity = null;
         await ExecuteAsync(new ProviderCommand("status"));
@@ -325,10 +321,8 @@ public sealed partial class MainWindow : Window {
         SetBarOpen(StorageFullBar, url is not null);
     }
 
-    /// <summary>
-    /// Sends a connect or disconnect and keeps the busy ring on until the polled status shows the
-    /// provider settled that request. A refused request puts the switch back.
-    /// </summary>
+    // Sends a connect or disconnect and keeps the busy ring on until the polled status shows the
+    // provider settled that request. A refused request puts the switch back.
     private async Task RequestDriveAsync(string driveId, string action) {
         var reply = await ExecuteAsync(new ProviderCommand(action, driveId));
         if (reply is not {Error: null, Request: { } request}) {
@@ -378,10 +372,8 @@ public sealed partial class MainWindow : Window {
         return await client.SendAsync(new ProviderCommand("status"), timeout.Token);
     }
 
-    /// <summary>
-    /// Starts the provider beside the app with this configuration and waits up to 30 seconds for it
-    /// to answer; a provider that exits first is reported with its exit code.
-    /// </summary>
+    // Starts the provider beside the app with this configuration and waits up to 30 seconds for it
+    // to answer; a provider that exits first is reported with its exit code.
     private async Task<ProviderReply> LaunchProviderAsync() {
         providerProcess?.Dispose();
         providerProcess = null;
@@ -401,10 +393,8 @@ public sealed partial class MainWindow : Window {
         }
     }
 
-    /// <summary>
-    /// Takes an answering provider: keeps its process (also one this window did not start, so exit
-    /// can wait for it) and renders its status.
-    /// </summary>
+    // Takes an answering provider: keeps its process (also one this window did not start, so exit
+    // can wait for it) and renders its status.
     private void AcceptProvider(ProviderReply reply) {
         var status = reply.Status;
         if (providerProcess is null or {HasExited: true} || providerProcess.Id != status.ProcessId) {
@@ -424,11 +414,9 @@ public sealed partial class MainWindow : Window {
         Render(status);
     }
 
-    /// <summary>
-    /// Polls the status. When the provider stops answering and its process is gone, it is started
-    /// again, waiting 5 s, 10 s, 20 s between failed attempts; after three failures restarts pause
-    /// until Try again. A minute of answers starts the count over.
-    /// </summary>
+    // Polls the status. When the provider stops answering and its process is gone, it is started
+    // again, waiting 5 s, 10 s, 20 s between failed attempts; after three failures restarts pause
+    // until Try again. A minute of answers starts the count over.
     private async Task PollAsync() {
         if (polling || busy || exiting) return;
         polling = true;

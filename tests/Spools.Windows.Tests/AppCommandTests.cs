@@ -16,6 +16,7 @@ public sealed class AppCommandTests
         new("cancelUpload", UploadId: "upl_missing"), new("dismissUpload", UploadId: "upl_missing"),
         new("mount", "drv_studio"), new("unmount", "drv_studio"), new("mountProxies", "drv_studio"),
         new("unmountProxies", "drv_studio"), new("checkUpdate"),
+        new("uploadDestinations", "drv_studio"), new("upload", "drv_studio", SourcePath: "missing.txt", ParentId: "nod_missing"),
     ];
 
     [Fact]
