@@ -174,13 +174,18 @@ public sealed class CrashReporting : IDisposable
                     var native = nativePath is null ? [] : ReadEnvelope(nativePath);
                     using var importing = new CrashReportQueue(configuration, process, run.Release, enabled: true);
                     importing.Enqueue(managed, native, new(File.GetLastWriteTimeUtc(File.Exists(managedPath) ? managedPath : nativePath!)));
-                    // The run is deleted only after its report is queued. On a caught failure it
-                    // stays for the next start.
+                    // The run is deleted only after its report is queued. On a caught failure other
+                    // than invalid data it stays for the next start.
                     DeleteRun(path);
                 }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or InvalidDataException)
                 {
                     Log("crash_report_import_failed", new { process, errorType = ex.GetType().Name });
+                    // Invalid metadata or envelopes stay invalid, so that run is deleted rather
+                    // than retried on every start.
+                    if (ex is InvalidDataException)
+                        try { DeleteRun(path); }
+                        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
                 }
             }
             ct.ThrowIfCancellationRequested();

@@ -5,7 +5,7 @@ namespace Spools.Windows.Tests;
 
 public sealed class CrashReportTests
 {
-    private static byte[] Envelope(Guid id, bool handled = false, string extra = "") => Encoding.UTF8.GetBytes((
+    internal static byte[] Envelope(Guid id, bool handled = false, string extra = "") => Encoding.UTF8.GetBytes((
         """{"event_id":"ID"}""" + "\n" + """{"type":"event"}""" + "\n" +
         """{"event_id":"ID","platform":"csharp","user":{"email":"me@example.com"},"exception":{"values":[{"type":"System.InvalidOperationException","value":"secret","mechanism":{"handled":HANDLED}}]}}""" +
         "\n").Replace("ID", id.ToString()).Replace("HANDLED", handled ? "true" : "false") + extra);
