@@ -251,6 +251,10 @@ public sealed class CrashReporting : IDisposable
         if (disposed) return;
         disposed = true;
         Stop();
+        // Delivery can still assign the queue after Stop, so it is awaited and the queue disposed
+        // again, as SetEnabledAsync does.
+        Delivery.GetAwaiter().GetResult();
+        queue?.Dispose(); queue = null;
         lifetime.Dispose();
     }
     private void Log(string name, object fields)
