@@ -108,11 +108,11 @@ public sealed class CrashReportQueue : IDisposable
                 {
                     report = JsonSerializer.Deserialize<Report>(File.ReadAllBytes(file));
                     // Stored reports are checked again before sending. Unreadable or invalid ones
-                    // are deleted rather than retried.
+                    // are deleted rather than retried; one the trim already deleted is skipped.
                     if (report is not null)
                         CrashReportPrivacy.Prepare(report.Envelope, report.Release, report.Process, report.CapturedAt);
                 }
-                catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidDataException or NotSupportedException)
+                catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidDataException or NotSupportedException or FileNotFoundException)
                 {
                     report = null;
                 }
