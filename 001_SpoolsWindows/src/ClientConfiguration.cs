@@ -49,8 +49,10 @@ public sealed record ClientConfiguration(
     {
         get
         {
+            // The Windows identity holds a token handle, so it is disposed once its SID is read.
+            using var windows = OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent() : null;
             var bytes = System.Text.Encoding.UTF8.GetBytes(
-                $"{(OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value : Environment.UserName)}|{ApiOrigin}|{OAuthClientId}");
+                $"{(windows is not null ? windows.User?.Value : Environment.UserName)}|{ApiOrigin}|{OAuthClientId}");
             return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))[..24];
         }
     }
