@@ -32,7 +32,7 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
                     command.Kind is not ("createFolder" or "createFile" or "replaceFile" or "rename" or "move" or "trash" or "restore") ||
                     (command.Kind == "replaceFile" && string.IsNullOrWhiteSpace(command.TargetNodeId)) ||
                     ((command.StorageFull || command.MissingTarget) && !command.HasContents) ||
-                    (command.Kind == "trash" && (!command.Ready || command.DisplacedBy is not null)) ||
+                    (command.Kind != "trash" && (!command.Ready || command.DisplacedBy is not null)) ||
                     (command.DisplacedBy is not null && string.IsNullOrWhiteSpace(command.DisplacedBy)) ||
                     command.Node is null || command.Node.DriveId != state.Drive.Id || string.IsNullOrWhiteSpace(command.Node.Id) || string.IsNullOrWhiteSpace(command.Node.Name)) ||
                 (from command in state.Commands select command.Id).Distinct().Count() != state.Commands.Length)

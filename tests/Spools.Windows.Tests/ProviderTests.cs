@@ -337,6 +337,30 @@ public sealed class ProviderTests
     });
 
     [Fact]
+    public Task ADeletionPendingWhenTheProviderIsKilledIsSentAfterARestart() => Run(async (server, configuration) =>
+    {
+        (await SignInTests.SignInAsync(configuration)).Dispose();
+        var readme = server.State.NodeAt("drv_studio", "readme.txt")!;
+        var file = Path.GetTempFileName();
+        using (var process = StartProcess(server, file))
+            try
+            {
+                var client = new ProviderClient(configuration);
+                await FirstStatusAsync(client);
+                await Until(() => client.SendAsync(new("mount", "drv_studio"), default).Result.Error is null);
+                await Until(() => client.SendAsync(new("status"), default).Result.Status.Drives.Any(drive => drive.State == "connected"));
+                // A program holds the file open, sharing delete, so the deletion waits for its close.
+                Assert.Equal("ok\n", await Dokan("Z:\\", "open \\readme.txt ReadWrite,Delete"));
+                Assert.Equal("ok\n", await Dokan("Z:\\", "rm \\readme.txt"));
+                process.Kill();
+                await process.WaitForExitAsync();
+            }
+            finally { if (!process.HasExited) process.Kill(); File.Delete(file); }
+        await using var restarted = new Provider(configuration);
+        await Until(() => server.State.Node(readme.Id)!.Deleted);
+    });
+
+    [Fact]
     public Task AnOpenFileBlocksAnUpdateButNotAStop() => Run(async (server, configuration) =>
     {
         await using var provider = await SignedInAsync(configuration);
