@@ -127,6 +127,8 @@ internal sealed class DriveVolume(
     public int ProjectedNameCount => entries.Values.Count(entry => entry.Path != "\\" && entry.Name != entry.Node.Name);
     private string BasePath => $"/api/organizations/{Uri.EscapeDataString(Drive.OrganizationId)}/storage/desktop";
 
+    public void Enable() => enabled = true;
+
     public void Disable()
     {
         enabled = false;

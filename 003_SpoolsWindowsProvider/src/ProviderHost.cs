@@ -1476,11 +1476,14 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 			await DisconnectAllAsync(false);
 			await Locked(() =>
 			{
-				// Any mount still present means a disconnect failed. closing is reset so the
-				// provider keeps running and reconnecting, and the first link error is reported.
+				// Any mount still present means a disconnect failed. closing is reset, the volumes
+				// still mounted are enabled and saved connections re-armed, so the provider keeps
+				// running and reconnecting, and the first link error is reported.
 				if (mounts.Count > 0)
 				{
 					closing = false;
+					foreach (var mount in mounts.Values) mount.Volume.Enable();
+					ArmSavedConnections();
 					throw new IOException(links.Values.Select(link => link.Error).FirstOrDefault(message => message is not null)
 					?? "Windows could not disconnect the Drive. Close applications using it and retry.");
 				}

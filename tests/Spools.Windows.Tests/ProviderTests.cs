@@ -337,6 +337,23 @@ public sealed class ProviderTests
     });
 
     [Fact]
+    public Task AStopThatCannotDisconnectADriveKeepsRunningAndReconnectsTheOthers() => Run(async (server, configuration) =>
+    {
+        var provider = await SignedInAsync(configuration);
+        var z = (await provider.SettleAsync("mount", "drv_studio")).MountPoint!;
+        var y = (await provider.SettleAsync("mount", "drv_archive")).MountPoint!;
+        // Y: is taken away outside the provider, so the stop's own removal of it fails.
+        Assert.True(new DokanNet.Dokan(new DokanNet.Logging.NullLogger()).RemoveMountPoint(y));
+        Assert.NotNull((await provider.RunAsync("stop")).Error);
+        Assert.False(provider.Host.Stopping);
+        await Until(() => provider.Drive("drv_studio").State == "connected");
+        Assert.EndsWith("ok\n", await Dokan(z, "ls \\"));
+        await provider.SettleAsync("unmount", "drv_studio");
+        // Y: still cannot be removed, so the host's own disposal reports it.
+        await Assert.ThrowsAsync<IOException>(() => provider.DisposeAsync().AsTask());
+    });
+
+    [Fact]
     public Task ADeletionPendingWhenTheProviderIsKilledIsSentAfterARestart() => Run(async (server, configuration) =>
     {
         (await SignInTests.SignInAsync(configuration)).Dispose();
