@@ -174,6 +174,7 @@ internal class Program
 
                 var json = builder.ToString();
                 Task<ProviderReply> work;
+                var shutdown = false;
                 try
                 {
                     var request = JsonSerializer.Deserialize(
@@ -182,9 +183,9 @@ internal class Program
                         throw new IOException("Bad Drive request.");
                     if (request.Action == "shutdown")
                     {
-                        // This ends the accept loop and cancels other in-flight requests through
-                        // stopped.Token.
-                        await stopped.CancelAsync();
+                        // Once its reply is sent, this ends the accept loop and cancels other
+                        // in-flight requests through stopped.Token.
+                        shutdown = true;
                         work = Task.FromResult(ProviderReply.Ok());
                     }
                     else
@@ -256,9 +257,9 @@ internal class Program
                 {
                     flush.GetAwaiter().GetResult();
                 }
-                // A successful stop or stopForUpdate ends the accept loop once its reply is sent,
-                // and with it the process.
-                if (host.Stopping)
+                // A shutdown, or a successful stop or stopForUpdate, ends the accept loop once its
+                // reply is sent, and with it the process.
+                if (shutdown || host.Stopping)
                     await stopped.CancelAsync();
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
