@@ -214,8 +214,10 @@ internal class Program
                     replyCancellation.CancelAfter(
                         TimeSpan.FromSeconds(configuration.PipeReadTimeoutSeconds));
                     // A timeout here throws an OperationCanceledException that is not from ct. It
-                    // is logged below, and the client gets no reply.
-                    reply = await task.WaitAsync(replyCancellation.Token);
+                    // is logged below, and the client gets no reply. A host fault becomes a
+                    // failure reply.
+                    try { reply = await task.WaitAsync(replyCancellation.Token); }
+                    catch (Exception exception) when (exception is not OperationCanceledException) { reply = ProviderReply.Fail(exception.Message); }
                 }
                 else
                 {
