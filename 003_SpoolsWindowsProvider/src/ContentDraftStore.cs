@@ -127,9 +127,11 @@ internal sealed class ContentDraftStore(ClientConfiguration configuration) : IDi
         {
             if (writers[id] > 1) { writers[id]--; return; }
             writers.Remove(id);
-            // The last writer closing seals the draft, after which OpenWriter refuses it.
+            // The last writer closing seals the draft, after which OpenWriter refuses it. A draft
+            // retired with no handles left is collected now.
             drafts[id].Seal();
             try { ClientLog.Write(configuration, "file_draft_sealed", new { nodeId = id, bytes = drafts[id].Length }); } catch (Exception) { }
+            Collect(id);
         }
     }
 
