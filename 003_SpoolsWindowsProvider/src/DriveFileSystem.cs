@@ -185,7 +185,14 @@ internal sealed class DriveFileSystem(DriveVolume volume, ClientConfiguration co
 						throw;
 					}
 				}
-				var opened = new OpenHandle(entry.Node, share, reads, deletes, writes, append) { Metadata = metadata, Draft = volume.AcquireDraft(entry.Node) };
+				OpenHandle opened;
+				// If acquiring the draft fails, the writer opened above is closed as well.
+				try { opened = new OpenHandle(entry.Node, share, reads, deletes, writes, append) { Metadata = metadata, Draft = volume.AcquireDraft(entry.Node) }; }
+				catch
+				{
+					if (writes) volume.CloseWriter(entry.Node.Id);
+					throw;
+				}
 				handles.Add(opened);
 				info.Context = opened;
 				info.IsDirectory = entry.IsDirectory;
