@@ -81,9 +81,9 @@ public sealed partial class MainWindow : Window
             .OrderBy(item => item.Category == "problems" ? 0 : 1)
             .ThenByDescending(item => item.Time == default ? DateTimeOffset.MaxValue : item.Time)
             .ToArray();
-        // Drive permissions are part of the fingerprint because RestoreEnabled depends on them.
-        // Otherwise a permission change with identical rows would be skipped.
-        var fingerprint = filter + JsonSerializer.Serialize(ordered) + JsonSerializer.Serialize(
+        // Sign-in state and Drive permissions are part of the fingerprint because RestoreEnabled
+        // depends on them. Otherwise a change of either with identical rows would be skipped.
+        var fingerprint = filter + status.SignedIn + JsonSerializer.Serialize(ordered) + JsonSerializer.Serialize(
             status.Drives.Select(drive => new { drive.Drive.Id, drive.Drive.Permission }));
         if (renderedActivity == fingerprint) return;
         renderedActivity = fingerprint;
