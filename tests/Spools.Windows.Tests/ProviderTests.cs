@@ -145,18 +145,21 @@ public sealed class ProviderTests
             }
             // Two runs of an earlier start: the newer one's metadata is too large, the older one holds a crash.
             var runs = Path.Combine(configuration.DataDirectory, "crash-capture", "provider");
-            foreach (var (run, metadata, written) in new[] { ("invalid", new string(' ', 5000), DateTime.UtcNow), ("crashed", "", DateTime.UtcNow.AddMinutes(-1)) })
+            foreach (var (metadata, written) in new[] { (new string(' ', 5000), DateTime.UtcNow), ("", DateTime.UtcNow.AddMinutes(-1)) })
             {
                 var folder = Directory.CreateDirectory(Path.Combine(runs, Guid.NewGuid().ToString("N"))).FullName;
                 File.WriteAllText(Path.Combine(folder, "run.json"), $$"""{"Release":"spools-windows@1.0","StartedAt":"{{DateTimeOffset.UtcNow:O}}"}""" + metadata);
                 File.WriteAllBytes(Path.Combine(folder, "managed.envelope"), CrashReportTests.Envelope(Guid.NewGuid()));
                 Directory.SetLastWriteTimeUtc(folder, written);
             }
-            using var provider = StartProcess(server, file, Path.Combine(artifacts, "bin", "Spools.Windows.Provider", "debug"));
-            await FirstStatusAsync(new ProviderClient(configuration));
-            // The invalid run is dropped and the crashed one still reaches the server.
-            await Until(() => server.State.CrashEnvelopes.Length == 1 && Directory.GetDirectories(runs).Length == 1);
-            provider.Kill();
+            using (var provider = StartProcess(server, file, Path.Combine(artifacts, "bin", "Spools.Windows.Provider", "debug")))
+                try
+                {
+                    await FirstStatusAsync(new ProviderClient(configuration));
+                    // The invalid run is dropped and the crashed one still reaches the server.
+                    await Until(() => server.State.CrashEnvelopes.Length == 1 && Directory.GetDirectories(runs).Length == 1);
+                }
+                finally { provider.Kill(); }
             Assert.Contains("crash_reporting_started", File.ReadAllText(Path.Combine(configuration.DataDirectory, "provider.jsonl")));
         }
         finally { Directory.Delete(artifacts, true); File.Delete(file); }
