@@ -137,7 +137,7 @@ public sealed class ProviderTests
         var file = Path.GetTempFileName();
         try
         {
-            using (var build = Process.Start(new ProcessStartInfo("dotnet", ["build", Path.Combine(ProjectRoot(), "003_SpoolsWindowsProvider"), "-v", "q",
+            using (var build = Process.Start(new ProcessStartInfo("dotnet", ["build", Path.Combine(ProjectRoot(), "src", "Spools.Windows.Provider"), "-v", "q",
                 "--artifacts-path", artifacts, "-p:SpoolsCrashDsn=" + server.Origin.Replace("://", "://key@") + "/1"]))!)
             {
                 await build.WaitForExitAsync();
