@@ -5,7 +5,7 @@ namespace Spools.Windows.Tests;
 
 public sealed class AppCommandTests
 {
-    /// <summary>Every action the app's window sends (002_SpoolsWindowsApp/src), with the values it sends along.</summary>
+    /// <summary>Every action the app's window sends (src/Spools.Windows.App), with the values it sends along.</summary>
     private static readonly ProviderCommand[] AppCommands =
     [
         new("status"), new("signIn"), new("cancelSignIn"), new("refresh"), new("signOut"), new("clearCache"),
