@@ -105,7 +105,7 @@ public static class CrashReportPrivacy
 
         // The timestamp comes from the caller and the level is forced to fatal. Any platform other
         // than csharp becomes native.
-        var event_ = new JsonObject
+        var sanitized = new JsonObject
         {
             ["event_id"] = eventId.ToString("N"),
             ["timestamp"] = capturedAt,
@@ -128,12 +128,12 @@ public static class CrashReportPrivacy
                         Symbol(contextElement, context, key);
                     target[area] = context;
                 }
-            event_["contexts"] = target;
+            sanitized["contexts"] = target;
         }
         if (source.TryGetProperty("threads", out JsonElement threads) && threads.ValueKind == JsonValueKind.Object &&
             threads.TryGetProperty("values", out JsonElement threadValues) && threadValues.ValueKind == JsonValueKind.Array)
         {
-            var values2 = new JsonArray();
+            var keptThreads = new JsonArray();
             // Keeps the first 128 threads and skips non-object entries.
             foreach (JsonElement item in threadValues.EnumerateArray().Take(128))
                 if (item.ValueKind == JsonValueKind.Object)
@@ -142,14 +142,14 @@ public static class CrashReportPrivacy
                     Number(item, target, "id");
                     Boolean(item, target, "crashed");
                     if (item.TryGetProperty("stacktrace", out JsonElement stack)) target["stacktrace"] = Stack(stack);
-                    values2.Add(target);
+                    keptThreads.Add(target);
                 }
-            event_["threads"] = new JsonObject { ["values"] = values2 };
+            sanitized["threads"] = new JsonObject { ["values"] = keptThreads };
         }
         if (source.TryGetProperty("debug_meta", out JsonElement debugMeta) && debugMeta.ValueKind == JsonValueKind.Object &&
             debugMeta.TryGetProperty("images", out JsonElement imageValues) && imageValues.ValueKind == JsonValueKind.Array)
         {
-            var values2 = new JsonArray();
+            var keptImages = new JsonArray();
             // Keeps the first 512 images. Anything other than pe or pe_dotnet is dropped.
             foreach (JsonElement item in imageValues.EnumerateArray().Take(512))
             {
@@ -163,14 +163,14 @@ public static class CrashReportPrivacy
                         Symbol(item, target, key);
                     foreach (string key in new[] { "code_file", "debug_file" }) FileName(item, target, key);
                     Number(item, target, "image_size");
-                    values2.Add(target);
+                    keptImages.Add(target);
                 }
             }
-            event_["debug_meta"] = new JsonObject { ["images"] = values2 };
+            sanitized["debug_meta"] = new JsonObject { ["images"] = keptImages };
         }
 
         // Reuse one dedicated allow-list envelope type rather than forwarding any received headers.
-        byte[] finalEvent = JsonSerializer.SerializeToUtf8Bytes(event_);
+        byte[] finalEvent = JsonSerializer.SerializeToUtf8Bytes(sanitized);
         // The headers are rebuilt with the output's own length, so the result passes this method's
         // checks when it is stored and validated again.
         byte[] finalHeader = JsonSerializer.SerializeToUtf8Bytes(new { event_id = eventId.ToString("N") });
