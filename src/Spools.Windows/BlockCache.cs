@@ -87,8 +87,8 @@ public sealed class BlockCache:IDisposable{
    // For the first half second the window is 32 blocks. After that it is about ten seconds of
    // observed throughput, clamped to 32..128 blocks. For example, 20 MB read in 2 s gives 100
    // blocks.
-   var elapsed=Stopwatch.GetElapsedTime(state.Started).TotalSeconds;var rate=elapsed<.5?32L:Math.Clamp((long)((state.Position-state.Origin)/elapsed*10/BlockSize),32L,128L);
-   rate=Math.Min(rate,budget/2/BlockSize/readers.Count);state.End=Math.Min((length+BlockSize-1)/BlockSize,state.Start+rate);state.Next=Math.Max(state.Next,state.Start);
+   var elapsed=Stopwatch.GetElapsedTime(state.Started).TotalSeconds;var window=elapsed<.5?32L:Math.Clamp((long)((state.Position-state.Origin)/elapsed*10/BlockSize),32L,128L);
+   window=Math.Min(window,budget/2/BlockSize/readers.Count);state.End=Math.Min((length+BlockSize-1)/BlockSize,state.Start+window);state.Next=Math.Max(state.Next,state.Start);
    // Each stream has at most one worker, and no new worker starts while 64 are running.
    if(state.Running||state.Next>=state.End||prefetchTasks.Count>=64)return;state.Running=true;
    // The first 32 blocks past Start are fetched one at a time. Blocks further ahead go in batches
