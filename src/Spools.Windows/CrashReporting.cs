@@ -34,9 +34,9 @@ public sealed class CrashReporting : IDisposable
         this.process = process;
         root = Path.Combine(configuration.DataDirectory, "crash-capture", process);
         preference = Path.Combine(configuration.DataDirectory, "crash-reporting-enabled.json");
-        var value = typeof(CrashReporting).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-            .SingleOrDefault(value => value.Key == "SpoolsCrashDsn")?.Value;
-        endpoint = string.IsNullOrWhiteSpace(value) ? null : ParseDestination(value);
+        var dsn = typeof(CrashReporting).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .SingleOrDefault(attribute => attribute.Key == "SpoolsCrashDsn")?.Value;
+        endpoint = string.IsNullOrWhiteSpace(dsn) ? null : ParseDestination(dsn);
         // Reporting is on when no preference file exists.
         Enabled = !File.Exists(preference)
             || JsonSerializer.Deserialize<bool>(File.ReadAllText(preference));
@@ -282,7 +282,6 @@ public sealed class CrashReporting : IDisposable
     private sealed record Run(string Release, DateTimeOffset StartedAt);
     private sealed class LocalTransport(string path) : ITransport
     {
-        private string path = path;
         public async Task SendEnvelopeAsync(Envelope envelope, CancellationToken cancellationToken = default)
         {
             // The envelope is written to a temporary file and then moved, so the envelope file is
