@@ -14,16 +14,16 @@ public sealed partial class MainWindow
 
     private async Task DismissRecoveryAsync(string driveId)
     {
-        ContentDialog @in = new() { Title = "Discard recovered changes?", Content = "All pending changes for this Drive will be removed after verifying the saved recovery copy. Incomplete files still need their missing original bytes. " + "Recovery copies and changes already saved on the server remain. Unfinished server uploads will be cancelled when access is available.", PrimaryButtonText = "Discard now", CloseButtonText = "Keep changes", XamlRoot = Content.XamlRoot };
-        if (await @in.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) _ = await ExecuteAsync(new ProviderCommand("discardRecovered", driveId, null, null, null, null, null));
+        ContentDialog dialog = new() { Title = "Discard recovered changes?", Content = "All pending changes for this Drive will be removed after verifying the saved recovery copy. Incomplete files still need their missing original bytes. " + "Recovery copies and changes already saved on the server remain. Unfinished server uploads will be cancelled when access is available.", PrimaryButtonText = "Discard now", CloseButtonText = "Keep changes", XamlRoot = Content.XamlRoot };
+        if (await dialog.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) _ = await ExecuteAsync(new ProviderCommand("discardRecovered", driveId, null, null, null, null, null));
     }
 
     private async Task RetryChangesAsync(string driveId) => await ExecuteAsync(new ProviderCommand("retryChanges", driveId, null, null, null, null, null));
 
     private async Task ResolveChangesAsync(string driveId)
     {
-        ContentDialog @in = new() { Title = "Discard pending Drive changes?", Content = "Pending folder creations, renames, moves and deletions for this Drive will be discarded. Changes already saved on the server remain. This action is unavailable while unsent file contents remain.", PrimaryButtonText = "Use server version", CloseButtonText = "Keep changes", XamlRoot = Content.XamlRoot };
-        if (await @in.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) await ExecuteAsync(new ProviderCommand("useServerVersion", driveId, null, null, null, null, null));
+        ContentDialog dialog = new() { Title = "Discard pending Drive changes?", Content = "Pending folder creations, renames, moves and deletions for this Drive will be discarded. Changes already saved on the server remain. This action is unavailable while unsent file contents remain.", PrimaryButtonText = "Use server version", CloseButtonText = "Keep changes", XamlRoot = Content.XamlRoot };
+        if (await dialog.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) await ExecuteAsync(new ProviderCommand("useServerVersion", driveId, null, null, null, null, null));
     }
 
     private async Task DismissRecoveredFileAsync(string id) => await ExecuteAsync(new ProviderCommand("dismissRecovered", UploadId: id));
@@ -67,7 +67,7 @@ public sealed partial class MainWindow
         /// <summary>
         /// Any close, whatever the button, marks the dialog closed.
         /// </summary>
-        internal void OnDialogClosing(ContentDialog p, ContentDialogClosingEventArgs @as) => closed = true;
+        internal void OnDialogClosing(ContentDialog sender, ContentDialogClosingEventArgs args) => closed = true;
     }
 
     private sealed class ActivityRowProjection
