@@ -154,9 +154,9 @@ public sealed partial class MainWindow
                 uploadRows.Add(upload.Id, row);
             }
             var finished = upload.State is "completed" or "cancelled";
-            var improvable = upload.State == "quotaPaused" || (!upload.Mounted && upload.State is "failed" or "paused");
+            var attention = upload.State == "quotaPaused" || (!upload.Mounted && upload.State is "failed" or "paused");
             // Attention wins over finished, and finished wins over active.
-            var target = improvable ? AttentionUploadRows : finished ? FinishedUploadRows : ActiveUploadRows;
+            var target = attention ? AttentionUploadRows : finished ? FinishedUploadRows : ActiveUploadRows;
             // A card can have only one parent, so it must leave its old panel before being added
             // to the new one. It is moved only when the section changes.
             if (row.Card.Parent != target)
@@ -201,7 +201,7 @@ public sealed partial class MainWindow
                 noteLines.Add("Saved through the Drive. Retry and recovery are under its pending Drive changes.");
             row.Note.Text = string.Join("\n", noteLines);
             row.Note.Visibility = noteLines.Count > 0 ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-            row.Progress.Visibility = finished || improvable ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
+            row.Progress.Visibility = finished || attention ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
             // A zero total has no meaningful ratio, so the bar is indeterminate and its value is
             // forced to 0 below.
             row.Progress.IsIndeterminate = upload.State is "staging" or "queued" or "pending" || upload.TotalBytes == 0;
