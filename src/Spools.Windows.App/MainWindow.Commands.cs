@@ -33,7 +33,7 @@ public sealed partial class MainWindow
         try { Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true }); }
         catch (Exception e) { ShowError("Could not open the recovered file's folder: " + e.Message); }
     }
-    private async void CheckUpdatesButton_Click(object sender, RoutedEventArgs e)
+    private async void InstallUpdateClicked(object sender, RoutedEventArgs e)
     {
         // An installer that is already downloaded and verified skips the confirmation and exits
         // straight away.
