@@ -1305,7 +1305,7 @@ internal sealed class DriveVolume(
                     try { return cache.Read(Drive, draft.Source, offset, target, false); }
                     catch (Exception error)
                     {
-                        for (var current = (Exception?)error; current != null; current = current.InnerException)
+                        for (var current = error; current != null; current = current.InnerException)
                         {
                             // Access ended while the draft waited in queue; retrying cannot recover it.
                             if (current is ApiException { Status: 403 or 404 or 410 })
