@@ -379,14 +379,13 @@ internal sealed class DriveVolume(
                     !dependent.Contains(command.Node.Id) || (!command.HasContents && original.TargetNodeId != null))
                     .Select(command =>
                     {
-                        var item = command with
+                        return command with
                         {
                             Node = dependent.Contains(command.Node.Id)
                                 ? command.Node with { Id = original.TargetNodeId! } : command.Node,
                             DisplacedBy = command.DisplacedBy != null && dependent.Contains(command.DisplacedBy)
                                 ? displaced.DisplacedBy : command.DisplacedBy
                         };
-                        return item;
                     }).ToArray();
                 Publish(nodes, cursor, persist: false, replacementCommands,
                     () => changes.RetryStorageFull(Drive.Id, commandId, replacementCommands));
