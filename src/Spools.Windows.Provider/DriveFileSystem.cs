@@ -100,12 +100,12 @@ internal sealed class DriveFileSystem(DriveVolume volume, ClientConfiguration co
 					if (!driveStream && !stream.Equals("studio.elrerex.node-id",
 						    StringComparison.OrdinalIgnoreCase))
 						return NtStatus.ObjectNameNotFound;
-					if(!volume.TryGetEntry(fileName[..streamIndex], out var providerStream) || volume.IsDeletePending(providerStream.Node.Id))
+					if(!volume.TryGetEntry(fileName[..streamIndex], out var streamOwner) || volume.IsDeletePending(streamOwner.Node.Id))
 						return NtStatus.ObjectNameNotFound;
-					var identity = volume.ReadIdentity(providerStream.Node, driveStream);
+					var identity = volume.ReadIdentity(streamOwner.Node, driveStream);
 					// Not added to handles, so it never blocks or is blocked by other opens.
 					// Cleanup skips it, but CloseFile still decrements openFiles.
-					info.Context = new OpenHandle(providerStream.Node, share, true, false, false, false)
+					info.Context = new OpenHandle(streamOwner.Node, share, true, false, false, false)
 						{ Identity = identity };
 					info.IsDirectory = false;
 					openFiles++;
