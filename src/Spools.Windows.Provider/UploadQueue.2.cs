@@ -120,7 +120,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
  async Task<Exception> RecheckAccessAsync(Job job, Exception error, CancellationToken ct) {
   if (error is not ApiException { Status: 403 }) return error;
   try {
-   var drive = (await rt.GetAsync<DrivesResponse>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/desktop/drives", ct)).Drives.Any(drive => drive.Id == job.Drive.Id && drive.OrganizationId == job.Drive.OrganizationId && drive.Permission is "edit" or "manage");
+   var drive = (await api.GetAsync<DrivesResponse>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/desktop/drives", ct)).Drives.Any(drive => drive.Id == job.Drive.Id && drive.OrganizationId == job.Drive.OrganizationId && drive.Permission is "edit" or "manage");
    Log(drive ? "upload_access_confirmed" : "upload_access_revoked", job);
    return drive ? new HttpRequestException("Upload request denied while Drive access remains writable. Retrying automatically.", error, HttpStatusCode.Forbidden) : error;
   } catch (Exception checkError) { Log("upload_access_recheck_failed", job, error: checkError); return checkError; }
@@ -174,7 +174,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
    foreach (var job in jobs.Where(job => ids.Contains(job.Id))) {
     // Clearing Mounted hands the job to RunAsync, which aborts server sessions because Cancel is
     // set. Signed out, it waits paused.
-    job.Cancel = true; job.Mounted = false; job.State = rt.SignedIn ? "queued" : "paused"; job.Error = rt.SignedIn ? null : "Sign in and retry to finish cancelling the server upload.";
+    job.Cancel = true; job.Mounted = false; job.State = api.SignedIn ? "queued" : "paused"; job.Error = api.SignedIn ? null : "Sign in and retry to finish cancelling the server upload.";
     Save(job);
    }
    foreach (var id in ids) if (mountedTasks.Remove(id, out var run)) run.Cancellation.Dispose();
@@ -198,12 +198,12 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
   if (job.Publication == null && entry.Session != null) {
    var sessionPath = $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads/{Uri.EscapeDataString(entry.Session)}?driveId={Uri.EscapeDataString(job.Drive.Id)}";
    SessionResponse status;
-   try { status = await rt.GetAsync<SessionResponse>(sessionPath); }
+   try { status = await api.GetAsync<SessionResponse>(sessionPath); }
    catch (ApiException error) when (error.Status == 404) { return null; }
    if (status.Upload.State != "completed") {
     try { await AbortDraftAsync(id); return null; }
     catch (ApiException error) when (error.Status == 409) {
-     status = await rt.GetAsync<SessionResponse>(sessionPath);
+     status = await api.GetAsync<SessionResponse>(sessionPath);
      if (status.Upload.State != "completed") throw;
     }
    }
@@ -213,7 +213,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
    lock (gate) { job.Publication = publication; Save(job); }
   }
   if (job.Publication == null) return null;
-  var nodes = await rt.GetSnapshotAsync(job.Drive);
+  var nodes = await api.GetSnapshotAsync(job.Drive);
   var node = nodes.Items.SingleOrDefault(item => item.Id == job.Publication!.NodeId);
   if (node == null || node.ContentVersionId != job.Publication!.FileVersionId) throw new ApiException(409, null);
   if (node.Kind != "file" || node.SizeBytes != entry.Size) throw new IOException("Published file size does not match the local draft. Local bytes are retained.");
@@ -227,7 +227,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
   if (job == null || job.Publication != null) return;
   foreach (var entry in job.Entries.Where(entry => entry.Session != null)) {
    try {
-    await rt.PostAsync<JsonElement>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads/{Uri.EscapeDataString(entry.Session!)}/abort?driveId={Uri.EscapeDataString(job.Drive.Id)}", new { }, CancellationToken.None);
+    await api.PostAsync<JsonElement>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads/{Uri.EscapeDataString(entry.Session!)}/abort?driveId={Uri.EscapeDataString(job.Drive.Id)}", new { }, CancellationToken.None);
    } catch (ApiException error) when (error.Status == 404) { }
   }
   Log("mounted_upload_conflict_aborted", job);
@@ -254,7 +254,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
  }
  async Task<PublishedFile> ReplayCompletionAsync(Job job, Entry entry, CancellationToken ct) {
   if (entry.Chunked == true) {
-   var chunked = await rt.PostAsync<ChunkedCompletion>(SessionPath(job, entry) + "/chunks/complete?driveId=" + Uri.EscapeDataString(job.Drive.Id), new { }, ct);
+   var chunked = await api.PostAsync<ChunkedCompletion>(SessionPath(job, entry) + "/chunks/complete?driveId=" + Uri.EscapeDataString(job.Drive.Id), new { }, ct);
    if (chunked.Result != "published") throw new IOException("Chunked upload publication is incomplete.");
    return await ConfirmCompletionAsync(job, entry, new(chunked.File, chunked.Node), ct);
   }
@@ -267,7 +267,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
    throw new IOException("Upload completion did not identify its published file.");
   // Mounted callers verify the node against a drive snapshot themselves.
   if (job.Mounted) return completed.File;
-  var node = completed.Node ?? (await rt.GetAsync<NodeResponse>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/desktop/nodes/{Uri.EscapeDataString(completed.File.NodeId)}?driveId={Uri.EscapeDataString(job.Drive.Id)}", ct)).Node;
+  var node = completed.Node ?? (await api.GetAsync<NodeResponse>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/desktop/nodes/{Uri.EscapeDataString(completed.File.NodeId)}?driveId={Uri.EscapeDataString(job.Drive.Id)}", ct)).Node;
   if (node is null || node.Id != completed.File.NodeId || node.DriveId != job.Drive.Id || node.Kind != "file" || node.ContentVersionId != completed.File.FileVersionId || node.SizeBytes != entry.Size) {
    Log("upload_publication_invalid", job, entry: entry);
    throw new IOException("Upload publication does not match the staged file. Local bytes are retained.");

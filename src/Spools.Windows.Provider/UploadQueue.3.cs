@@ -21,7 +21,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                     var answered = true;
                     try
                     {
-                        var options = await rt.GetAsync<UploadOptions>(
+                        var options = await api.GetAsync<UploadOptions>(
                             $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/upload-options?driveId={Uri.EscapeDataString(job.Drive.Id)}", ct);
                         cached = (options.Chunked, null);
                     }
@@ -134,7 +134,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         entry.Operation = "source_chunks";
         try
         {
-            var source = await rt.GetAsync<VersionChunks>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/versions/{Uri.EscapeDataString(version)}/chunks?driveId={Uri.EscapeDataString(job.Drive.Id)}", ct);
+            var source = await api.GetAsync<VersionChunks>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/versions/{Uri.EscapeDataString(version)}/chunks?driveId={Uri.EscapeDataString(job.Drive.Id)}", ct);
             return source.Chunks;
         }
         catch (Exception failure) when (!ct.IsCancellationRequested && failure is not UnauthorizedAccessException && !LocalReplica.IsTransient(failure))
@@ -163,7 +163,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         else
         {
             job.Operation = "read_chunks";
-            response = await rt.GetAsync<ChunkedResponse>($"{SessionPath(job, entry)}/chunks{query}", ct);
+            response = await api.GetAsync<ChunkedResponse>($"{SessionPath(job, entry)}/chunks{query}", ct);
         }
         // A session created or resumed after the server already published it is replayed, not
         // uploaded again.
@@ -177,7 +177,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
             var offset = response.Chunks.ReceivedChunkCount;
             if (offset < 0 || offset >= hashes.Length) throw new IOException("Invalid chunk list status.");
             job.Operation = "append_chunks";
-            response = await rt.PostAsync<ChunkedResponse>($"{sessionPath}/chunks{query}", new
+            response = await api.PostAsync<ChunkedResponse>($"{sessionPath}/chunks{query}", new
             {
                 chunks = ChunkPage(hashes, entry.Size, offset),
                 offset
@@ -200,7 +200,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
             job.Operation = "complete_session";
             var done = together
                 ? await this.PostBatchAsync<ChunkedCompletion>(job.Drive, true, new { uploadSessionId = entry.Session }, ct, true)
-                : await rt.PostAsync<ChunkedCompletion>($"{sessionPath}/chunks/complete{query}", new { }, ct);
+                : await api.PostAsync<ChunkedCompletion>($"{sessionPath}/chunks/complete{query}", new { }, ct);
             if (done.Result == "published")
             {
                 return await ConfirmCompletionAsync(job, entry, new(done.File, done.Node), ct);
@@ -261,7 +261,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         // Saved before the request, so a create cut off by a crash is repeated (RepeatCreateAsync).
         lock (gate) { entry.CreatingSession = true; Save(job); }
         ChunkedResponse snapshot;
-        try { snapshot = await rt.PostAsync<ChunkedResponse>(
+        try { snapshot = await api.PostAsync<ChunkedResponse>(
             $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads",
             new
             {
@@ -370,7 +370,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
     {
         var destination = new Uri(url);
         // Plain http is accepted only when both the storage URL and the API origin are loopback.
-        if (destination.Scheme != Uri.UriSchemeHttps && !(destination.Scheme == Uri.UriSchemeHttp && destination.IsLoopback && new Uri(rs.ApiOrigin).IsLoopback)) throw new IOException("Uploads require secure storage URLs.");
+        if (destination.Scheme != Uri.UriSchemeHttps && !(destination.Scheme == Uri.UriSchemeHttp && destination.IsLoopback && new Uri(configuration.ApiOrigin).IsLoopback)) throw new IOException("Uploads require secure storage URLs.");
         using var request = new HttpRequestMessage(HttpMethod.Put, destination) { Content = content };
         // Signed headers such as Content-Type belong on the content. Anything else goes on the
         // request, and a header neither accepts fails the upload.
@@ -414,14 +414,14 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                 var query = $"?driveId={Uri.EscapeDataString(job.Drive.Id)}";
                 // The state is read first: a completed session is recorded as done, only a pending
                 // one is aborted, and any other state is left as it is.
-                var response = await rt.GetAsync<SessionResponse>(path + query, ct);
+                var response = await api.GetAsync<SessionResponse>(path + query, ct);
                 if (response.Upload.State == "completed")
                 {
                     entry.Done = true;
                     entry.Sent = entry.Size;
                 }
                 else if (response.Upload.State == "pending")
-                    await rt.PostAsync<JsonElement>(path + "/abort" + query, new { }, ct);
+                    await api.PostAsync<JsonElement>(path + "/abort" + query, new { }, ct);
             }
             job.Operation = "cleanup";
             // Staging is removed for every entry, whatever its session state.
@@ -433,7 +433,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         entry.Operation = "create_session";
         lock (gate) { entry.CreatingSession = true; Save(job); }
         SessionResponse response;
-        try { response = await rt.PostAsync<SessionResponse>(
+        try { response = await api.PostAsync<SessionResponse>(
             $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads",
             new
             {

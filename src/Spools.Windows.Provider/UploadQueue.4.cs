@@ -16,7 +16,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
             : error is HttpRequestException { StatusCode: { } code } ? (int?)code : null;
         try
         {
-            ClientLog.Write(rs, eventName, new
+            ClientLog.Write(configuration, eventName, new
             {
                 uploadId = job.Id, driveId = job.Drive.Id, state = job.State, retryAt = job.RetryAt,
                 failures = job.Failures, operation = entry?.Operation ?? job.Operation,
@@ -43,7 +43,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
             lock (gate)
             {
                 var active = driveParts.GetValueOrDefault(driveId);
-                var viewerBusy = ru.HasRecentViewerDownload(driveId);
+                var viewerBusy = cache.HasRecentViewerDownload(driveId);
                 // A zero reservation takes one of BatchedChunks slots; any other value is a byte
                 // budget for small files. For example, with 6 MiB reserved against an 8 MiB limit,
                 // a 3 MiB request waits. While the viewer is reading, a drive is admitted only if

@@ -67,7 +67,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                         Save(job);
                     }
                 }
-                var snapshot = await rt.GetSnapshotAsync(drive, token);
+                var snapshot = await api.GetSnapshotAsync(drive, token);
                 var node = snapshot.Items.SingleOrDefault(item => item.Id == job.Publication.NodeId);
                 // A missing node or a different content version means another write replaced this
                 // one, reported as 409.
@@ -176,7 +176,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                                     .Where(other => other == ordinal || !urls.ContainsKey(other) && !alreadyStored.Contains(other))
                                     .Take(SignedChunkBatch)
                                     .ToArray();
-                                var signedUrls = await queue.rt.PostAsync<ChunkUrlsResponse>(
+                                var signedUrls = await queue.api.PostAsync<ChunkUrlsResponse>(
                                     sessionPath + "/chunk-urls" + query, new { ordinals = batch }, ct);
                                 foreach (var chunk in signedUrls.ChunkUrls)
                                 {

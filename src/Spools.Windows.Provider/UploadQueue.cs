@@ -8,9 +8,9 @@ namespace Spools.Windows.Provider;
 
 sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi api, BlockCache cache)
     : IAsyncDisposable {
-    readonly DesktopApi rt = api;
-    readonly ClientConfiguration rs = configuration;
-    readonly BlockCache ru = cache;
+    readonly DesktopApi api = api;
+    readonly ClientConfiguration configuration = configuration;
+    readonly BlockCache cache = cache;
     bool disposed;
     readonly Dictionary<BatchKey, BatchQueue> batches = new();
     /// <summary>
@@ -190,7 +190,7 @@ sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi a
         if (entry.Folder) {
             entry.Operation = "create_folder";
             var now = DateTime.UtcNow;
-            var created = await rt.PostAsync<NodeResponse>(orgPath + "/desktop/commands" + query, new {
+            var created = await api.PostAsync<NodeResponse>(orgPath + "/desktop/commands" + query, new {
                 id = entry.Key, kind = "createFolder", baseVersion = (long?)null, targetNodeId = (string?)null,
                 node = new StorageNode(entry.Node!, job.Drive.Id, parent, "folder", entry.Name, 1, null, null, now, now, false)
             }, ct);
@@ -235,7 +235,7 @@ sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi a
         if (entry.Session is null) session = await CreateSessionAsync(job, entry, parent, ct);
         else {
             job.Operation = "read_session";
-            try { session = await rt.GetAsync<SessionResponse>(SessionPath(job, entry) + query, ct); }
+            try { session = await api.GetAsync<SessionResponse>(SessionPath(job, entry) + query, ct); }
             catch (ApiException error) when (error.Status == 404) {
                 lock (gate) { entry.Session = null; Save(job); }
                 throw new DiscardedUploadException(error);
@@ -267,7 +267,7 @@ sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi a
                             }), ct);
                         // An expired signature is signed again once, from the session's fresh part URLs.
                         if (response.StatusCode == HttpStatusCode.Forbidden && !refreshed) {
-                            var fresh = await rt.GetAsync<SessionResponse>(SessionPath(job, entry) + query, ct);
+                            var fresh = await api.GetAsync<SessionResponse>(SessionPath(job, entry) + query, ct);
                             lock (gate) foreach (var url in fresh.PartUrls ?? []) urls[url.PartNumber] = url;
                             continue;
                         }
