@@ -120,9 +120,9 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
  async Task<Exception> RecheckAccessAsync(Job job, Exception error, CancellationToken ct) {
   if (error is not ApiException { Status: 403 }) return error;
   try {
-   var drive = (await api.GetAsync<DrivesResponse>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/desktop/drives", ct)).Drives.Any(drive => drive.Id == job.Drive.Id && drive.OrganizationId == job.Drive.OrganizationId && drive.Permission is "edit" or "manage");
-   Log(drive ? "upload_access_confirmed" : "upload_access_revoked", job);
-   return drive ? new HttpRequestException("Upload request denied while Drive access remains writable. Retrying automatically.", error, HttpStatusCode.Forbidden) : error;
+   var writable = (await api.GetAsync<DrivesResponse>($"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/desktop/drives", ct)).Drives.Any(drive => drive.Id == job.Drive.Id && drive.OrganizationId == job.Drive.OrganizationId && drive.Permission is "edit" or "manage");
+   Log(writable ? "upload_access_confirmed" : "upload_access_revoked", job);
+   return writable ? new HttpRequestException("Upload request denied while Drive access remains writable. Retrying automatically.", error, HttpStatusCode.Forbidden) : error;
   } catch (Exception checkError) { Log("upload_access_recheck_failed", job, error: checkError); return checkError; }
  }
  private static bool Retryable(Exception error) => error switch {

@@ -260,8 +260,8 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         entry.Operation = "create_session";
         // Saved before the request, so a create cut off by a crash is repeated (RepeatCreateAsync).
         lock (gate) { entry.CreatingSession = true; Save(job); }
-        ChunkedResponse snapshot;
-        try { snapshot = await api.PostAsync<ChunkedResponse>(
+        ChunkedResponse response;
+        try { response = await api.PostAsync<ChunkedResponse>(
             $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads",
             new
             {
@@ -278,8 +278,8 @@ internal sealed partial class UploadQueue : IAsyncDisposable
             }, ct); }
         // The server answered: the create is not in doubt, so it is not repeated.
         catch (ApiException) { lock (gate) { entry.CreatingSession = false; Save(job); } throw; }
-        var published = snapshot.Upload.State == "completed";
-        lock (gate) { entry.Session = snapshot.Upload.Id; entry.CreatingSession = false; Save(job); }
+        var published = response.Upload.State == "completed";
+        lock (gate) { entry.Session = response.Upload.Id; entry.CreatingSession = false; Save(job); }
         {
             // A session that is already completed on create needs no chunked state or chunk list.
             if (!published)
@@ -293,7 +293,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         }
         if (published) return null;
         await WriteChunkListAsync(entry, digests, ct);
-        return snapshot;
+        return response;
     }
 
     private static void SetDestination(Dictionary<string, object?> body, Entry entry, string? parent)
@@ -387,7 +387,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         catch (IOException) { actual = null!; }
         // Any of these conditions makes the staged copy unusable: all staging for the entry is
         // removed and the job gets source_changed.
-        if (actual is null || !actual.Exists || actual.LinkTarget is not null || (entry.TargetNodeId is null && actual.Length > int.MaxValue) || ExpectedSource(entry, actual))
+        if (actual is null || !actual.Exists || actual.LinkTarget is not null || (entry.TargetNodeId is null && actual.Length > int.MaxValue) || SourceChanged(entry, actual))
         {
             // Each delete is separate so one failing file does not keep the others.
             try { System.IO.File.Delete(path); } catch (IOException) { }

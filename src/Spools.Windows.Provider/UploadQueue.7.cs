@@ -149,7 +149,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         internal async ValueTask UploadChunkAsync(int index, CancellationToken admission)
         {
             var ordinal = pending[index];
-            var resumed = await queue.AcquirePartAsync(job.Drive.Id, smallReservation, admission);
+            var viewerLimited = await queue.AcquirePartAsync(job.Drive.Id, smallReservation, admission);
             try
             {
                 try
@@ -235,7 +235,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                                 throw new HttpRequestException(
                                     $"Storage upload returned HTTP {(int)response.StatusCode}. Retry to resume.", null,
                                     response.StatusCode);
-                            queue.Log("upload_chunk_sent", job, elapsed.ElapsedMilliseconds, null, null, resumed, entry,
+                            queue.Log("upload_chunk_sent", job, elapsed.ElapsedMilliseconds, null, null, viewerLimited, entry,
                                 smallReservation != 0, null, null, null);
                         }
                         break;

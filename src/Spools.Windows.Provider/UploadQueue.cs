@@ -172,7 +172,7 @@ sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi a
     /// <summary>
     /// True when the file no longer has the size and last write time recorded when it was selected.
     /// </summary>
-    static bool ExpectedSource(Entry entry, FileInfo actual) =>
+    static bool SourceChanged(Entry entry, FileInfo actual) =>
         actual.Length != entry.Size || actual.LastWriteTimeUtc.Ticks != entry.Modified;
 
     /// <summary>
@@ -300,7 +300,7 @@ sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi a
     async Task CopyToStagingAsync(Job job, Entry entry, string staged, CancellationToken ct) {
         entry.Operation = "stage";
         var source = new FileInfo(entry.Source);
-        if (!source.Exists || ExpectedSource(entry, source)) throw new PublishedFileException(null, "source_changed");
+        if (!source.Exists || SourceChanged(entry, source)) throw new PublishedFileException(null, "source_changed");
         using var hasher = new ChunkHasher();
         await using (var input = new FileStream(entry.Source, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.Asynchronous))
         await using (var output = new FileStream(staged + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None, 1, FileOptions.Asynchronous)) {
@@ -312,7 +312,7 @@ sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi a
             output.Flush(flushToDisk: true);
         }
         File.SetLastWriteTimeUtc(staged + ".tmp", new DateTime(entry.Modified, DateTimeKind.Utc));
-        if (ExpectedSource(entry, new FileInfo(entry.Source)) || ExpectedSource(entry, new FileInfo(staged + ".tmp"))) {
+        if (SourceChanged(entry, new FileInfo(entry.Source)) || SourceChanged(entry, new FileInfo(staged + ".tmp"))) {
             File.Delete(staged + ".tmp");
             throw new PublishedFileException(null, "source_changed");
         }
