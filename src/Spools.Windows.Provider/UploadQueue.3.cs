@@ -84,16 +84,16 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         var count = ChunkHasher.Count(entry.Size);
         // One 32-byte SHA-256 digest per chunk, stored in ordinal order; this layout is what
         // Hashes and ReadChunkListAsync expect.
-        var digests = new byte[count * 32];
+        var digests = new byte[count * ChunkHasher.DigestSize];
         var buffer = new byte[1024 * 1024];
         var reused = 0;
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         for (var ordinal = 0; ordinal < count; ordinal++)
         {
             // Chunks are 8 MiB, so ordinal 3 starts at 25165824.
-            var offset = ordinal * 8L * 1024 * 1024;
+            var offset = (long)ordinal * ChunkHasher.ChunkSize;
             var length = ChunkHasher.Length(entry.Size, ordinal);
-            var destination = digests.AsSpan(ordinal * 32, 32);
+            var destination = digests.AsSpan(ordinal * ChunkHasher.DigestSize, ChunkHasher.DigestSize);
             // A source digest is reused only when its length matches and the draft still holds
             // that source range unchanged. A 64-char hex hash decodes to exactly 32 bytes.
             if (source is not null && ordinal < source.Length && source[ordinal] is { } chunk
@@ -127,9 +127,9 @@ internal sealed partial class UploadQueue : IAsyncDisposable
     {
         // Reuse is only possible for an edit of an existing version larger than one chunk in which
         // at least one chunk range is still unchanged.
-        if (draft.Source.ContentVersionId is not { } version || entry.Size <= 8L * 1024 * 1024 ||
+        if (draft.Source.ContentVersionId is not { } version || entry.Size <= ChunkHasher.ChunkSize ||
             !Enumerable.Range(0, ChunkHasher.Count(entry.Size)).Any(ordinal =>
-                draft.CanCopySource(ordinal * 8L * 1024 * 1024, ChunkHasher.Length(entry.Size, ordinal))))
+                draft.CanCopySource((long)ordinal * ChunkHasher.ChunkSize, ChunkHasher.Length(entry.Size, ordinal))))
             return null;
         entry.Operation = "source_chunks";
         try
@@ -206,7 +206,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                 return await ConfirmCompletionAsync(job, entry, new(done.File, done.Node), ct);
             }
             // Rounds 0 to 3 give at most four completion attempts.
-            if (done.Result != "pending" || round == 3) throw new IOException("Upload chunks were still missing after several completions. Retry to resume.");
+            if (done.Result != "pending" || round == MissingChunkRounds) throw new IOException("Upload chunks were still missing after several completions. Retry to resume.");
             ranges = done.MissingChunkRanges ?? [];
             urls.Clear();
         }
@@ -327,7 +327,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
     /// Each 32-byte digest becomes 64 lowercase hex characters, the form used as chunk keys
     /// everywhere here.
     /// </summary>
-    private static string[] Hashes(byte[] digests) => [.. Enumerable.Range(0, digests.Length / 32).Select(ordinal => Convert.ToHexStringLower(digests.AsSpan(ordinal * 32, 32)))];
+    private static string[] Hashes(byte[] digests) => [.. Enumerable.Range(0, digests.Length / ChunkHasher.DigestSize).Select(ordinal => Convert.ToHexStringLower(digests.AsSpan(ordinal * ChunkHasher.DigestSize, ChunkHasher.DigestSize)))];
 
     private async Task<byte[]> ReadChunkListAsync(Entry entry, CancellationToken ct)
     {
@@ -336,7 +336,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         var digests = await File.ReadAllBytesAsync(path, ct);
         // A list of the wrong length, such as a truncated write or one made for another size, is
         // rejected rather than uploaded.
-        if (digests.Length != ChunkHasher.Count(entry.Size) * 32) throw new IOException("Staged chunk list is invalid. Cancel and select the source again.");
+        if (digests.Length != ChunkHasher.Count(entry.Size) * ChunkHasher.DigestSize) throw new IOException("Staged chunk list is invalid. Cancel and select the source again.");
         return digests;
     }
 

@@ -203,7 +203,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
                         var progress = Stopwatch.StartNew();
                         job.Operation = "put_chunk";
                         using (var response = await queue.PutAsync(signed.Url, signed.Headers,
-                                   new PartContent(snapshot, ordinal * 8L * 1024 * 1024,
+                                   new PartContent(snapshot, (long)ordinal * ChunkHasher.ChunkSize,
                                        ChunkHasher.Length(entry.Size, ordinal), bytes =>
                                        {
                                            // Throttles progress publishing to roughly once per 500
