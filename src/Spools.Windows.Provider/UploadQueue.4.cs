@@ -12,7 +12,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         bool? viewerLimited = null, Entry? entry = null, bool? smallFile = null,
         int? copiedParts = null, int? refusedParts = null, object? detail = null)
     {
-        var status = error is ApiException apiError ? (int?)apiError.Status
+        var status = error is ApiException apiError ? apiError.Status
             : error is HttpRequestException { StatusCode: { } code } ? (int?)code : null;
         try
         {
