@@ -130,8 +130,7 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
             if (current.Commands.Length + commands.Length > 10000)
                 throw new IOException("Too many pending Drive changes. Let them finish before editing.");
             // The drive metadata is replaced with the latest values passed in.
-            var state = current with { Drive = drive, Commands = [.. current.Commands, .. commands] };
-            Save(state);
+            Save(current with { Drive = drive, Commands = [.. current.Commands, .. commands] });
             Log("namespace_changes_queued", drive.Id, commands.Length);
         }
     }
@@ -237,11 +236,10 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
             // recovery began aborts without saving.
             if (!current.Commands.SequenceEqual(expected))
                 throw new IOException("Drive changes changed during recovery. Local drafts remain retained.");
-            var updated = current with
+            Save(current with
             {
                 Commands = remaining,
-                Recovered = [.. current.Recovered ?? [], .. recovered] };
-            Save(updated);
+                Recovered = [.. current.Recovered ?? [], .. recovered] });
             Log("deleted_file_recovery_completed", id, recovered.Length);
         }
     }
@@ -282,10 +280,9 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
         lock (gate)
         {
             var state = states[id];
-            var updated = state with
+            Save(state with
             {
-                Commands = state.Commands.Where(command => command.Node.Id != sourceId).Append(replacement).ToArray() };
-            Save(updated);
+                Commands = state.Commands.Where(command => command.Node.Id != sourceId).Append(replacement).ToArray() });
             Log("atomic_replacement_folded", id, 1);
         }
     }
@@ -357,7 +354,7 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
             // journal is actually paused only when this is false.
             var paused = LocalReplica.IsTransient(error) || (error is SourceUnavailableException && !content);
             var failures = Math.Min(10, current.Failures + 1);
-            var state = current with
+            Save(current with
             {
                 Paused = !paused,
                 SourceFailures = sourceFailures,
@@ -371,8 +368,7 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
                     : error.Message,
                 Failures = failures,
                 RetryAt = paused ? DateTimeOffset.UtcNow.AddSeconds(Math.Min(60, Math.Pow(2, failures))) : null
-            };
-            Save(state);
+            });
             Log("namespace_change_failed", id, current.Commands.Length, error);
         }
     }

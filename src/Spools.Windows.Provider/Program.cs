@@ -204,8 +204,7 @@ internal class Program
                 }
 
                 ProviderReply reply;
-                var task = work;
-                if (!task.IsCompletedSuccessfully)
+                if (!work.IsCompletedSuccessfully)
                 {
                     using var replyCancellation =
                         CancellationTokenSource.CreateLinkedTokenSource(
@@ -216,12 +215,12 @@ internal class Program
                     // A timeout here throws an OperationCanceledException that is not from ct. It
                     // is logged below, and the client gets no reply. A host fault becomes a
                     // failure reply.
-                    try { reply = await task.WaitAsync(replyCancellation.Token); }
+                    try { reply = await work.WaitAsync(replyCancellation.Token); }
                     catch (Exception exception) when (exception is not OperationCanceledException) { reply = ProviderReply.Fail(exception.Message); }
                 }
                 else
                 {
-                    reply = task.GetAwaiter().GetResult();
+                    reply = work.GetAwaiter().GetResult();
                 }
                 using var writer = new StreamWriter(
                     pipe,

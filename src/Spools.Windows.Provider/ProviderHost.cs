@@ -1518,8 +1518,7 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 				uploads.Wake();
 				// "Connection recovered." is recorded only when a previous connection error has
 				// cleared.
-				Action clear = () => { pollError = null; commandError = null; var connectionError = ConnectionError(); if (lastConnectionError is not null && connectionError is null) Record("Connection recovered."); lastConnectionError = connectionError; WakeAll(); };
-				await Locked(clear);
+				await Locked(() => { pollError = null; commandError = null; var connectionError = ConnectionError(); if (lastConnectionError is not null && connectionError is null) Record("Connection recovered."); lastConnectionError = connectionError; WakeAll(); });
 			}
 			catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
 			catch (Exception exception)
