@@ -350,13 +350,13 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
             var sourceFailures = error is SourceUnavailableException ? Math.Min(10, current.SourceFailures + 1) : current.SourceFailures;
             // Content recovery is required only once SourceFailures reaches its cap of ten.
             var content = error is SourceUnavailableException && sourceFailures >= 10;
-            // The local name "paused" is true when the journal keeps retrying with backoff. The
-            // journal is actually paused only when this is false.
-            var paused = LocalReplica.IsTransient(error) || (error is SourceUnavailableException && !content);
+            // The journal keeps retrying with backoff while this is true, and is paused only when
+            // it is false.
+            var retrying = LocalReplica.IsTransient(error) || (error is SourceUnavailableException && !content);
             var failures = Math.Min(10, current.Failures + 1);
             Save(current with
             {
-                Paused = !paused,
+                Paused = !retrying,
                 SourceFailures = sourceFailures,
                 RecoveryRequired = content,
                 Error = content
@@ -367,7 +367,7 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
                         : "A Drive change conflicts with a newer server version. Use server version to discard pending local folder creations, names, locations and deletions."
                     : error.Message,
                 Failures = failures,
-                RetryAt = paused ? DateTimeOffset.UtcNow.AddSeconds(Math.Min(60, Math.Pow(2, failures))) : null
+                RetryAt = retrying ? DateTimeOffset.UtcNow.AddSeconds(Math.Min(60, Math.Pow(2, failures))) : null
             });
             Log("namespace_change_failed", id, current.Commands.Length, error);
         }
