@@ -147,10 +147,10 @@ internal class Program
                 while (true)
                 {
                     int count;
-                    var data = reader.ReadAsync(buffer);
+                    var read = reader.ReadAsync(buffer);
                     // The timeout applies to each pending read on its own, not to the whole
                     // request. Already completed reads skip creating a token source.
-                    if (!data.IsCompletedSuccessfully)
+                    if (!read.IsCompletedSuccessfully)
                     {
                         using var readCancellation =
                             CancellationTokenSource.CreateLinkedTokenSource(
@@ -158,12 +158,12 @@ internal class Program
                                 ct);
                         readCancellation.CancelAfter(
                             TimeSpan.FromSeconds(configuration.PipeReadTimeoutSeconds));
-                        count = await data.AsTask()
+                        count = await read.AsTask()
                             .WaitAsync(readCancellation.Token);
                     }
                     else
                     {
-                        count = data.GetAwaiter().GetResult();
+                        count = read.GetAwaiter().GetResult();
                     }
                     if (count == 0)
                         break;
