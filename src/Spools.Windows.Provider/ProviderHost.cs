@@ -403,7 +403,7 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 					// check below can succeed.
 					var quotaRecovery = command.UploadId is { } quotaId && changes.StorageFullUploads.TryGetValue(quotaId, out var quotaDrive) ? quotaDrive : null;
 					if (quotaRecovery is not null) await WaitForConnectionAsync(quotaRecovery);
-					var (volume, remotePath) = await Locked(() =>
+					var (volume, commandId) = await Locked(() =>
 					{
 						if (command.UploadId is not { } id || !changes.StorageFullUploads.TryGetValue(id, out var quotaDrive))
 							throw new IOException("Upload is not paused for storage capacity.");
@@ -411,7 +411,7 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 							throw new UnauthorizedAccessException("Connect the Drive with edit access before retrying.");
 						return (mounts[quotaDrive].Volume, id);
 					});
-					await volume.RetryStorageFullAsync(remotePath);
+					await volume.RetryStorageFullAsync(commandId);
 					break;
 				case "restore":
 					var (restoreDrive, restoreVolume) = await Locked(() => {
