@@ -133,12 +133,12 @@ internal sealed class LocalReplica(ClientConfiguration configuration)
             }
             // Items missing from the new snapshot were removed from the trash as well.
             foreach (var node in previous.Items.Where(node => !after.ContainsKey(node.Id))) changes.Add(($"Permanently deleted {drive.Name}: {node.Name}.", "changes", null));
-            var value = DateTimeOffset.UtcNow;
+            var now = DateTimeOffset.UtcNow;
             // More than 50 changes in one sync collapse into a single entry. For example, 120
             // changes give one "120 file and folder changes synced." line. New entries go in
             // front, and the total stays capped at 100.
-            oldActivity = (changes.Count > 50 ? [new(value, $"{drive.Name}: {changes.Count} file and folder changes synced.", "changes", null)] :
-                changes.Select(item => new Activity(value, item.Message, item.Kind, item.Restorable)).ToArray()).Concat(oldActivity).Take(100).ToArray();
+            oldActivity = (changes.Count > 50 ? [new(now, $"{drive.Name}: {changes.Count} file and folder changes synced.", "changes", null)] :
+                changes.Select(item => new Activity(now, item.Message, item.Kind, item.Restorable)).ToArray()).Concat(oldActivity).Take(100).ToArray();
         }
         var next = new SavedSnapshot(drive.Id, drive.OrganizationId, snapshot, oldActivity);
         Save(SnapshotName(drive.Id), next);
