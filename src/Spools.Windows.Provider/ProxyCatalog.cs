@@ -51,28 +51,28 @@ sealed class ProxyCatalog(
             // This also escapes through Browse, which does not catch it.
             if (!source.Enabled) throw new UnauthorizedAccessException("Original Drive is disconnected.");
             DateTimeOffset now = DateTimeOffset.UtcNow;
-            IReadOnlyDictionary<string, VolumeEntry> children = source.Entries;
+            IReadOnlyDictionary<string, VolumeEntry> sourceEntries = source.Entries;
             // A folder idle for over an hour stays watched while any direct child's copy is still
             // queued or processing. A null parent id counts as "root".
             foreach (string id in watched.Where(pair => now - pair.Value > TimeSpan.FromHours(1))
                 .Select(pair => pair.Key).ToArray())
             {
-                if (!children.Values.Any(entry => (entry.Node.ParentId ?? "root") == id &&
+                if (!sourceEntries.Values.Any(entry => (entry.Node.ParentId ?? "root") == id &&
                     entry.Node.ContentVersionId is { } version &&
                     proxies.TryGetValue(version, out EditingProxy proxy) &&
                     proxy.Status is "queued" or "processing"))
                     watched.Remove(id);
             }
 
-            VolumeEntry[] folders = children.Values.Where(entry => entry.IsDirectory).ToArray();
+            VolumeEntry[] folders = sourceEntries.Values.Where(entry => entry.IsDirectory).ToArray();
             List<(string Output, StorageNode Node)> candidates = [];
             List<string> collided = [];
             foreach (VolumeEntry folder in folders.Where(folder => watched.ContainsKey(folder.Node.Id)))
             {
-                IReadOnlyList<VolumeEntry> entries = source.GetChildren(folder.Path);
-                HashSet<string> directories = entries.Where(child => child.IsDirectory)
+                IReadOnlyList<VolumeEntry> children = source.GetChildren(folder.Path);
+                HashSet<string> directories = children.Where(child => child.IsDirectory)
                     .Select(child => child.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                foreach (var group in entries.Where(child => !child.IsDirectory).Select(child =>
+                foreach (var group in children.Where(child => !child.IsDirectory).Select(child =>
                     (Child: child, Output: ProxyName(child.Name))).Where(child => child.Output is not null)
                     .GroupBy(child => child.Output!, StringComparer.OrdinalIgnoreCase))
                 {
