@@ -45,14 +45,14 @@ internal sealed class LocalReplica(ClientConfiguration configuration)
     {
         var file = Path.Combine(Root, "drives.json");
         if (!File.Exists(file)) return [];
-        var values = JsonSerializer.Deserialize<Drive[]>(File.ReadAllText(file), ClientConfiguration.Json) ??
+        var drives = JsonSerializer.Deserialize<Drive[]>(File.ReadAllText(file), ClientConfiguration.Json) ??
             throw new InvalidDataException("Invalid saved Drive list.");
         // One bad entry or a duplicate id rejects the whole list.
-        if (values.Any(static drive => drive == null || string.IsNullOrWhiteSpace(drive.Id) || string.IsNullOrWhiteSpace(drive.OrganizationId) ||
+        if (drives.Any(static drive => drive == null || string.IsNullOrWhiteSpace(drive.Id) || string.IsNullOrWhiteSpace(drive.OrganizationId) ||
             string.IsNullOrWhiteSpace(drive.Name) || drive.Permission is not ("view" or "edit" or "manage")) ||
-            values.Select(static drive => drive.Id).Distinct().Count() != values.Length)
+            drives.Select(static drive => drive.Id).Distinct().Count() != drives.Length)
             throw new InvalidDataException("Invalid saved Drive list.");
-        foreach (var organization in values.Select(static drive => drive.OrganizationId).Distinct())
+        foreach (var organization in drives.Select(static drive => drive.OrganizationId).Distinct())
         {
             var path = Path.Combine(Root, UsageName(organization));
             // A missing usage file leaves that organization without usage.
@@ -62,8 +62,8 @@ internal sealed class LocalReplica(ClientConfiguration configuration)
                 throw new InvalidDataException("Invalid saved storage usage.");
             usage[organization] = value;
         }
-        foreach (var drive in values) LoadSnapshot(drive);
-        return values;
+        foreach (var drive in drives) LoadSnapshot(drive);
+        return drives;
     }
 
     private static string UsageName(string organization) =>
@@ -98,7 +98,7 @@ internal sealed class LocalReplica(ClientConfiguration configuration)
             saved.Snapshot == null || saved.Snapshot.Items == null || saved.Snapshot.Cursor < 0)
             throw new InvalidDataException("Invalid saved Drive snapshot.");
         // The limit of 100 matches the cap used when activity is saved.
-        if (saved.Activity is { } saveActivity && (saveActivity.Length > 100 || saveActivity.Any(static item =>
+        if (saved.Activity is { } savedActivity && (savedActivity.Length > 100 || savedActivity.Any(static item =>
             item == null || string.IsNullOrWhiteSpace(item.Message) || item.Time == default)))
             throw new InvalidDataException("Invalid saved Drive activity.");
         Remember(saved);
@@ -109,7 +109,7 @@ internal sealed class LocalReplica(ClientConfiguration configuration)
     {
         var previous = LoadSnapshot(drive);
         // Read after LoadSnapshot, which fills the cache from disk when needed.
-        var oldActivity = snapshots.GetValueOrDefault(drive.Id)?.Activity ?? [];
+        var activity = snapshots.GetValueOrDefault(drive.Id)?.Activity ?? [];
         // With no earlier snapshot there is nothing to compare, so a first sync adds no activity
         // rather than listing every item as added.
         if (previous is not null)
@@ -137,10 +137,10 @@ internal sealed class LocalReplica(ClientConfiguration configuration)
             // More than 50 changes in one sync collapse into a single entry. For example, 120
             // changes give one "120 file and folder changes synced." line. New entries go in
             // front, and the total stays capped at 100.
-            oldActivity = (changes.Count > 50 ? [new(now, $"{drive.Name}: {changes.Count} file and folder changes synced.", "changes", null)] :
-                changes.Select(item => new Activity(now, item.Message, item.Kind, item.Restorable)).ToArray()).Concat(oldActivity).Take(100).ToArray();
+            activity = (changes.Count > 50 ? [new(now, $"{drive.Name}: {changes.Count} file and folder changes synced.", "changes", null)] :
+                changes.Select(item => new Activity(now, item.Message, item.Kind, item.Restorable)).ToArray()).Concat(activity).Take(100).ToArray();
         }
-        var next = new SavedSnapshot(drive.Id, drive.OrganizationId, snapshot, oldActivity);
+        var next = new SavedSnapshot(drive.Id, drive.OrganizationId, snapshot, activity);
         Save(SnapshotName(drive.Id), next);
         Remember(next);
     }

@@ -349,17 +349,17 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
             // content; ordinary local faults keep explicit gentle retry.
             var sourceFailures = error is SourceUnavailableException ? Math.Min(10, current.SourceFailures + 1) : current.SourceFailures;
             // Content recovery is required only once SourceFailures reaches its cap of ten.
-            var content = error is SourceUnavailableException && sourceFailures >= 10;
+            var recoveryRequired = error is SourceUnavailableException && sourceFailures >= 10;
             // The journal keeps retrying with backoff while this is true, and is paused only when
             // it is false.
-            var retrying = LocalReplica.IsTransient(error) || (error is SourceUnavailableException && !content);
+            var retrying = LocalReplica.IsTransient(error) || (error is SourceUnavailableException && !recoveryRequired);
             var failures = Math.Min(10, current.Failures + 1);
             Save(current with
             {
                 Paused = !retrying,
                 SourceFailures = sourceFailures,
-                RecoveryRequired = content,
-                Error = content
+                RecoveryRequired = recoveryRequired,
+                Error = recoveryRequired
                     ? "The original bytes remained unavailable after ten attempts. Close active writers so local changes can be saved to Unsent Changes. Restoring the source and resuming can still finish this edit."
                     : error is ApiException api && api.Status == 409
                     ? current.Commands.Any(static command => command.HasContents)
@@ -442,8 +442,8 @@ internal sealed class NamespaceJournal(ClientConfiguration configuration)
             var count = states.GetValueOrDefault(id)?.Commands.Length ?? 0;
             // Recovered files outlive the commands. A file holding only them is kept until they
             // are dismissed, and only then is the file deleted.
-            if (states.GetValueOrDefault(id) is { Recovered.Length: > 0 } recovered)
-                Save(new State(recovered.Drive, [], false, null, null, 0, 0, false, recovered.Recovered));
+            if (states.GetValueOrDefault(id) is { Recovered.Length: > 0 } state)
+                Save(new State(state.Drive, [], false, null, null, 0, 0, false, state.Recovered));
             else
             {
                 File.Delete(PathFor(id));
