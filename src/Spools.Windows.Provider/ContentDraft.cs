@@ -65,12 +65,12 @@ internal sealed class ContentDraft : IDisposable
                 var read = RandomAccess.Read(file, field, at);
                 var kind = (char)field[0];
                 var length = kind == 'W' && read == 13 ? BinaryPrimitives.ReadInt32LittleEndian(field.AsSpan(9)) : 0;
-                var record = kind switch { 'W' => 13L + length, 'T' => 9, 'S' => 1, _ => throw new InvalidDataException("Invalid draft record.") };
-                if (read < Math.Min(record, 13) || at + record > size) break;
+                var recordLength = kind switch { 'W' => 13L + length, 'T' => 9, 'S' => 1, _ => throw new InvalidDataException("Invalid draft record.") };
+                if (read < Math.Min(recordLength, 13) || at + recordLength > size) break;
                 if (kind == 'W') draft.Place(BinaryPrimitives.ReadInt64LittleEndian(field.AsSpan(1)), length, at + 13);
                 else if (kind == 'T') draft.Shorten(BinaryPrimitives.ReadInt64LittleEndian(field.AsSpan(1)));
                 else draft.Sealed = true;
-                draft.end = at + record;
+                draft.end = at + recordLength;
             }
             if (draft.end < size) RandomAccess.SetLength(file, draft.end);
             return draft;

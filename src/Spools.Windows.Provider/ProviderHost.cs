@@ -133,33 +133,33 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 				throw new InvalidDataException($"Invalid saved Drive letters in {driveLettersPath}. Restore this file before starting Spools; letters will not be reassigned automatically.", exception);
 			}
 		}
-		var connections = Path.Combine(configuration.DataDirectory, "connected-drives.json");
-		if (File.Exists(connections))
+		var connectionsPath = Path.Combine(configuration.DataDirectory, "connected-drives.json");
+		if (File.Exists(connectionsPath))
 		{
 			try
 			{
 				// A connected drive must already have a saved letter, and an id may appear only
 				// once.
-				foreach (var id in JsonSerializer.Deserialize<string[]>(File.ReadAllText(connections)) ?? throw new JsonException())
+				foreach (var id in JsonSerializer.Deserialize<string[]>(File.ReadAllText(connectionsPath)) ?? throw new JsonException())
 					if (string.IsNullOrWhiteSpace(id) || !driveLetters.ContainsKey(id) || !connectedDrives.Add(id)) throw new JsonException();
 			}
 			catch (JsonException exception)
 			{
-				throw new InvalidDataException($"Invalid saved connections in {connections}. Restore this file before starting Spools.", exception);
+				throw new InvalidDataException($"Invalid saved connections in {connectionsPath}. Restore this file before starting Spools.", exception);
 			}
 		}
-		var proxyConnections = Path.Combine(configuration.DataDirectory, "connected-proxies.json");
-		if (File.Exists(proxyConnections))
+		var proxyConnectionsPath = Path.Combine(configuration.DataDirectory, "connected-proxies.json");
+		if (File.Exists(proxyConnectionsPath))
 		{
 			try
 			{
 				// Restored proxies need both the drive's letter and its proxy letter.
-				foreach (var id in JsonSerializer.Deserialize<string[]>(File.ReadAllText(proxyConnections)) ?? throw new JsonException())
+				foreach (var id in JsonSerializer.Deserialize<string[]>(File.ReadAllText(proxyConnectionsPath)) ?? throw new JsonException())
 					if (string.IsNullOrWhiteSpace(id) || !driveLetters.ContainsKey(id) || !driveLetters.ContainsKey(id + ":proxies") || !connectedProxies.Add(id)) throw new JsonException();
 			}
 			catch (JsonException exception)
 			{
-				throw new InvalidDataException($"Invalid saved proxy connections in {proxyConnections}. Restore this file before starting Spools.", exception);
+				throw new InvalidDataException($"Invalid saved proxy connections in {proxyConnectionsPath}. Restore this file before starting Spools.", exception);
 			}
 		}
 		// Proxies are restored only for drives that are themselves restored.
@@ -1065,11 +1065,11 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 				link.RetryAt = 0;
 				Record($"Connected {drive.Name} at {path}.");
 				if (restored) ClientLog.Write(configuration, "drive_reconnected", new { driveId = drive.Id, path });
-				var reserved = volume!.ProjectedNameCount;
-				if (reserved > 0)
+				var projected = volume!.ProjectedNameCount;
+				if (projected > 0)
 				{
-					Record($"{reserved} file or folder names use Windows-safe escapes, such as %3F for ?. Cloud names are unchanged.");
-					ClientLog.Write(configuration, "windows_names_projected", new { driveId = drive.Id, count = reserved });
+					Record($"{projected} file or folder names use Windows-safe escapes, such as %3F for ?. Cloud names are unchanged.");
+					ClientLog.Write(configuration, "windows_names_projected", new { driveId = drive.Id, count = projected });
 				}
 			}
 		}
@@ -1296,10 +1296,10 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 					deletedRecoveries[link.Id] = sweep;
 					recoveryTasks.Add(sweep);
 				}
-				var recovery = changes.Status.SingleOrDefault(change => change.DriveId == link.Id);
+				var changeStatus = changes.Status.SingleOrDefault(change => change.DriveId == link.Id);
 				// Automatic recovery starts only for a paused drive that needs it and has none
 				// recorded, and only when no open writer still holds one of its unsent files.
-				if (recovery is { RecoveryRequired: true, Paused: true } && !recoveries.ContainsKey(link.Id) && !drafts.HasWriters(changes.Commands(link.Id)
+				if (changeStatus is { RecoveryRequired: true, Paused: true } && !recoveries.ContainsKey(link.Id) && !drafts.HasWriters(changes.Commands(link.Id)
 					.Where(command => command.HasContents)
 					.Select(command => command.Node.Id)))
 					StartRecovery(link.Id);
@@ -1397,8 +1397,8 @@ internal sealed partial class ProviderHost : IAsyncDisposable
 		});
 		// Wait for every link to settle (its disconnect attempt result has been applied), bounded so a hung
 		// Dokan removal cannot stall forget/sign-out indefinitely.
-		var deadline = Stopwatch.StartNew();
-		while (deadline.Elapsed < TimeSpan.FromSeconds(60))
+		var timer = Stopwatch.StartNew();
+		while (timer.Elapsed < TimeSpan.FromSeconds(60))
 		{
 			// Every link must have settled its latest request and have no transition in progress.
 			if (await Locked(() => links.Values.All(link => link.Settled >= link.Requested && link.Activity is null))) return;
