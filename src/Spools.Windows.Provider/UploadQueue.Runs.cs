@@ -101,7 +101,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
     // A connection wait only counts when no HTTP status came back, or on cancellation or timeout,
     // including errors from the access recheck.
     job.WaitingForConnection = retryable && access is HttpRequestException { StatusCode: null } or OperationCanceledException or TimeoutException;
-    var text = error is ApiException api ? api.Status switch {
+    var text = error is ApiException apiError ? apiError.Status switch {
      402 => "Storage quota or plan limit reached (HTTP 402). Free up space or upgrade the plan, then retry.",
      403 => retryable
       ? "Upload request denied (HTTP 403). Retrying automatically after checking Drive access."
@@ -197,14 +197,14 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
   if (entry.Session == null && entry.CreatingSession) await RepeatCreateAsync(job, entry, job.ParentId, CancellationToken.None);
   if (job.Publication == null && entry.Session != null) {
    var sessionPath = $"/api/organizations/{Uri.EscapeDataString(job.Drive.OrganizationId)}/storage/uploads/{Uri.EscapeDataString(entry.Session)}?driveId={Uri.EscapeDataString(job.Drive.Id)}";
-   SessionResponse status;
-   try { status = await api.GetAsync<SessionResponse>(sessionPath); }
+   SessionResponse session;
+   try { session = await api.GetAsync<SessionResponse>(sessionPath); }
    catch (ApiException error) when (error.Status == 404) { return null; }
-   if (status.Upload.State != "completed") {
+   if (session.Upload.State != "completed") {
     try { await AbortDraftAsync(id); return null; }
     catch (ApiException error) when (error.Status == 409) {
-     status = await api.GetAsync<SessionResponse>(sessionPath);
-     if (status.Upload.State != "completed") throw;
+     session = await api.GetAsync<SessionResponse>(sessionPath);
+     if (session.Upload.State != "completed") throw;
     }
    }
    // Completed on the server but not recorded locally, so completion is replayed to get the
@@ -222,7 +222,7 @@ internal sealed partial class UploadQueue : IAsyncDisposable {
  }
  public async Task AbortDraftAsync(string id) {
   Job? job;
-  lock (gate) job = jobs.SingleOrDefault(by => by.Id == id && by.Mounted);
+  lock (gate) job = jobs.SingleOrDefault(item => item.Id == id && item.Mounted);
   // Published drafts are never aborted. Sessions already gone (404) are ignored.
   if (job == null || job.Publication != null) return;
   foreach (var entry in job.Entries.Where(entry => entry.Session != null)) {

@@ -49,9 +49,9 @@ internal sealed partial class UploadQueue : IAsyncDisposable
         {
             lock (gate)
             {
-                if (chunkedDrives.TryGetValue(job.Drive.Id, out var found) && found.Item3 > DateTimeOffset.UtcNow)
+                if (chunkedDrives.TryGetValue(job.Drive.Id, out var found) && found.Until > DateTimeOffset.UtcNow)
                 {
-                    answer = (found.Item1, found.Item2);
+                    answer = (found.Chunked, found.Reason);
                     return true;
                 }
             }

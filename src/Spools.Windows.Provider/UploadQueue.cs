@@ -222,14 +222,14 @@ sealed partial class UploadQueue(ClientConfiguration configuration, DesktopApi a
                 crc.Append(buffer.AsSpan(0, read));
                 offset += read;
             }
-            byte[] value = new byte[8];
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(value, crc.GetCurrentHashAsUInt64());
-            lock (gate) { entry.Checksum = Convert.ToBase64String(value); Save(job); }
+            byte[] checksum = new byte[8];
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(checksum, crc.GetCurrentHashAsUInt64());
+            lock (gate) { entry.Checksum = Convert.ToBase64String(checksum); Save(job); }
         }
         if (entry.PartSize == 0) {
             // At most 10,000 parts of whole MiB, and at least 8 MiB each.
-            long size = Math.Max(8L, (entry.Size / 10000 + 1024 * 1024 - 1) / (1024 * 1024)) * 1024 * 1024;
-            lock (gate) { entry.PartSize = size; entry.SinglePart = entry.Size <= size; Save(job); }
+            long partSize = Math.Max(8L, (entry.Size / 10000 + 1024 * 1024 - 1) / (1024 * 1024)) * 1024 * 1024;
+            lock (gate) { entry.PartSize = partSize; entry.SinglePart = entry.Size <= partSize; Save(job); }
         }
         SessionResponse session;
         if (entry.Session is null) session = await CreateSessionAsync(job, entry, parent, ct);
