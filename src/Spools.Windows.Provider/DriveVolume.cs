@@ -200,14 +200,12 @@ internal sealed class DriveVolume(
             // starts from the node, or from a fork of its sealed draft.
             if (draft == null || draft.Sealed)
             {
-                // This local shadows the constructor's original volume; here it is the id being
-                // replaced.
-                var original = node.Id;
+                var replacedId = node.Id;
                 var previous = metadata.Get(node);
                 node = node with { Id = LocalReplica.NewNodeId() };
                 if (truncate) drafts.Create(node with { ContentVersionId = null, SizeBytes = 0 });
                 else if (draft == null) drafts.Create(node);
-                else drafts.Fork(original, node.Id);
+                else drafts.Fork(replacedId, node.Id);
                 try
                 {
                     // Copied over so that changing the node's id does not reset its attributes and
@@ -224,7 +222,7 @@ internal sealed class DriveVolume(
                         "replaceFile",
                         node.MetadataVersion,
                         node,
-                        original,
+                        replacedId,
                         true)]);
                 }
                 catch
@@ -364,8 +362,8 @@ internal sealed class DriveVolume(
             // Checked again because rights may have changed during the awaits above.
             RequireEditable();
             var pending = changes.Commands(Drive.Id);
-            var original = pending.Single(command => command.Id == commandId && command.StorageFull);
-            var dependent = DependentDrafts(original, pending);
+            var blocked = pending.Single(command => command.Id == commandId && command.StorageFull);
+            var dependent = DependentDrafts(blocked, pending);
             var displaced = pending.FirstOrDefault(command =>
                 dependent.Contains(command.Node.Id) && command.DisplacedBy != null);
 
@@ -376,13 +374,13 @@ internal sealed class DriveVolume(
             if (displaced != null)
             {
                 var replacementCommands = pending.Where(command =>
-                    !dependent.Contains(command.Node.Id) || (!command.HasContents && original.TargetNodeId != null))
+                    !dependent.Contains(command.Node.Id) || (!command.HasContents && blocked.TargetNodeId != null))
                     .Select(command =>
                     {
                         return command with
                         {
                             Node = dependent.Contains(command.Node.Id)
-                                ? command.Node with { Id = original.TargetNodeId! } : command.Node,
+                                ? command.Node with { Id = blocked.TargetNodeId! } : command.Node,
                             DisplacedBy = command.DisplacedBy != null && dependent.Contains(command.DisplacedBy)
                                 ? displaced.DisplacedBy : command.DisplacedBy
                         };
@@ -390,7 +388,7 @@ internal sealed class DriveVolume(
                 Publish(nodes, cursor, persist: false, replacementCommands,
                     () => changes.RetryStorageFull(Drive.Id, commandId, replacementCommands));
                 // Handles redirected into the chain now point at the server file it replaced.
-                if (original.TargetNodeId is { } targetId)
+                if (blocked.TargetNodeId is { } targetId)
                     foreach (var item in publishedIds
                         .Where(item => dependent.Contains(item.Value))
                         .Select(item => item.Key).ToArray())
@@ -402,7 +400,7 @@ internal sealed class DriveVolume(
                     uploads.CompleteDraft(command.Id);
                     drafts.Retire(command.Node.Id);
                     if (drafts.Find(command.Node.Id) == null) metadata.ForgetDraft(command.Node.Id);
-                    else if (original.TargetNodeId is { } retainedTarget) publishedIds[command.Node.Id] = retainedTarget;
+                    else if (blocked.TargetNodeId is { } retainedTarget) publishedIds[command.Node.Id] = retainedTarget;
                 }
                 return;
             }
@@ -411,11 +409,11 @@ internal sealed class DriveVolume(
             // file S, and draft B replaces A. The result is a single command, under a fresh id,
             // uploading B's contents over S; B's own command is dropped and A's draft is retired.
             var latest = pending.Last(command => command.HasContents && dependent.Contains(command.Node.Id));
-            var replacement = original with
+            var replacement = blocked with
             {
                 Id = Guid.NewGuid().ToString("N"),
                 StorageFull = false,
-                Node = original.Node with { Id = latest.Node.Id, SizeBytes = latest.Node.SizeBytes }
+                Node = blocked.Node with { Id = latest.Node.Id, SizeBytes = latest.Node.SizeBytes }
             };
             var remaining = pending.Where(command => !command.HasContents || !dependent.Contains(command.Node.Id) ||
                                                      command.Id == commandId)
@@ -685,15 +683,15 @@ internal sealed class DriveVolume(
                     GetMetadata(occupied.Node).Attributes.HasFlag(FileAttributes.ReadOnly))
                     throw new UnauthorizedAccessException("The destination cannot be replaced.");
                 var pending = changes.Commands(Drive.Id);
-                var replacementCommands = pending.Where(command => command.Node.Id == id).ToArray();
-                var liveCreate = replacementCommands.FirstOrDefault();
+                var sourceCommands = pending.Where(command => command.Node.Id == id).ToArray();
+                var liveCreate = sourceCommands.FirstOrDefault();
                 // Takes a shortcut for a local file whose create has not started uploading and has
                 // only renames or moves queued. It is folded into a single replaceFile of the
                 // occupied file, taking that file's metadata and content versions, instead of a
                 // trash followed by a move. Anything that already targets this file or was
                 // displaced by it rules this out.
                 if (liveCreate?.Kind == "createFile" &&
-                    replacementCommands.All(command => command.Kind is "createFile" or "rename" or "move" &&
+                    sourceCommands.All(command => command.Kind is "createFile" or "rename" or "move" &&
                         command.Id != activeCommand) &&
                     !uploads.DraftStarted(liveCreate.Id) &&
                     !pending.Any(command => command.TargetNodeId == id || command.DisplacedBy == id))
@@ -1291,10 +1289,10 @@ internal sealed class DriveVolume(
 
     private void StartIndependentUploads()
     {
-        var ancestor = changes.Commands(Drive.Id).FirstOrDefault()?.Id;
+        var head = changes.Commands(Drive.Id).FirstOrDefault()?.Id;
         foreach (var command in changes.Runnable(Drive.Id))
         {
-            if (fileUploads.Count >= 64 && command.Id != ancestor) return;
+            if (fileUploads.Count >= 64 && command.Id != head) return;
             if (!command.HasContents || !command.Ready || fileUploads.ContainsKey(command.Id)) continue;
             var draft = drafts.Find(command.Node.Id);
             if (draft == null || !draft.Sealed) continue;
@@ -1341,13 +1339,13 @@ internal sealed class DriveVolume(
             var liveSource = entries.Values.SingleOrDefault(entry => sourceIds.Contains(entry.Node.Id))?.Node
                 ?? latest.Node;
             var confirmed = snapshot.Items.ToDictionary(node => node.Id);
-            var live = confirmed.GetValueOrDefault(liveSource.ParentId ?? "")?.Kind == "folder" &&
+            var liveParentId = confirmed.GetValueOrDefault(liveSource.ParentId ?? "")?.Kind == "folder" &&
                        !confirmed[liveSource.ParentId!].Deleted ? liveSource.ParentId : null;
             var copyId = Guid.NewGuid().ToString("N");
             var copy = new NamespaceCommand(copyId, "createFile", null,
                 latest.Node with
                 {
-                    Name = ConflictName(liveSource.Name, copyId), ParentId = live,
+                    Name = ConflictName(liveSource.Name, copyId), ParentId = liveParentId,
                     ContentVersionId = source.Node.ContentVersionId
                 },
                 null, true);
@@ -1432,18 +1430,18 @@ internal sealed class DriveVolume(
                 ?? tail.LastOrDefault(item => dependent.Contains(item.Node.Id) &&
                     item.Kind != "trash")?.Node
                 ?? command.Node;
-            var live = confirmed.GetValueOrDefault(target.ParentId ?? "")?.Kind is "folder"
+            var liveParentId = confirmed.GetValueOrDefault(target.ParentId ?? "")?.Kind is "folder"
                 && !confirmed[target.ParentId!].Deleted ? target.ParentId : null;
             var copyId = Guid.NewGuid().ToString("N");
             var name = ConflictName(target.Name, copyId);
             var copy = new NamespaceCommand(copyId, "createFile", null,
-                command.Node with { Name = name, ParentId = live }, null, true);
+                command.Node with { Name = name, ParentId = liveParentId }, null, true);
             var remaining = tail
                 .Where(item => (!dependent.Contains(item.Node.Id) || item.HasContents) &&
                     (item.DisplacedBy == null || !dependent.Contains(item.DisplacedBy)))
                 .Select(item => dependent.Contains(item.Node.Id) ? item with
             {
-                Node = item.Node with { Name = name, ParentId = live }
+                Node = item.Node with { Name = name, ParentId = liveParentId }
             } : item).ToArray();
             Publish(confirmed, snapshot.Cursor, persist: true, [copy, .. remaining],
                 () => changes.ResolveContentConflict(Drive.Id, command, copy, remaining));
