@@ -58,13 +58,13 @@ namespace Spools.Windows.App
                 crashReporting = new CrashReporting(configuration, "app");
                 window = new MainWindow(configuration, configPath, crashReporting);
                 // The wait runs on a thread pool thread, so Show is queued onto the window's
-                // dispatcher. Timeout -1 waits forever, and false keeps it registered so every
+                // dispatcher. Timeout.Infinite waits forever, and false keeps it registered so every
                 // later start can reopen the window.
                 activationWait = ThreadPool.RegisterWaitForSingleObject(
                     activation,
                     (_, _) => window.DispatcherQueue.TryEnqueue(window.Show),
                     null,
-                    -1,
+                    Timeout.Infinite,
                     false);
 
                 if (!background)
