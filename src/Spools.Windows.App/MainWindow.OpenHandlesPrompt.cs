@@ -16,8 +16,8 @@ public sealed partial class MainWindow : Window
     private async Task<bool> PromptOpenHandles(UpdateFeed.Downloaded installer)
     {
         Show();
-        ContentDialog d = new() { XamlRoot = Content.XamlRoot, Title = "Drive files are still open", Content = "Close files on your Drives before installing. Spools can wait up to ten minutes, or keep the update ready until you quit.", PrimaryButtonText = "Wait for files", SecondaryButtonText = "Install when I quit", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
-        ContentDialogResult choice = await d.ShowAsync();
+        ContentDialog dialog = new() { XamlRoot = Content.XamlRoot, Title = "Drive files are still open", Content = "Close files on your Drives before installing. Spools can wait up to ten minutes, or keep the update ready until you quit.", PrimaryButtonText = "Wait for files", SecondaryButtonText = "Install when I quit", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
+        ContentDialogResult choice = await dialog.ShowAsync();
         if (choice == ContentDialogResult.Secondary)
         {
             pendingInstaller = installer;

@@ -184,11 +184,11 @@ public sealed partial class MainWindow : Window {
             // deadline.
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(updateLifetime.Token);
             deadline.CancelAfter(TimeSpan.FromSeconds(25));
-            var version = await updateFeed.CheckAsync(deadline.Token);
-            SetUpdateText(version is null ? "Spools is up to date."
-                : $"Spools {version.Version} is available.\n{version.ReleaseNotes}");
-            InstallUpdateButton.Visibility = version is null ? Visibility.Collapsed : Visibility.Visible;
-            LogRecovery("update_check_completed", new {available = version is not null, version = version?.Version.ToString()});
+            var available = await updateFeed.CheckAsync(deadline.Token);
+            SetUpdateText(available is null ? "Spools is up to date."
+                : $"Spools {available.Version} is available.\n{available.ReleaseNotes}");
+            InstallUpdateButton.Visibility = available is null ? Visibility.Collapsed : Visibility.Visible;
+            LogRecovery("update_check_completed", new {available = available is not null, version = available?.Version.ToString()});
         } catch (Exception error) {
             SetUpdateText("Could not check for updates. Try again later.");
             LogRecovery("update_check_failed", new {errorType = error.GetType().Name});
@@ -239,7 +239,7 @@ public sealed partial class MainWindow : Window {
             catch (Exception logError) { message += " Diagnostic logging also failed: " + logError.Message; }
             ShowError(message);
             try { tray.ShowBalloonTip(5000, "Spools could not connect", message, Forms.ToolTipIcon.Warning); }
-            catch (Exception balloon) { ShowError(message + " Notification also failed: " + balloon.Message); }
+            catch (Exception balloonError) { ShowError(message + " Notification also failed: " + balloonError.Message); }
             RecoveryFailed(message);
         } finally {
             polling = false;
