@@ -43,7 +43,7 @@ public sealed class BlockCache:IDisposable{
   // Oldest writes go first so they are evicted first. Each file is a 32-byte SHA-256 followed by 1
   // to BlockSize data bytes. Files with a bad name or size, or all files when signed out, are
   // deleted rather than indexed.
-  foreach(var file in new DirectoryInfo(Root).EnumerateFiles("*.block").OrderBy(file=>file.LastWriteTimeUtc)){var key=Path.GetFileNameWithoutExtension(file.Name);if(!api.SignedIn||key.Length!=64||!key.All(char.IsAsciiHexDigit)||file.Length<33||file.Length>BlockSize+32){file.Delete();continue;}var length=(int)file.Length-32;blocks.Add(key,lru.AddLast((key,length)));bytes+=length;}
+  foreach(var file in new DirectoryInfo(Root).EnumerateFiles("*.block").OrderBy(file=>file.LastWriteTimeUtc)){var key=Path.GetFileNameWithoutExtension(file.Name);if(!api.SignedIn||key.Length!=64||!key.All(char.IsAsciiHexDigit)||file.Length<33||file.Length>BlockSize+SHA256.HashSizeInBytes){file.Delete();continue;}var length=(int)file.Length-SHA256.HashSizeInBytes;blocks.Add(key,lru.AddLast((key,length)));bytes+=length;}
   Trim();}
  /// <summary>
  /// Read-ahead streams are reset so their windows are recomputed against the new budget.
@@ -63,10 +63,10 @@ public sealed class BlockCache:IDisposable{
    // 1 to 4, so blockCount is 4.
    var blockCount=(int)Math.Min(8,(offset+count-1)/BlockSize-first+1);
    if(blockCount>1){
-    var downloads=new Task<byte[]>[blockCount];for(var index=0;index<downloads.Length;index++)downloads[index]=GetBlockAsync(drive,version,length,first+index,viewer);
+    var blockReads=new Task<byte[]>[blockCount];for(var index=0;index<blockReads.Length;index++)blockReads[index]=GetBlockAsync(drive,version,length,first+index,viewer);
     // position applies only to the first block. A block shorter than the bytes still needed leaves
     // copy at zero or below.
-    foreach(var data in Task.WhenAll(downloads).GetAwaiter().GetResult()){var copy=Math.Min(count-copied,data.Length-position);if(copy<=0)throw new IOException("Truncated file block.");data.AsSpan(position,copy).CopyTo(destination[copied..]);copied+=copy;position=0;}
+    foreach(var data in Task.WhenAll(blockReads).GetAwaiter().GetResult()){var copy=Math.Min(count-copied,data.Length-position);if(copy<=0)throw new IOException("Truncated file block.");data.AsSpan(position,copy).CopyTo(destination[copied..]);copied+=copy;position=0;}
    }else{var data=GetBlockAsync(drive,version,length,first,viewer).GetAwaiter().GetResult();var copy=Math.Min(count-copied,data.Length-position);if(copy<=0)throw new IOException("Truncated file block.");data.AsSpan(position,copy).CopyTo(destination[copied..]);copied+=copy;}}
   if(viewer&&reader!=0)ScheduleReadAhead(reader,drive,version,length,offset,copied);
   return copied;
@@ -107,7 +107,7 @@ public sealed class BlockCache:IDisposable{
      lru.AddLast(node);return data;}var path=Path.Combine(Root,key+".block");byte[]? stored=null;try{stored=File.ReadAllBytes(path);}catch(FileNotFoundException){}
      // The stored hash must match the data and the size must match the block's expected length.
      // The last good block is kept in memory so repeated reads of one block skip the disk.
-     if(stored is not null&&stored.Length==expected+32&&CryptographicOperations.FixedTimeEquals(stored.AsSpan(0,32),SHA256.HashData(stored.AsSpan(32)))){lru.Remove(node);lru.AddLast(node);verifiedKey=key;verifiedData=stored.AsSpan(32).ToArray();return verifiedData;}
+     if(stored is not null&&stored.Length==expected+SHA256.HashSizeInBytes&&CryptographicOperations.FixedTimeEquals(stored.AsSpan(0,SHA256.HashSizeInBytes),SHA256.HashData(stored.AsSpan(SHA256.HashSizeInBytes)))){lru.Remove(node);lru.AddLast(node);verifiedKey=key;verifiedData=stored.AsSpan(SHA256.HashSizeInBytes).ToArray();return verifiedData;}
      File.Delete(path);blocks.Remove(key);lru.Remove(node);bytes-=node.Value.Length;ClientLog.Write(configuration,"cache_block_invalid",new{missing=stored is null});}
    // The generation is part of the pending key, so reads after Clear never join a download that
    // started before it. Without a neededAt, the admission deadline is ten seconds from now.
@@ -132,14 +132,14 @@ public sealed class BlockCache:IDisposable{
   var path=Path.Combine(Root,key+".block");using(var stream=new FileStream(path+".tmp",FileMode.Create,FileAccess.Write,FileShare.None)){stream.Write(SHA256.HashData(data));stream.Write(data);}
   File.Move(path+".tmp",path,true);blocks.Add(key,lru.AddLast((key,data.Length)));bytes+=data.Length;Trim();}
  }
- async Task PrefetchAsync(ReadAhead state,(long Id,long Stream) reader,long first,int count)
+ async Task PrefetchAsync(ReadAhead state,(long Id,long Stream) streamKey,long first,int count)
  {
   var drive=state.Drive;var version=state.Version;var length=state.Length;var keys=Enumerable.Range(0,count).Select(index=>BlockKey(drive.Id,version,first+index)).ToArray();
   long currentGeneration,neededAt;
   PendingBlock[]? work=null;
   // A prefetch is wanted only while its stream is still current, read within 3 s, and its blocks
   // still lie inside the window.
-  bool StillNeeded()=>readers.TryGetValue(reader,out var current)&&ReferenceEquals(current,state)&&Stopwatch.GetElapsedTime(state.Time)<TimeSpan.FromSeconds(3)&&first>=state.Start&&first+count<=state.End;
+  bool StillNeeded()=>readers.TryGetValue(streamKey,out var current)&&ReferenceEquals(current,state)&&Stopwatch.GetElapsedTime(state.Time)<TimeSpan.FromSeconds(3)&&first>=state.Start&&first+count<=state.End;
   lock(gate)
   {
    currentGeneration=generation;
@@ -153,7 +153,7 @@ public sealed class BlockCache:IDisposable{
    {var admission=new DownloadScheduler.Admission(neededAt);var batch=new Lazy<Task<byte[]>>(()=>DownloadAsync(drive,version,length,first,admission,count,StillNeeded));work=Enumerable.Range(0,count).Select(index=>new PendingBlock(new(async()=>{var data=await batch.Value;var offset=index*BlockSize;return data.AsSpan(offset,Math.Min(BlockSize,data.Length-offset)).ToArray();}),admission)).ToArray();for(var index=0;index<count;index++)pending[$"{currentGeneration}:{keys[index]}"]=work[index];}
   }
   if(work is null)
-  {for(var index=0;index<count;index++){lock(gate)if(!readers.TryGetValue(reader,out var current)||!ReferenceEquals(current,state)||Stopwatch.GetElapsedTime(state.Time)>=TimeSpan.FromSeconds(3)||first+index<state.Start||first+index>=state.End)return;await GetBlockAsync(drive,version,length,first+index,true,true,neededAt,StillNeeded);}return;}
+  {for(var index=0;index<count;index++){lock(gate)if(!readers.TryGetValue(streamKey,out var current)||!ReferenceEquals(current,state)||Stopwatch.GetElapsedTime(state.Time)>=TimeSpan.FromSeconds(3)||first+index<state.Start||first+index>=state.End)return;await GetBlockAsync(drive,version,length,first+index,true,true,neededAt,StillNeeded);}return;}
   // Removal matches key and value, so an entry added later for the same key stays.
   try{viewerDownloads[drive.Id]=Stopwatch.GetTimestamp();var data=await Task.WhenAll(work.Select(item=>item.Data.Value));viewerDownloads[drive.Id]=Stopwatch.GetTimestamp();for(var index=0;index<count;index++)StoreBlock(keys[index],currentGeneration,data[index]);}finally{for(var index=0;index<count;index++)pending.TryRemove(new($"{currentGeneration}:{keys[index]}",work[index]));}
  }
