@@ -13,20 +13,20 @@ public sealed record ClientConfiguration(
 
     public static ClientConfiguration Load(string path)
     {
-        var value = JsonSerializer.Deserialize<ClientConfiguration>(File.ReadAllText(path), Json)
+        var configuration = JsonSerializer.Deserialize<ClientConfiguration>(File.ReadAllText(path), Json)
             ?? throw new InvalidDataException("Missing Spools configuration.");
-        if (!IsOrigin(value.ApiOrigin))
+        if (!IsOrigin(configuration.ApiOrigin))
             throw new InvalidDataException("apiOrigin must be an HTTPS origin, or loopback HTTP for development.");
-        if (value.AccountOrigin is not null && !IsOrigin(value.AccountOrigin))
+        if (configuration.AccountOrigin is not null && !IsOrigin(configuration.AccountOrigin))
             throw new InvalidDataException("accountOrigin must be an HTTPS origin, or loopback HTTP for development.");
-        if (string.IsNullOrWhiteSpace(value.OAuthClientId)) throw new InvalidDataException("oauthClientId is required.");
+        if (string.IsNullOrWhiteSpace(configuration.OAuthClientId)) throw new InvalidDataException("oauthClientId is required.");
         // The range is 1 MiB to 200 GB in decimal units.
-        if (value.CacheBytes is < 1024 * 1024 or > 200_000_000_000)
+        if (configuration.CacheBytes is < 1024 * 1024 or > 200_000_000_000)
             throw new InvalidDataException("cacheBytes must be between 1 MiB and 200 GB.");
-        return value with
+        return configuration with
         {
-            ApiOrigin = value.ApiOrigin.TrimEnd('/'),
-            AccountOrigin = value.AccountOrigin?.TrimEnd('/')
+            ApiOrigin = configuration.ApiOrigin.TrimEnd('/'),
+            AccountOrigin = configuration.AccountOrigin?.TrimEnd('/')
         };
     }
 
@@ -34,11 +34,11 @@ public sealed record ClientConfiguration(
     /// Plain HTTP is accepted only for loopback hosts. User info, query, fragment and any path
     /// beyond "/" are rejected.
     /// </summary>
-    private static bool IsOrigin(string text) => Uri.TryCreate(text, UriKind.Absolute, out var value) &&
-        (value.Scheme == Uri.UriSchemeHttps ||
-            value.Scheme == Uri.UriSchemeHttp && value.IsLoopback) &&
-        value.AbsolutePath == "/" && value.Query.Length == 0 && value.Fragment.Length == 0 &&
-        value.UserInfo.Length == 0;
+    private static bool IsOrigin(string text) => Uri.TryCreate(text, UriKind.Absolute, out var uri) &&
+        (uri.Scheme == Uri.UriSchemeHttps ||
+            uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback) &&
+        uri.AbsolutePath == "/" && uri.Query.Length == 0 && uri.Fragment.Length == 0 &&
+        uri.UserInfo.Length == 0;
 
     /// <summary>
     /// The first 24 hex characters of a SHA-256 over the Windows user SID (the user name off
@@ -50,9 +50,9 @@ public sealed record ClientConfiguration(
         get
         {
             // The Windows identity holds a token handle, so it is disposed once its SID is read.
-            using var windows = OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent() : null;
+            using var identity = OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent() : null;
             var bytes = System.Text.Encoding.UTF8.GetBytes(
-                $"{(windows is not null ? windows.User?.Value : Environment.UserName)}|{ApiOrigin}|{OAuthClientId}");
+                $"{(identity is not null ? identity.User?.Value : Environment.UserName)}|{ApiOrigin}|{OAuthClientId}");
             return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))[..24];
         }
     }

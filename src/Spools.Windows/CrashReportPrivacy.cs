@@ -73,12 +73,12 @@ public static class CrashReportPrivacy
                 // An entry whose type fails Identifier is dropped whole, including its stack.
                 if (Identifier(type))
                 {
-                    bool mechanism = item.TryGetProperty("mechanism", out JsonElement mechanismElement) && mechanismElement.ValueKind == JsonValueKind.Object;
+                    bool hasMechanism = item.TryGetProperty("mechanism", out JsonElement mechanismElement) && mechanismElement.ValueKind == JsonValueKind.Object;
                     var target = new JsonObject { ["type"] = type };
                     // The incoming mechanism type is never copied; it is rebuilt from handled
                     // alone. An entry without a boolean handled gets no mechanism, so it cannot
                     // satisfy the unhandled check below.
-                    if (mechanism && mechanismElement.TryGetProperty("handled", out JsonElement handled) &&
+                    if (hasMechanism && mechanismElement.TryGetProperty("handled", out JsonElement handled) &&
                         handled.ValueKind is JsonValueKind.True or JsonValueKind.False)
                         target["mechanism"] = new JsonObject
                         {

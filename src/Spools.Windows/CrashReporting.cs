@@ -124,10 +124,10 @@ public sealed class CrashReporting : IDisposable
                 options.ShutdownTimeout = TimeSpan.FromSeconds(5);
                 // Events are kept only when an exception is explicitly marked unhandled. Handled
                 // errors and exceptions without a mechanism are dropped.
-                options.SetBeforeSend(value =>
+                options.SetBeforeSend(sentryEvent =>
                 {
-                    if (value.SentryExceptions?.Any(error => error.Mechanism?.Handled == false) != true) return null;
-                    return value;
+                    if (sentryEvent.SentryExceptions?.Any(error => error.Mechanism?.Handled == false) != true) return null;
+                    return sentryEvent;
                 });
             });
             var token = lifetime.Token;
@@ -166,14 +166,14 @@ public sealed class CrashReporting : IDisposable
                         if (run.StartedAt < DateTimeOffset.UtcNow.AddDays(-7)) DeleteRun(path);
                         continue;
                     }
-                    byte[] managed = [];
+                    byte[] managedEnvelope = [];
                     // An unreadable managed envelope is tolerated only when a native envelope can
                     // still be sent.
-                    try { if (File.Exists(managedPath)) managed = ReadEnvelope(managedPath); }
+                    try { if (File.Exists(managedPath)) managedEnvelope = ReadEnvelope(managedPath); }
                     catch (InvalidDataException) when (nativePath is not null) { }
-                    var native = nativePath is null ? [] : ReadEnvelope(nativePath);
+                    var nativeEnvelope = nativePath is null ? [] : ReadEnvelope(nativePath);
                     using var importing = new CrashReportQueue(configuration, process, run.Release, enabled: true);
-                    importing.Enqueue(managed, native, new(File.GetLastWriteTimeUtc(File.Exists(managedPath) ? managedPath : nativePath!)));
+                    importing.Enqueue(managedEnvelope, nativeEnvelope, new(File.GetLastWriteTimeUtc(File.Exists(managedPath) ? managedPath : nativePath!)));
                     // The run is deleted only after its report is queued. On a caught failure other
                     // than invalid data it stays for the next start.
                     DeleteRun(path);

@@ -82,15 +82,15 @@ public static class DiagnosticExport
                             continue;
                         }
                         var fields = new Dictionary<string, JsonElement>();
-                        foreach (var value in values.EnumerateObject())
+                        foreach (var field in values.EnumerateObject())
                         {
-                            if (Fields.Contains(value.Name) && (value.Value.ValueKind is JsonValueKind.Number or
+                            if (Fields.Contains(field.Name) && (field.Value.ValueKind is JsonValueKind.Number or
                                     JsonValueKind.True or JsonValueKind.False or JsonValueKind.Null ||
-                                    value.Value.ValueKind == JsonValueKind.String && Identifier(value.Value.GetString())))
+                                    field.Value.ValueKind == JsonValueKind.String && Identifier(field.Value.GetString())))
                             {
                                 // Clone is needed because the element must outlive the document
                                 // disposed at the end of this iteration.
-                                fields[value.Name] = value.Value.Clone();
+                                fields[field.Name] = field.Value.Clone();
                             }
                             else dropped++;
                         }

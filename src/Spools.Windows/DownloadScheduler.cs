@@ -24,7 +24,7 @@ internal sealed class DownloadScheduler
     private readonly HashSet<Admission> active = [];
     private readonly List<Admission> waiting = [];
     private int limit = 16;
-    private (int Limit, double Bytes)? probe;
+    private (int Limit, double Rate)? probe;
     private int cooldown;
     private long? sampleStart;
     private long sampleBytes;

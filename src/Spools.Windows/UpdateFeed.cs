@@ -20,7 +20,7 @@ public sealed class UpdateFeed(string url) : IDisposable
     private sealed record Latest(Version Version, string ReleaseNotes, string InstallerUrl, string Sha256);
 
     public static UpdateFeed? FromBuild() => typeof(UpdateFeed).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-        .SingleOrDefault(value => value.Key == "SpoolsUpdateFeed")?.Value is { Length: > 0 } feed ? new(feed) : null;
+        .SingleOrDefault(attribute => attribute.Key == "SpoolsUpdateFeed")?.Value is { Length: > 0 } feed ? new(feed) : null;
 
     /// <summary>
     /// The feed's version with its notes when it is newer than this build, else null. Missing
